@@ -1,0 +1,12 @@
+namespace LanveNia.Classes
+{
+    /// <summary>
+    /// Named set of LEDs, listed by their LED IDs.
+    /// </summary>
+    public class GroupInfo
+    {
+        public int ID { get; set; }
+        public string Description { get; set; }
+        public int[] LEDs { get; set; }
+    }
+}

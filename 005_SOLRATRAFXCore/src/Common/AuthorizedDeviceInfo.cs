@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace SOLRATRA.FX.Core.Common
+{
+    public sealed class AuthorizedDeviceInfo
+    {
+        public IList<AuthorizedDevice> AuthorizedDevices { get; set; }
+    }
+}

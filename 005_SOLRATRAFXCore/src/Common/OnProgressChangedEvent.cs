@@ -1,0 +1,7 @@
+namespace SOLRATRA.FX.Core.Common
+{
+    /// <summary>
+    /// The argument is a completion percentage.
+    /// </summary>
+    public delegate void OnProgressChangedEvent(object sender, int percent);
+}

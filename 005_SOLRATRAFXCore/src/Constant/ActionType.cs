@@ -1,0 +1,17 @@
+using System;
+
+namespace SOLRATRA.FX.Core.Constant
+{
+    /// <summary>
+    /// Single-bit flags, so MacroCapabilities can combine them.
+    /// </summary>
+    [Flags]
+    public enum ActionType
+    {
+        Keystroke = 1 << 0,
+        Macro = 1 << 1,
+        Shorcut = 1 << 2,
+        TextBlock = 1 << 3,
+        Custom = 1 << 4,
+    }
+}

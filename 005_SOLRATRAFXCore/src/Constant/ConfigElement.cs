@@ -1,0 +1,12 @@
+namespace SOLRATRA.FX.Core.Constant
+{
+    /// <summary>
+    /// Passed to ConfigurationChanged handlers.
+    /// </summary>
+    public enum ConfigElement
+    {
+        GroupingMode,
+        UIAssets,
+        WorkingMode
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace SOLRATRA.FX.Core.Constant
+{
+    /// <summary>
+    /// Flags, so a device can report both connection modes.
+    /// </summary>
+    [Flags]
+    public enum DeviceConnectionMode
+    {
+        Usb = 1 << 0,
+        Bluetooth = 1 << 1,
+    }
+}
