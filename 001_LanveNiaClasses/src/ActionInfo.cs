@@ -1,4 +1,4 @@
-namespace LanveNia.Classes
+namespace NorlaLia_Metadata.Classes
 {
     /// <summary>
     /// One step of a sequence, deserialized from device metadata JSON.

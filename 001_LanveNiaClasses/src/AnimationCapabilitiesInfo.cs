@@ -1,4 +1,4 @@
-namespace LanveNia.Classes
+namespace NorlaLia_Metadata.Classes
 {
     public class AnimationCapabilitiesInfo
     {

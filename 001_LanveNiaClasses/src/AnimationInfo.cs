@@ -1,4 +1,4 @@
-namespace LanveNia.Classes
+namespace NorlaLia_Metadata.Classes
 {
     /// <summary>
     /// Predefined animation entry; Sequences holds its per-LED steps when present.

@@ -1,4 +1,4 @@
-namespace LanveNia.Classes
+namespace NorlaLia_Metadata.Classes
 {
     /// <summary>
     /// Identity and feature values of a device, with VID and PID held as strings.

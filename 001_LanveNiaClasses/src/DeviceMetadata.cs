@@ -1,4 +1,4 @@
-namespace LanveNia.Classes
+namespace NorlaLia_Metadata.Classes
 {
     /// <summary>
     /// Root of one model's JSON; any section absent there stays null.

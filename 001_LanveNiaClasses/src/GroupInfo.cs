@@ -1,4 +1,4 @@
-namespace LanveNia.Classes
+namespace NorlaLia_Metadata.Classes
 {
     /// <summary>
     /// Named set of LEDs, listed by their LED IDs.

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace LanveNia.Classes
+namespace NorlaLia_Metadata.Classes
 {
     /// <summary>
     /// Limits for lighting settings; Tempo and Duration map display names to values.

@@ -145,13 +145,13 @@ namespace DeviceRegisterUtility
                             /* Description */
                             key.SetValue("Description", iDeviceRegisterInfo.Description, RegistryValueKind.String);
                             /* DeviceType */
-                            key.SetValue("DeviceType", iDeviceRegisterInfo.DeviceType, RegistryValueKind.String);
+                            key.SetValue("DeviceType", iDeviceRegisterInfo.DeviceType.ToString(), RegistryValueKind.String);
                             /* Model */
                             key.SetValue("Model", iDeviceRegisterInfo.Model, RegistryValueKind.String);
                             /* PID */
                             key.SetValue("PID", iDeviceRegisterInfo.PID, RegistryValueKind.String);
                             /* SupportedInterfaces */
-                            key.SetValue("SupportedInterfaces", iDeviceRegisterInfo.SupportedInterfaces, RegistryValueKind.String);
+                            key.SetValue("SupportedInterfaces", iDeviceRegisterInfo.SupportedInterfaces.ToString(), RegistryValueKind.String);
                             /* VID */
                             key.SetValue("VID", iDeviceRegisterInfo.VID, RegistryValueKind.String);
                             key.Close();

@@ -1,11 +1,11 @@
-using LanveNia.Classes;
+using NorlaLia_Metadata.Classes;
 using Newtonsoft.Json;
 using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 
-namespace LanveNia.Helper
+namespace NorlaLia_Metadata.Helper
 {
     /// <summary>
     /// Loads a model's metadata from JSON embedded in this assembly.

@@ -1,0 +1,52 @@
+using Microsoft.Win32;
+using Xunit;
+
+namespace NorlaLia.Tests
+{
+    public class DeviceRegisterUtilityTests
+    {
+        private const string Devices = @"SOFTWARE\Cyberel\System\AFXCapableDevices\";
+
+        internal static RegistryKey DeviceKey(string revision, string id) =>
+            RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(Devices + revision + @"\{" + id + "}");
+
+        [Theory]
+        [InlineData("NorlaLia.TullyRGB.dll", "EB6AFEC1-7095-4EBB-9239-29C01D555242", "0x04F2", "0x1968")]
+        public void RegistersEveryRevisionAndUnregistersRevision20(string dll, string id, string vid, string pid)
+        {
+            var (code, output) = TestEnvironment.Run("DeviceRegisterUtility.exe", "-i", TestEnvironment.Bin(dll));
+            Assert.Equal(0, code);
+            foreach (var revision in new[] { "2.0", "2.1", "2.2" })
+            {
+                Assert.Contains("INFO : Registering done for rev " + revision, output);
+                using (var key = DeviceKey(revision, id))
+                {
+                    Assert.Equal(vid, key.GetValue("VID"));
+                    Assert.Equal(pid, key.GetValue("PID"));
+                    string suffix = revision == "2.0" ? "" : "_" + revision.Replace(".", "");
+                    Assert.EndsWith(System.IO.Path.GetFileNameWithoutExtension(dll) + suffix + ".dll", (string)key.GetValue("CommunicationDLL"));
+                    foreach (var name in new[] { "Description", "DeviceType", "Model", "SupportedInterfaces" })
+                        Assert.NotNull(key.GetValue(name));
+                }
+            }
+
+            (code, output) = TestEnvironment.Run("DeviceRegisterUtility.exe", "-u", TestEnvironment.Bin(dll));
+            Assert.Equal(0, code);
+            Assert.Null(DeviceKey("2.0", id));
+            Assert.NotNull(DeviceKey("2.1", id));
+        }
+
+        [Theory]
+        [InlineData("USAGE", "-i")]
+        [InlineData("USAGE", "-x", "NorlaLia.TullyRGB.dll")]
+        [InlineData("ERROR : Unable to find DeviceRegisterInfo", "-i", "NorlaLia_Common.dll")]
+        [InlineData("EXCEPTION : ", "-i", "missing.dll")]
+        public void RefusesBadArguments(string message, params string[] args)
+        {
+            if (args.Length == 2) args[1] = TestEnvironment.Bin(args[1]);
+            var (code, output) = TestEnvironment.Run("DeviceRegisterUtility.exe", args);
+            Assert.True(code == 1, output);
+            Assert.StartsWith(message, output);
+        }
+    }
+}

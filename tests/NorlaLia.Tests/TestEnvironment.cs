@@ -1,0 +1,40 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace NorlaLia.Tests
+{
+    /// <summary>
+    /// Gives the test run its own Mono registry and starts the built programs as a user would.
+    /// </summary>
+    internal static class TestEnvironment
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "norlalia-tests-" + Process.GetCurrentProcess().Id);
+        public static readonly string BinDir = Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location);
+
+        static TestEnvironment()
+        {
+            Directory.CreateDirectory(Root);
+            // Mono keeps HKLM under this folder; set before this process touches the registry.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+        }
+
+        public static string Bin(string file) => Path.Combine(BinDir, file);
+
+        public static (int ExitCode, string Output) Run(string exe, params string[] args)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Bin(exe) + "\" " + string.Join(" ", args))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true, RedirectStandardError = true,
+            };
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "registry");
+            using (var process = Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                return (process.ExitCode, output);
+            }
+        }
+    }
+}
