@@ -7,7 +7,6 @@ using SOLRATRA.FX.Core.HID;
 using SOLRATRA.FX.Core.Macro;
 using SOLRATRA.Macro.Engine.Classes;
 using BluetoothDeviceDetector.Classes;
-using SOLRATRA.FX.Contract.Common;
 using LoggerUtility;
 using LoggerUtility.Factories;
 

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using NorlaLia_Core.Common;
 using BluetoothDeviceDetector.Classes;
 using LoggerUtility.Factories;
 

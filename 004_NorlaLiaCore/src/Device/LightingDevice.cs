@@ -1,11 +1,8 @@
-using NorlaLia.Core.Commands;
 using SOLRATRA.FX.Core.Constant;
 using SOLRATRA.FX.Core.Lighting;
 using SOLRATRA.FX.Core.Macro;
 using NorlaLia.Core.Common;
 using NorlaLia.Core.Device;
-using NorlaLia.Core.Device.Request;
-using NorlaLia.Core.Device.Response;
 using NorlaLia.Core.Lighting;
 using NorlaLia.Core.Profile;
 using LoggerUtility.Factories;

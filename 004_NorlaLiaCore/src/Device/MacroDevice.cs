@@ -1,11 +1,8 @@
-using NorlaLia.Core.Commands;
 using SOLRATRA.FX.Core.Constant;
 using SOLRATRA.FX.Core.Macro;
 using NorlaLia.Core.Common;
 using System.Collections.Generic;
 using System.Threading;
-using NorlaLia.Core.Device.Request;
-using NorlaLia.Core.Device.Response;
 
 namespace NorlaLia.Core.Device
 {

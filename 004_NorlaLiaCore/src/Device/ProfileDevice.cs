@@ -1,14 +1,12 @@
-using NorlaLia.Core.Commands;
 using SOLRATRA.FX.Core.Constant;
 using NorlaLia.Core.Common;
-using NorlaLia.Core.Device.Request;
 using NorlaLia.Core.Profile;
 using System.Collections.Generic;
 
 namespace NorlaLia.Core.Device
 {
     /// <summary>
-    /// Every profile query fails with an empty result, so callers must handle Result.Fail.
+    /// Every profile query fails with an empty result, so callers must handle Result.Failure.
     /// </summary>
     internal class ProfileDevice
     {
@@ -31,18 +29,18 @@ namespace NorlaLia.Core.Device
         public Result GetMaxNumberOfProfiles(out int maxNumOfProfiles)
         {
             maxNumOfProfiles = 0;
-            return Result.Fail;
+            return Result.Failure;
         }
 
         public Result GetProfiles(out IList<SOLRATRA.FX.Core.Profile.Profile> profiles)
         {
             profiles = null;
-            return Result.Fail;
+            return Result.Failure;
         }
 
         public Result SaveProfile(SOLRATRA.FX.Core.Profile.Profile profile)
         {
-            return Result.Fail;
+            return Result.Failure;
         }
     }
 }

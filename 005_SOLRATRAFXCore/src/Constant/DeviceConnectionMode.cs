@@ -10,5 +10,6 @@ namespace SOLRATRA.FX.Core.Constant
     {
         Usb = 1 << 0,
         Bluetooth = 1 << 1,
+        RF24 = 1 << 2,
     }
 }

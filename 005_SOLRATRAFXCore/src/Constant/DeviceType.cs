@@ -12,6 +12,7 @@ namespace SOLRATRA.FX.Core.Constant
         Headset = 5,
         InternalKeyboard = 6,
         GraphicAmplifier = 7,
+        Peripheral = 8,
         Custom = 99
     }
 }

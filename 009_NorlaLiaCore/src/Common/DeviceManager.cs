@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using NorlaLia.Core.Device;
+using NorlaLia.Core.HidHelperUtility;
 using NorlaLia.Core.Lighting;
 using NorlaLia.Core.Macro;
 using NorlaLia.Core.Profile;
@@ -333,7 +334,7 @@ namespace NorlaLia.Core.Common
 
             this.Instance = instance;
 
-            this.ConnectionMode = DeviceConnectionMode.PluggedUsb;
+            this.ConnectionMode = DeviceConnectionMode.Usb;
 
             // The as-cast leaves metadata null if the registered object is not DeviceMetadata; the
             // lighting getters then return Failure.
@@ -348,7 +349,7 @@ namespace NorlaLia.Core.Common
                 this.LightingManager = new Lighting.LightingManager(this);
             }
 
-            if ((SupportedInterfaces & SupportedInterfaces.Macros) > 0)
+            if ((SupportedInterfaces & SupportedInterfaces.Macro) > 0)
             {
                 MacroInfo macroInfo = _deviceMetadata?.MacroInfo;
 
@@ -398,6 +399,15 @@ namespace NorlaLia.Core.Common
         internal void ConnectionChanged(bool isConnected)
         {
             this.IsConnected = isConnected;
+        }
+
+        /// <summary>
+        /// Called by the connection detectors and the repository: 1 is the RF dongle, 2 is
+        /// Bluetooth.
+        /// </summary>
+        internal void ConnectionModeChanged(int connectionMode)
+        {
+            this.ConnectionMode = connectionMode == 2 ? DeviceConnectionMode.Bluetooth : DeviceConnectionMode.RF24;
         }
     }
 }

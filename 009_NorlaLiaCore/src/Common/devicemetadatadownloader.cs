@@ -7,9 +7,6 @@ using System.Threading;
 
 namespace NorlaLia.Core.Common
 {
-    public delegate void DownloadMetaDataCompleteEventHandler(object sender, byte[] data, string errorString, HttpStatusCode httpStatusCode);
-    public delegate void DownloadFileProgressEventHandler(object sender, int progressPercentage);
-    public delegate void DownloadFileCompleteEventHandler(object sender, string localDownloadFilePath, HttpStatusCode httpStatusCode);
 
     /// <summary>
     /// Downloads "&lt;vid&gt;_&lt;pid&gt;.json" firmware metadata on a timer and firmware files

@@ -50,9 +50,9 @@ namespace NorlaLia.Core.Common
                     _deviceManager.MacroDevice.SetCurrentMacroMode(modeID);
                 }
                 ModeChanged?.Invoke(this, CurrentMode);
-                return Result.SUCCESS;
+                return Result.Success;
             }
-            return Result.FAILURE;
+            return Result.Failure;
         }
     }
 }

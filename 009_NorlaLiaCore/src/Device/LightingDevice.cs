@@ -136,7 +136,7 @@ namespace NorlaLia.Core.Device
                 tempo = MouseDevice.BacklitTempo.High;
             }
 
-            if (action.Effect == Effect.Static)
+            if (action.Effect == Effect.Color)
             {
                 mode = MouseDevice.BacklitMode.Color;
                 colorOpt = MouseDevice.BacklitColor.Single;
@@ -147,7 +147,7 @@ namespace NorlaLia.Core.Device
                     colors[0] = action.Color[0];
                 }
             }
-            else if (action.Effect == Effect.Swap)
+            else if (action.Effect == Effect.Morph)
             {
                 mode = MouseDevice.BacklitMode.Morphing;
                 colorOpt = MouseDevice.BacklitColor.TwoColor;

@@ -5,8 +5,6 @@ namespace NorlaLia.Core.Device
     using NorlaLia.Core.Common;
     using NorlaLia_Common;
 
-    using SOLRATRA.Macro.Engine.Logger;
-
     /// <summary>
     /// This class is specialized to discover connectivity status of Martell.
     /// </summary>

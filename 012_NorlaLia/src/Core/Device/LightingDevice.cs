@@ -1,7 +1,6 @@
 using NorlaLia.Core.Common;
 using NorlaLia.Core.Common.ThreadedQueue;
 using NorlaLia.Core.Lighting;
-using NorlaLia.Interface.Lighting;
 using SOLRATRA.FX.Core.Constant;
 using SOLRATRA.FX.Core.Lighting;
 using LoggerUtility;
