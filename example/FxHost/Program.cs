@@ -6,7 +6,7 @@
 //
 // Output, one line each:
 //   DeviceConnected [<name>], DeviceDisconnected [<name>]   repository events
-//   SendMessage <message>, ConfigurationChanged <element>, ModeChanged <mode>, ProgressChanged <percent>
+//   SendMessage <message>, ConfigurationChanged <element>, ModeChanged <mode>
 //   Result: <Result>     what a method returned, when it returns a Result
 //   <param>: <json>      each out parameter, after the Result
 //   Return: <json>       any other return value; "Done" after a void method
@@ -14,10 +14,9 @@
 //   Error: <text>        a bad command or argument, or an exception from the plug-in
 //
 // Commands. A member is looked up on LightingManager, MacroManager, MacroModeProvider, SettingsManager,
-// ProfileManager, FWUpgradeManager and then Device (the IDeviceManager), first match wins; prefix the
+// ProfileManager and then Device (the IDeviceManager), first match wins; prefix the
 // manager to choose, e.g. Device.GetPredefinedAnimations.
 //   devices                       prints "Devices: <n>", then "Device <i>: <json>" for each
-//   select 1                      use device 1 of that list from now on
 //   message some text             IDeviceManager.MessageRecived("some text")
 //   sleep 500                     waits 500 ms, so that asynchronous output can arrive
 //   quit                          ends the run (so does EOF; empty lines and lines starting with # are skipped)
@@ -32,7 +31,6 @@
 //   SetMode 2
 //   ApplySettings {"Key":"Value"}
 //   SaveProfile {"ID":1,"Name":"p","MacroModesColors":[255],"MacroProfile":{"KeyActions":[]}}
-//   IsFWUpgradeRequired "/tmp/fw file.bin"
 //
 // Arguments are separated by spaces. Ints, bools, strings and enums (by name or number, flags as
 // "Morph,Pulse") are written plainly, a string with spaces as a JSON string, anything else as JSON on
@@ -70,7 +68,6 @@ namespace FxHost
         static readonly object Gate = new object();
         static readonly List<IDeviceRepository> Repositories = new List<IDeviceRepository>();
         static readonly HashSet<(Type, object)> Watched = new HashSet<(Type, object)>();
-        static int selected = -1;
 
         // Where a command's member is looked up, in this order; the first name qualifies a command.
         static readonly (string Name, Type Type, Func<IDeviceManager, object> Target)[] Managers =
@@ -81,7 +78,6 @@ namespace FxHost
             ("MacroModeProvider", typeof(IMacroModeProvider), d => d.MacroModeProvider),
             ("SettingsManager", typeof(ISettingsManager), d => d.SettingsManager),
             ("ProfileManager", typeof(IProfileManager), d => (d as IDeviceManager2)?.ProfileManager),
-            ("FWUpgradeManager", typeof(IFWUpgradeManager), d => d.FWUpgradeManager),
             ("Device", typeof(IDeviceManager), d => d),
             ("Device", typeof(IDeviceManager2), d => d),
             ("Device", typeof(IDeviceManager3), d => d),
@@ -159,10 +155,6 @@ namespace FxHost
                 case "sleep":
                     Thread.Sleep(int.Parse(rest.Trim()));
                     return;
-                case "select":
-                    selected = int.Parse(rest.Trim());
-                    Print("Selected: " + selected);
-                    return;
                 case "devices":
                     Print("Devices: " + devices.Count);
                     for (int i = 0; i < devices.Count; i++)
@@ -172,8 +164,7 @@ namespace FxHost
                     return;
             }
 
-            IDeviceManager device = selected >= 0 && selected < devices.Count ? devices[selected]
-                : devices.FirstOrDefault(d => Try(() => d.IsConnected)) ?? devices.FirstOrDefault();
+            IDeviceManager device = devices.FirstOrDefault(d => Try(() => d.IsConnected)) ?? devices.FirstOrDefault();
             if (device == null)
             {
                 Print("Error: no device");
@@ -331,13 +322,12 @@ namespace FxHost
             return repositories.SelectMany(r => Try(() => r.Devices?.ToList()) ?? new List<IDeviceManager>()).ToList();
         }
 
-        // Subscribes once to each device's events, and to its mode provider's and firmware manager's.
+        // Subscribes once to each device's events, and to its mode provider's.
         static void Watch()
         {
             foreach (IDeviceManager device in AllDevices())
             {
                 IMacroModeProvider modes = Try(() => device.MacroModeProvider);
-                IFWUpgradeManager firmware = Try(() => device.FWUpgradeManager);
                 lock (Gate)
                 {
                     if (Watched.Add((typeof(IDeviceManager), device)))
@@ -348,10 +338,6 @@ namespace FxHost
                     if (modes != null && Watched.Add((typeof(IMacroModeProvider), modes)))
                     {
                         modes.ModeChanged += (sender, mode) => Print("ModeChanged " + mode);
-                    }
-                    if (firmware != null && Watched.Add((typeof(IFWUpgradeManager), firmware)))
-                    {
-                        firmware.OnProgressChanged += (sender, percent) => Print("ProgressChanged " + percent);
                     }
                 }
             }
