@@ -49,6 +49,13 @@ namespace NorlaLia.Core.Device
             {
                 _deviceManager.FireSendMessage("response:IsWireless:" + (_deviceManager.DeviceConnectionDetector.IsWireless ? "true" : "false"));
             }
+#if BATTERY_DETECTOR
+            else if (message == "cmd:GetBatteryLevelStatus")
+            {
+                // Only a plug-in whose detector polls the battery defines BATTERY_DETECTOR.
+                _deviceManager.DeviceConnectionDetector.GetBatteryLevel(true);
+            }
+#endif
             else if (message == "cmd:ResetDevice")
             {
                 MouseDevice.ResetDefaults(_deviceManager);

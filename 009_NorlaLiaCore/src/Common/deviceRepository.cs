@@ -74,8 +74,9 @@ namespace NorlaLia.Core.Common
             DeviceManager deviceManager = _devices?.FirstOrDefault(d => (d as DeviceManager)?.InterfaceName?.ToUpper() == interfaceName?.ToUpper()) as DeviceManager;
             if (deviceManager == null)
             {
-                // The first disconnected slot is reused before a new one is created.
-                deviceManager = _devices.FirstOrDefault(d => !d.IsConnected) as DeviceManager;
+                // The first slot with no device is reused before a new one is created. A present
+                // wireless device whose link is down keeps its slot.
+                deviceManager = _devices.FirstOrDefault(d => (d as DeviceManager)?.InterfaceName == null) as DeviceManager;
 
                 // For VID 0x461 with PID 0x4EC0 or 0x4E9D, slot 0 is always used. If slot 0 holds
                 // 0x4E9D the insert is dropped. If it holds the other PID, its interface is
