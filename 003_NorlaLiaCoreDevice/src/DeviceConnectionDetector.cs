@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using SOLRATRA.FX.Core;
+using SOLRATRA.FX.Core.Constant;
 using SOLRATRA.FX.Core.HID;
 using SOLRATRA.FX.Core.Macro;
 using SOLRATRA.Macro.Engine.Classes;
@@ -149,7 +150,7 @@ namespace NorlaLia.Core.Device
                 _isWireless = true;
                 MouseDevice.GetRFConnectionStatus(_deviceManager, out _isConnected);
             }
-            else if (_deviceManager.ConnectionMode == (Constant.DeviceConnectionMode)Constant.DeviceConnectionMode.Wireless)
+            else if (_deviceManager.ConnectionMode == (DeviceConnectionMode)Constant.DeviceConnectionMode.Wireless)
             {
                 _isWireless = true;
             }
@@ -266,10 +267,10 @@ namespace NorlaLia.Core.Device
                 int iBatteryLevel;
                 bool bIsCharging;
                 bool bIsCritical;
-                bool bIsBatteryQCCharging;
+                bool bIsBatteryQCCharging = false;
                 bool bIsBatteryInEnduranceMode = false;
 
-                if (MouseDevice.GetRFBatteryStatus(_deviceManager, out bIsConnected, out iBatteryLevel, out bIsCharging, out bIsCritical, out bIsBatteryQCCharging, out bIsBatteryInEnduranceMode))
+                if (MouseDevice.GetRFBatteryStatus(_deviceManager, out bIsConnected, out iBatteryLevel, out bIsCharging, out bIsCritical))
                 {
                     // Values in the registry, when present, take the place of the level, critical
                     // and charging values the device reported.

@@ -20,6 +20,19 @@ namespace NorlaLia.Core.Device
         private Action<bool> _setDeviceLightsQueuer;
 
         private const int GODIM_BRIGHTNESS_PERCENTAGE = 35;
+
+        /// <summary>
+        /// The IDs of the predefined animations this mouse plays, as its metadata gives them.
+        /// </summary>
+        private enum PredefinedEffectID
+        {
+            Breathing = 7,
+            Spectrum = 8,
+            Static = 19,
+            ColorWave = 20,
+            StaticDefault = 21,
+            Off = 22,
+        }
          
         public LightingDevice(DeviceManager deviceManager)
         {
@@ -90,7 +103,7 @@ namespace NorlaLia.Core.Device
         private void playAnimationEntryProcessorCallBack(AnimationWithCustomInfo animationWithCustomInfo)
         {
             Animation animation = animationWithCustomInfo.animation;
-            AnimationStage animationStage = animationWithCustomInfo.animation.Sequence[0];
+            Sequence animationStage = animationWithCustomInfo.animation.Sequence[0];
             LightingAction action = animationWithCustomInfo.animation.Sequence[0].Actions[0];
 
             logger?.WriteLine("Processing PlayAnimation (AW PERIPHERAL DEVICE : " + _deviceManager.Model + "):" + Environment.NewLine + string.Format("{0}", animation));
@@ -122,11 +135,11 @@ namespace NorlaLia.Core.Device
             MouseDevice.BacklitMode mode;
             MouseDevice.BacklitColor type;
 
-            // Any effect other than Morphing or Solid is sent as Pulse. If Color is null or too
+            // Any effect other than Morph or Color is sent as Pulse. If Color is null or too
             // short, colors[0] and colors[1] stay 0.
             switch (action.Effect)
             {
-                case Effect.Morphing:
+                case Effect.Morph:
                     {
                         mode = MouseDevice.BacklitMode.Morphing;
                         type = MouseDevice.BacklitColor.TwoColor;
@@ -138,7 +151,7 @@ namespace NorlaLia.Core.Device
                         }
                         break;
                     }
-                case Effect.Solid:
+                case Effect.Color:
                     {
                         mode = MouseDevice.BacklitMode.Color;
                         type = MouseDevice.BacklitColor.Single;
@@ -241,7 +254,7 @@ namespace NorlaLia.Core.Device
             speed = (MouseDevice.BacklitTempo)(byte)predefinedAnimation.Tempo;
             duration = MouseDevice.BacklitDuration.Unlimited;
 
-            if (predefinedAnimation.ID == PredefinedAnimation.PredefinedEffectID.ColorWave)
+            if (predefinedAnimation.ID == (int)PredefinedEffectID.ColorWave)
             {
                 mode = MouseDevice.BacklitMode.ColorWave;
                 type = MouseDevice.BacklitColor.Rainbow;
@@ -254,7 +267,7 @@ namespace NorlaLia.Core.Device
                 colors[5] = 0;
                 colors[6] = 0;
             }
-            else if (predefinedAnimation.ID == PredefinedAnimation.PredefinedEffectID.Breathing)
+            else if (predefinedAnimation.ID == (int)PredefinedEffectID.Breathing)
             {
                 mode = MouseDevice.BacklitMode.Breathing;
                 type = MouseDevice.BacklitColor.Single;
@@ -266,7 +279,7 @@ namespace NorlaLia.Core.Device
                     colors[2] = 0;
                 }
             }
-            else if (predefinedAnimation.ID == PredefinedAnimation.PredefinedEffectID.Spectrum)
+            else if (predefinedAnimation.ID == (int)PredefinedEffectID.Spectrum)
             {
                 mode = MouseDevice.BacklitMode.Spectrum;
                 type = MouseDevice.BacklitColor.Rainbow;
@@ -279,7 +292,7 @@ namespace NorlaLia.Core.Device
                 colors[5] = 0;
                 colors[6] = 0;
             }
-            else if (predefinedAnimation.ID == PredefinedAnimation.PredefinedEffectID.Static)
+            else if (predefinedAnimation.ID == (int)PredefinedEffectID.Static)
             {
                 mode = MouseDevice.BacklitMode.Color;
                 type = MouseDevice.BacklitColor.Single;
@@ -287,13 +300,13 @@ namespace NorlaLia.Core.Device
                 // own Colors.
                 colors[0] = offCOlorValue;
             }
-            else if (predefinedAnimation.ID == PredefinedAnimation.PredefinedEffectID.StaticDefault)
+            else if (predefinedAnimation.ID == (int)PredefinedEffectID.StaticDefault)
             {
                 mode = MouseDevice.BacklitMode.StaticDefaultBlue;
                 type = MouseDevice.BacklitColor.Single;
                 colors[0] = offCOlorValue;
             }
-            else if (predefinedAnimation.ID == PredefinedAnimation.PredefinedEffectID.Off)
+            else if (predefinedAnimation.ID == (int)PredefinedEffectID.Off)
             {
                 mode = MouseDevice.BacklitMode.Off;
                 type = MouseDevice.BacklitColor.Single;

@@ -111,30 +111,30 @@ namespace NorlaLia.Core.Device
 
                     IList<MacroEvent> macroEvents = null;
 
-                    // && binds tighter than ||, so the Guid test applies only to Webpage. Text and
-                    // AdvancedText always take this branch.
-                    if (loadedAction.ActionType == ActionType.Text || loadedAction.ActionType == ActionType.AdvancedText || loadedAction.ActionType == ActionType.Webpage && loadedAction.ID == new Guid("{2822A1FD-C63D-45AC-B7BD-BC4C0477C159}") /*3D Shooter*/)
+                    // && binds tighter than ||, so the Guid test applies only to Custom. TextBlock
+                    // always takes this branch.
+                    if (loadedAction.ActionType == ActionType.TextBlock || loadedAction.ActionType == ActionType.Custom && loadedAction.ID == new Guid("{2822A1FD-C63D-45AC-B7BD-BC4C0477C159}") /*3D Shooter*/)
 					{
                         unknown1 = 0x00; //Control macro
-                        if (loadedAction.ActionType == ActionType.AdvancedText)// Text
+                        if (loadedAction.ActionType == ActionType.TextBlock)// Text
                         {
                             TextBlock advancedText = (TextBlock)loadedAction;
                             // 0xE0 and 0xE1 mark the two repeat-while modes. A count repeat puts
                             // MaxRepeatCount into the same byte, truncated to 8 bits, so counts of
                             // 224 or 225 become those mode codes.
-                            if (advancedText.RepeatOption == RepeatOption.Repeat_While_Key_Is_Pressed)
+                            if (advancedText.RepeatOption == RepeatOption.WhilePressed)
                                 repeatCount = 0xE0;
-                            else if (advancedText.RepeatOption == RepeatOption.Repeat_Until_Key_Is_Pressed)
+                            else if (advancedText.RepeatOption == RepeatOption.Toggle)
                                 repeatCount = 0xE1;
-                            else if (advancedText.RepeatOption == RepeatOption.Repeat_the_Number_of_Times)
+                            else if (advancedText.RepeatOption == RepeatOption.RepeatXNumberOfTimes)
                                 repeatCount = (byte)advancedText.MaxRepeatCount;
                             else
                                 repeatCount = 0x00;
                         }
                     }
-                    else if (loadedAction.ActionType == ActionType.Webpage)
+                    else if (loadedAction.ActionType == ActionType.Custom)
 					{
-                        // Webpage actions whose ID matches none of these Guids keep unknown1 =
+                        // Custom actions whose ID matches none of these Guids keep unknown1 =
                         // 0xFF and send no events.
                         if (loadedAction.ID == new Guid("{C2572AE1-A383-4CB5-9EFB-C673309D7495}")) // Windows Lock Key
                         {
@@ -168,12 +168,12 @@ namespace NorlaLia.Core.Device
                     }
                     else if (loadedAction.ActionType == ActionType.Macro)
                     {
-						Macro macro = (Macro)loadedAction;
-                        if (macro.RepeatOption == RepeatOption.Repeat_While_Key_Is_Pressed)
+						SOLRATRA.FX.Core.Macro.Macro macro = (SOLRATRA.FX.Core.Macro.Macro)loadedAction;
+                        if (macro.RepeatOption == RepeatOption.WhilePressed)
                             repeatCount = 0xE0;
-                        else if (macro.RepeatOption == RepeatOption.Repeat_Until_Key_Is_Pressed)
+                        else if (macro.RepeatOption == RepeatOption.Toggle)
                             repeatCount = 0xE1;
-                        else if (macro.RepeatOption == RepeatOption.Repeat_the_Number_of_Times)
+                        else if (macro.RepeatOption == RepeatOption.RepeatXNumberOfTimes)
                             repeatCount = (byte)macro.MaxRepeatCount;
                         else
                             repeatCount = 0x00;
@@ -188,11 +188,11 @@ namespace NorlaLia.Core.Device
 
                         Keystroke keystroke = (Keystroke)loadedAction;
 
-                        if (keystroke.RepeatOption == RepeatOption.Repeat_While_Key_Is_Pressed)
+                        if (keystroke.RepeatOption == RepeatOption.WhilePressed)
                             repeatCount = 0xE0;
-                        else if (keystroke.RepeatOption == RepeatOption.Repeat_Until_Key_Is_Pressed)
+                        else if (keystroke.RepeatOption == RepeatOption.Toggle)
                             repeatCount = 0xE1;
-                        else if (keystroke.RepeatOption == RepeatOption.Repeat_the_Number_of_Times)
+                        else if (keystroke.RepeatOption == RepeatOption.RepeatXNumberOfTimes)
                             repeatCount = (byte)keystroke.MaxRepeatCount;
                         else
                             repeatCount = 0x00;
@@ -263,7 +263,7 @@ namespace NorlaLia.Core.Device
                     {
                         foreach (MacroEvent macroEvent in macroEvents)
                         {
-                            if (macroEvent.Type == MacroEventType.Delay)
+                            if (macroEvent.Type == MacroEventType.TimeSpan)
                             {
                                 var timeSpanEvent = (TimeSpanEvent)macroEvent;
 

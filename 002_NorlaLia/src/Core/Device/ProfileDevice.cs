@@ -34,13 +34,13 @@ namespace NorlaLia.Core.Device
 			return Result.NotSupported;
 		}
 
-		public Result GetProfiles(out IList<Profile> profiles)
+		public Result GetProfiles(out IList<SOLRATRA.FX.Core.Profile.Profile> profiles)
 		{
 			profiles = null;
 			return Result.NotSupported;
 		}
 
-		public Result SaveProfile(Profile profile)
+		public Result SaveProfile(SOLRATRA.FX.Core.Profile.Profile profile)
 		{
 			return Result.NotSupported;
 		}

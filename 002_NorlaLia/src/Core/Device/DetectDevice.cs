@@ -1,0 +1,34 @@
+namespace NorlaLia.Core.Device
+{
+    using NorlaLia.Core.Common;
+    using NorlaLia_Common;
+    using SOLRATRA.FX.Core.HID;
+
+    /// <summary>
+    /// Recognises the AW320M mouse by its USB ids.
+    /// </summary>
+    internal static class DetectDevice
+    {
+        /// <summary>
+        /// True for VID 0x413C with the mouse's PID 0x302A or the PID it has on its RF link; pVid
+        /// and pPid stay zero otherwise.
+        /// </summary>
+        public static bool isOurDevice(string interfaceName, DeviceRepository deviceRepository, out ushort pVid, out ushort pPid)
+        {
+            pVid = 0;
+            pPid = 0;
+
+            if (DeviceDiscovery.GetDeviceInformation(interfaceName, out ushort vid, out ushort pid, out _, out _, out _, out _))
+            {
+                if (vid == 0x413C && (pid == 0x302A || pid == (ushort)AlienUsbId.CyberelBtUsbWiredUsbPID))
+                {
+                    pVid = vid;
+                    pPid = pid;
+                    return true;
+                }
+            }
+
+            return false;
+        }
+    }
+}
