@@ -26,12 +26,6 @@ namespace NorlaLia.Tests
             File.ClearLog();
         }
 
-        internal static Animation Custom(Effect effect, params uint[] colors) =>
-            new Animation(1, "custom")
-            {
-                Sequence = new List<Sequence> { new Sequence { LEDs = new List<int> { 1 }, Actions = new List<LightingAction> { new LightingAction { Effect = effect, Brightness = 100, Color = colors, Tempo = 1 } } } }
-            };
-
         [Fact]
         public void MouseAppearsAndLeavesWithTheDeviceFile()
         {
@@ -66,18 +60,18 @@ namespace NorlaLia.Tests
         public void CustomAnimationsSendColourAndModeReports()
         {
             var lighting = _device.LightingManager;
-            lighting.PlayAnimation(Custom(Effect.Color, 0xFFFF0000));
+            lighting.PlayAnimation(Animations.Custom(Effect.Color, 0xFFFF0000));
             Assert.Equal(new[] { "00 0D 5A 03 00 FF 00 00 FF 00 00 FF 00 00 A5" }, File.SettledReports());
 
             File.ClearLog();
-            lighting.PlayAnimation(Custom(Effect.Morph, 0xFFFF0000, 0xFF0000FF));
+            lighting.PlayAnimation(Animations.Custom(Effect.Morph, 0xFFFF0000, 0xFF0000FF));
             File.SettledReports();
-            lighting.PlayAnimation(Custom(Effect.Pulse, 0xFF00FF00));
+            lighting.PlayAnimation(Animations.Custom(Effect.Pulse, 0xFF00FF00));
             Assert.Equal(new[] { "00 0A 5A 03 02 FF 00 00 00 00 FF A5", "00 0A 5A 03 04 03 00 02 01 00 01 A5",
                                  "00 07 5A 03 01 00 FF 00 A5", "00 0A 5A 03 04 01 00 01 01 00 01 A5" }, File.SettledReports());
 
             File.ClearLog();
-            lighting.SetDefaultCustomAnimation(Custom(Effect.Color, 0xFF0000FF));
+            lighting.SetDefaultCustomAnimation(Animations.Custom(Effect.Color, 0xFF0000FF));
             Assert.Equal(new[] { "00 07 5A 03 01 00 00 FF A5", "00 0A 5A 03 04 09 00 01 01 00 01 A5" }, File.SettledReports());
 
             File.ClearLog();
@@ -116,7 +110,7 @@ namespace NorlaLia.Tests
         public void GlobalBrightnessReplaysTheLastAnimation()
         {
             var lighting = _device.LightingManager;
-            lighting.PlayAnimation(Custom(Effect.Color, 0xFFFF0000));
+            lighting.PlayAnimation(Animations.Custom(Effect.Color, 0xFFFF0000));
             File.SettledReports();
             foreach (var (level, red) in new[] { (0, "00"), (40, "66"), (100, "FF") })
             {
