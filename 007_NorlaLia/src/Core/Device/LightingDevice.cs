@@ -175,7 +175,7 @@ namespace NorlaLia.Core.Device
                                 lightData._color1 = ColorSpec.AdjustBrightness(sequence.Actions[0].Color[1], (sequence.Actions[0].Brightness / 100d));
                             }
 
-                            if (sequence.PlayOnEvent == PlayOnEvent.KeyDown)
+                            if (sequence.PlayOnEvent == PlayOnEvent.OnKeyPress)
                             {
                                 // Duration 0 maps to Low and 1 to Medium; any other value,
                                 // negative ones included, maps to High. Duration is used only for
@@ -198,7 +198,7 @@ namespace NorlaLia.Core.Device
                                 lightData._ledActionDuration = KeyboardDevice.LedActionDuration.Disable;
                             }
 
-                            lightData._ledAnimations = sequence.PlayOnEvent == PlayOnEvent.None ? KeyboardDevice.LedAnimations.Static : KeyboardDevice.LedAnimations.KeyPress;
+                            lightData._ledAnimations = sequence.PlayOnEvent == PlayOnEvent.Static ? KeyboardDevice.LedAnimations.Static : KeyboardDevice.LedAnimations.KeyPress;
 
                             // The level depends only on whether GlobalBrightnessLevel is -1, not
                             // on its value: Level9 when it is -1, Level2 otherwise.
@@ -223,7 +223,7 @@ namespace NorlaLia.Core.Device
                             
                             // Solid and Pulse use one colour. Every other effect is sent as
                             // Morphing with both colours.
-                            if(sequence.Actions[0].Effect == Effect.Solid || sequence.Actions[0].Effect == Effect.Pulse)
+                            if(sequence.Actions[0].Effect == Effect.Color || sequence.Actions[0].Effect == Effect.Pulse)
                             {
                                 lightData._ledColorMode = KeyboardDevice.LedColorMode.Single; 
                             }
@@ -232,7 +232,7 @@ namespace NorlaLia.Core.Device
                                 lightData._ledColorMode = KeyboardDevice.LedColorMode.Morphing;
                             }
 
-                            if (sequence.Actions[0].Effect == Effect.Solid)
+                            if (sequence.Actions[0].Effect == Effect.Color)
                             {
                                 lightData._ledMode = KeyboardDevice.LedMode.Color;                                
                             }
@@ -470,7 +470,7 @@ namespace NorlaLia.Core.Device
                         }
                     }
 
-                    if (animation.PlayOnEvent == PlayOnEvent.KeyDown)
+                    if (animation.PlayOnEvent == PlayOnEvent.OnKeyPress)
                     {
                         if (animation.Duration == 0)
                         {
@@ -491,7 +491,7 @@ namespace NorlaLia.Core.Device
 
                     }
 
-                    lightData._ledAnimations = animation.PlayOnEvent == PlayOnEvent.None ? KeyboardDevice.LedAnimations.Static : KeyboardDevice.LedAnimations.KeyPress;
+                    lightData._ledAnimations = animation.PlayOnEvent == PlayOnEvent.Static ? KeyboardDevice.LedAnimations.Static : KeyboardDevice.LedAnimations.KeyPress;
 
                     if (globalBrightness != -1)
                     {

@@ -756,7 +756,7 @@ namespace NorlaLia.Core.Device
 
                 if (keyAction != null)
                 {
-                    var actionPerMode = keyAction.ActionPerMode.FirstOrDefault(m => ((m.ModeID == _deviceManager.MacroModeProvider.CurrentMode) && ((m.Macro.ActionType == ActionType.MACRO) || (m.Macro.ActionType == ActionType.POLL_MACRO))));
+                    var actionPerMode = keyAction.ActionPerMode.FirstOrDefault(m => ((m.ModeID == _deviceManager.MacroModeProvider.CurrentMode) && ((m.Macro.ActionType == ActionType.Macro) || (m.Macro.ActionType == ActionType.POLL_MACRO))));
 
                     if (actionPerMode != null)
                     {
