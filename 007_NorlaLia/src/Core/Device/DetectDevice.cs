@@ -1,0 +1,32 @@
+namespace NorlaLia.Core.Device
+{
+    using NorlaLia.Core.Common;
+    using NorlaLia_Common;
+
+    /// <summary>
+    /// Recognises the Durotan keyboard by its USB ids.
+    /// </summary>
+    internal static class DetectDevice
+    {
+        /// <summary>
+        /// True for VID 0x04F2 with PID 0x1666; pVid and pPid stay zero otherwise.
+        /// </summary>
+        public static bool isOurDevice(string interfaceName, DeviceRepository deviceRepository, out ushort pVid, out ushort pPid)
+        {
+            pVid = 0;
+            pPid = 0;
+
+            if (DeviceDiscovery.GetDeviceInformation(interfaceName, out ushort vid, out ushort pid, out _, out _, out _, out _))
+            {
+                if (vid == 0x04F2 && pid == 0x1666)
+                {
+                    pVid = vid;
+                    pPid = pid;
+                    return true;
+                }
+            }
+
+            return false;
+        }
+    }
+}
