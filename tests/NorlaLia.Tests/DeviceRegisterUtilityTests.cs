@@ -13,6 +13,7 @@ namespace NorlaLia.Tests
         [Theory]
         [InlineData("NorlaLia.TullyRGB.dll", "EB6AFEC1-7095-4EBB-9239-29C01D555242", "0x04F2", "0x1968")]
         [InlineData("NorlaLia.Guldan.dll", "2DDD0AA9-AE30-4D63-AEF4-9E3253BD4D49", "0x0461", "0x4EC0")]
+        [InlineData("NorlaLia.Durotan.dll", "26412901-D581-46D1-8F1A-72D9EE95A469", "0x04F2", "0x1666")]
         public void RegistersEveryRevisionAndUnregistersRevision20(string dll, string id, string vid, string pid)
         {
             var (code, output) = TestEnvironment.Run("DeviceRegisterUtility.exe", "-i", TestEnvironment.Bin(dll));
