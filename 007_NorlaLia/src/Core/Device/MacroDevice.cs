@@ -11,8 +11,6 @@ namespace NorlaLia.Core.Device
     /// </summary>
     internal class MacroDevice
     {
-        private DeviceManager _deviceManager;
-
         private IList<ActionPerKey> _currentActionsPerKey;
 
         /// <summary>
@@ -31,7 +29,6 @@ namespace NorlaLia.Core.Device
 
         public MacroDevice(DeviceManager deviceManager)
         {
-            _deviceManager = deviceManager;
         }
 
         public void Start()
