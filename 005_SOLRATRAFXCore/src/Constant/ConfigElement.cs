@@ -7,6 +7,7 @@ namespace SOLRATRA.FX.Core.Constant
     {
         GroupingMode,
         UIAssets,
-        WorkingMode
+        WorkingMode,
+        Settings
     }
 }

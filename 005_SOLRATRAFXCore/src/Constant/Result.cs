@@ -7,6 +7,7 @@ namespace SOLRATRA.FX.Core.Constant
     {
         Success = 0,
         Failure,
-        ErrorNoInit
+        ErrorNoInit,
+        CommandRetry
     }
 }
