@@ -151,7 +151,7 @@ namespace NorlaLia.Core.Device
 
             // Fixed maps to a single static colour, Morphing to two colours, and every other
             // effect falls back to Pulse.
-            if (action.Effect == SOLRATRA.FX.Core.Constant.Effect.Fixed)
+            if (action.Effect == SOLRATRA.FX.Core.Constant.Effect.Color)
             {
                 AnimationMode = BacklitMode.Color;
                 AnimSingleColorCode = BacklitColor.Single;
@@ -160,7 +160,7 @@ namespace NorlaLia.Core.Device
                     BacklitColors[0] = action.Color[0];
                 }
             }
-            else if (action.Effect == SOLRATRA.FX.Core.Constant.Effect.Morphing)
+            else if (action.Effect == SOLRATRA.FX.Core.Constant.Effect.Morph)
             {
                 AnimationMode = BacklitMode.Morphing;
                 AnimSingleColorCode = BacklitColor.TwoColor;
@@ -184,7 +184,7 @@ namespace NorlaLia.Core.Device
                 }
             }
 
-            var globalBrightnessLevel = _deviceManager.LightingManager.GlobalBrightnessLevel;
+            var globalBrightnessLevel = ((LightingManager)_deviceManager.LightingManager).GlobalBrightnessLevel;
             int adjustedBrightness = 0;
             // Full keeps the action brightness, Off forces zero, and any other level scales it to
             // 35 percent; for example, brightness 80 gives 35 * 80 / 100 = 28 after integer
@@ -322,7 +322,7 @@ namespace NorlaLia.Core.Device
                 return;
             }
 
-            var globalBrightnessLevel = _deviceManager.LightingManager.GlobalBrightnessLevel;
+            var globalBrightnessLevel = ((LightingManager)_deviceManager.LightingManager).GlobalBrightnessLevel;
             int adjustedBrightness = 0;
             if (globalBrightnessLevel == (int)GlobalBrightnessLevel.Full)
             {
