@@ -48,7 +48,9 @@ namespace NorlaLia.Core.Common
                         // throw, and the catch below keeps the release address.
                         if ((int)solratraComponentsKey.GetValue("UseTestServer", 0) > 0)
                         {
-                            _downloadAddress = new Uri(testServerUsrl + _vid + "_" + _pid + ".json");
+                            // A TestServerUrl value, when set, takes the place of the test address
+                            // (the tests point it at a server on this machine).
+                            _downloadAddress = new Uri((string)solratraComponentsKey.GetValue("TestServerUrl", testServerUsrl) + _vid + "_" + _pid + ".json");
                         }
                         solratraComponentsKey.Close();
                     }
