@@ -149,7 +149,7 @@ namespace NorlaLia.Core.Device
 
             BacklitMode AnimationMode;
 
-            // Fixed maps to a single static colour, Morphing to two colours, and every other
+            // Color maps to a single static colour, Morph to two colours, and every other
             // effect falls back to Pulse.
             if (action.Effect == SOLRATRA.FX.Core.Constant.Effect.Color)
             {
