@@ -52,7 +52,6 @@ namespace NorlaLia.Core.Device
 
         public enum ProfileNo : byte
         {
-            Default = 0x00,
             Profile_1 = 0x01
         };
 
