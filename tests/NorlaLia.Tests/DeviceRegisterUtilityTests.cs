@@ -13,6 +13,7 @@ namespace NorlaLia.Tests
         [Theory]
         [InlineData("NorlaLia.TullyRGB.dll", "EB6AFEC1-7095-4EBB-9239-29C01D555242", "0x04F2", "0x1968")]
         [InlineData("NorlaLia.Guldan.dll", "2DDD0AA9-AE30-4D63-AEF4-9E3253BD4D49", "0x0461", "0x4EC0")]
+        [InlineData("NorlaLia.AW920H.dll", "4097D8DD-04FD-48D1-A52A-1CEA06DB0069", "0x413C", "0xA515")]
         public void RegistersEveryRevisionAndUnregistersRevision20(string dll, string id, string vid, string pid)
         {
             var (code, output) = TestEnvironment.Run("DeviceRegisterUtility.exe", "-i", TestEnvironment.Bin(dll));
