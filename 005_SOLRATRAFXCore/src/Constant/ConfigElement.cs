@@ -8,6 +8,7 @@ namespace SOLRATRA.FX.Core.Constant
         GroupingMode,
         UIAssets,
         WorkingMode,
-        Configuration
+        Configuration,
+        Settings
     }
 }

@@ -8,6 +8,7 @@ namespace SOLRATRA.FX.Core.Constant
         Success = 0,
         Failure,
         ErrorNoInit,
-        NotSupported
+        NotSupported,
+        CommandRetry
     }
 }
