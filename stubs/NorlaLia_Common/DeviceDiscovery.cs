@@ -36,6 +36,8 @@ namespace NorlaLia_Common
     {
         private static readonly object _lock = new object();
         private static Thread _watcher;
+        // The devices the host has been told of, so that each one that leaves is reported.
+        private static HashSet<string> _known = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         public static event DeviceEvent DeviceInserted;
         public static event DeviceEvent DeviceRemoved;
@@ -46,8 +48,8 @@ namespace NorlaLia_Common
             {
                 if (_watcher == null)
                 {
-                    HashSet<string> known = presentNames() ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    _watcher = new Thread(() => watch(known)) { IsBackground = true };
+                    _known.UnionWith(presentNames() ?? new HashSet<string>());
+                    _watcher = new Thread(watch) { IsBackground = true };
                     _watcher.Start();
                 }
             }
@@ -55,7 +57,12 @@ namespace NorlaLia_Common
 
         public static void ForceDiscover()
         {
-            foreach (SimulatedDevice device in SimulatedDevices.Read())
+            List<SimulatedDevice> devices = SimulatedDevices.Read();
+            lock (_lock)
+            {
+                _known.UnionWith(devices.Select(d => d.InterfaceName));
+            }
+            foreach (SimulatedDevice device in devices)
             {
                 DeviceInserted?.Invoke(device.InterfaceName);
             }
@@ -79,7 +86,7 @@ namespace NorlaLia_Common
             return SimulatedDevices.Find(interfaceName)?.HardwareIds.ToArray();
         }
 
-        private static void watch(HashSet<string> known)
+        private static void watch()
         {
             while (true)
             {
@@ -90,17 +97,23 @@ namespace NorlaLia_Common
                     continue;
                 }
 
-                foreach (string interfaceName in known.Where(n => !present.Contains(n)).ToList())
+                List<string> removed, inserted;
+                lock (_lock)
+                {
+                    removed = _known.Where(n => !present.Contains(n)).ToList();
+                    inserted = present.Where(n => !_known.Contains(n)).ToList();
+                    _known = present;
+                }
+
+                foreach (string interfaceName in removed)
                 {
                     DeviceRemoved?.Invoke(interfaceName);
                 }
 
-                foreach (string interfaceName in present.Where(n => !known.Contains(n)).ToList())
+                foreach (string interfaceName in inserted)
                 {
                     DeviceInserted?.Invoke(interfaceName);
                 }
-
-                known = present;
             }
         }
 

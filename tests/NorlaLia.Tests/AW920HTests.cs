@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
-using System.Reflection.Emit;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -26,7 +21,6 @@ namespace NorlaLia.Tests
     {
         private static readonly string Example = DeviceFile.Example("aw920h");
         private static readonly DeviceFile File = new DeviceFile("aw920h", Example);
-        private static readonly int Port = FreePort();
         /// <summary>The input reports of the example dongle so far: the stand-in hands each line over once.</summary>
         private static readonly List<string> ExampleInputs = new List<string>();
         private const string Bluetooth = "device BTHENUM\\aw920h\ninfo 0x413C 0xA514 0 0 0 0\nbluetooth\n";
@@ -34,17 +28,6 @@ namespace NorlaLia.Tests
         private readonly IDeviceManager _device;
         private readonly List<string> _messages = new List<string>();
         private bool _moved;
-
-        static AW920HTests()
-        {
-            // Every download of the plug-in goes to this machine, to the server the firmware tests run.
-            using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\Cyberel\Cyberel CC Components for SOLRATRA"))
-            {
-                key.SetValue("UseTestServer", 1);
-                key.SetValue("TestServerUrl", $"http://127.0.0.1:{Port}/");
-                key.Flush();
-            }
-        }
 
         public AW920HTests()
         {
@@ -306,17 +289,15 @@ namespace NorlaLia.Tests
         public void CheckForUpdateTellsOfNewerFirmwareWithOneToastPerConnection()
         {
             Relink();
-            using (var server = new FirmwareServer())
-            {
-                server.Files["/16700_42261.json"] = Encoding.UTF8.GetBytes("{\"Version\":\"1.3\",\"WirelessDeviceVersion\":\"1.4\"}");
-                Assert.Equal(new[] { "response:NewFirmwareVersion:1.3", "response:NotifyNewFirmwareToast", "response:NewWirelessDeviceFirmwareVersion:1.4", "response:CheckForUpdateDone" }, CheckForUpdate());
-                Assert.Equal(new[] { "response:NewFirmwareVersion:1.3", "response:NewWirelessDeviceFirmwareVersion:1.4", "response:CheckForUpdateDone" }, CheckForUpdate());
+            var server = FirmwareServer.Instance;
+            server.Serve("/16700_42261.json", Encoding.UTF8.GetBytes("{\"Version\":\"1.3\",\"WirelessDeviceVersion\":\"1.4\"}"));
+            Assert.Equal(new[] { "response:NewFirmwareVersion:1.3", "response:NotifyNewFirmwareToast", "response:NewWirelessDeviceFirmwareVersion:1.4", "response:CheckForUpdateDone" }, CheckForUpdate());
+            Assert.Equal(new[] { "response:NewFirmwareVersion:1.3", "response:NewWirelessDeviceFirmwareVersion:1.4", "response:CheckForUpdateDone" }, CheckForUpdate());
 
-                server.Files["/16700_42261.json"] = Encoding.UTF8.GetBytes("{\"Version\":\"1.2\",\"WirelessDeviceVersion\":\"1.1\"}");
-                Assert.Equal(new[] { "response:CheckForUpdateDone" }, CheckForUpdate());
-                server.Files.Clear();
-                Assert.Equal(new[] { "response:CheckForUpdateDone" }, CheckForUpdate());
-            }
+            server.Serve("/16700_42261.json", Encoding.UTF8.GetBytes("{\"Version\":\"1.2\",\"WirelessDeviceVersion\":\"1.1\"}"));
+            Assert.Equal(new[] { "response:CheckForUpdateDone" }, CheckForUpdate());
+            server.Serve("/16700_42261.json", null);
+            Assert.Equal(new[] { "response:CheckForUpdateDone" }, CheckForUpdate());
         }
 
         /// <summary>The UpdateFirmware messages after the download's progress, which ends at 100.</summary>
@@ -331,26 +312,24 @@ namespace NorlaLia.Tests
         public void UpdateFirmwareRunsTheArchivesUpdaterWhileRemovalsAreIgnored()
         {
             Relink();
-            string archive = $"aw920h-{Port}.zip";
+            string archive = "aw920h.zip";
             try
             {
-                using (var server = new FirmwareServer())
-                {
-                    server.Files["/16700_42261.json"] = Encoding.UTF8.GetBytes($"{{\"Version\":\"1.3\",\"BaseURL\":\"http://127.0.0.1:{Port}/\",\"File\":\"{archive}\"}}");
-                    server.Files["/" + archive] = Zip("readme.txt", Encoding.UTF8.GetBytes("no updater"));
-                    CheckForUpdate();
+                var server = FirmwareServer.Instance;
+                server.Serve("/16700_42261.json", Encoding.UTF8.GetBytes($"{{\"Version\":\"1.3\",\"BaseURL\":\"{server.Url}\",\"File\":\"{archive}\"}}"));
+                server.Serve("/" + archive, FirmwareServer.Zip("readme.txt", Encoding.UTF8.GetBytes("no updater")));
+                CheckForUpdate();
 
-                    ClearMessages();
-                    _device.MessageRecived("cmd:UpdateFirmware");
-                    Assert.True(WaitForMessage("response:UpdateFirmware:UpdateError:6"));
-                    Assert.Equal(new[] { "FileExtractProgress:10", "FileExtractProgress:100", "UpdateError:6" }, UpdateMessages());
+                ClearMessages();
+                _device.MessageRecived("cmd:UpdateFirmware");
+                Assert.True(WaitForMessage("response:UpdateFirmware:UpdateError:6"));
+                Assert.Equal(new[] { "FileExtractProgress:10", "FileExtractProgress:100", "UpdateError:6" }, UpdateMessages());
 
-                    server.Files["/" + archive] = Zip("Updater.exe", Updater());
-                    ClearMessages();
-                    _device.MessageRecived("cmd:UpdateFirmware");
-                    Assert.True(WaitForMessage("response:UpdateFirmware:UpdateDone"));
-                    Assert.Equal(new[] { "FileExtractProgress:10", "FileExtractProgress:100", "UpdateProgress:0", "UpdateProgress:50", "UpdateDone" }, UpdateMessages());
-                }
+                server.Serve("/" + archive, FirmwareServer.Zip("Updater.exe", FirmwareServer.Updater.Value));
+                ClearMessages();
+                _device.MessageRecived("cmd:UpdateFirmware");
+                Assert.True(WaitForMessage("response:UpdateFirmware:UpdateDone"));
+                Assert.Equal(new[] { "FileExtractProgress:10", "FileExtractProgress:100", "UpdateProgress:0", "UpdateProgress:50", "UpdateDone" }, UpdateMessages());
 
                 // The device is marked: it leaving the device file is ignored.
                 int disconnected = 0;
@@ -373,79 +352,6 @@ namespace NorlaLia.Tests
             {
                 System.IO.File.Delete(Path.Combine(Path.GetTempPath(), archive));
             }
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        private static byte[] Zip(string name, byte[] content)
-        {
-            using (var stream = new MemoryStream())
-            {
-                using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))
-                using (var entry = zip.CreateEntry(name).Open())
-                {
-                    entry.Write(content, 0, content.Length);
-                }
-                return stream.ToArray();
-            }
-        }
-
-        /// <summary>The updater of the firmware archive: a managed program that prints 50 (per cent) and ends with 0.</summary>
-        private static byte[] Updater()
-        {
-            var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Updater"), AssemblyBuilderAccess.Save, TestEnvironment.Root);
-            var program = assembly.DefineDynamicModule("Updater", "Updater.exe").DefineType("Program");
-            var main = program.DefineMethod("Main", MethodAttributes.Public | MethodAttributes.Static, typeof(int), Type.EmptyTypes);
-            ILGenerator il = main.GetILGenerator();
-            il.EmitWriteLine("50");
-            il.Emit(OpCodes.Ldc_I4_0);
-            il.Emit(OpCodes.Ret);
-            program.CreateType();
-            assembly.SetEntryPoint(main);
-            assembly.Save("Updater.exe");
-            return System.IO.File.ReadAllBytes(Path.Combine(TestEnvironment.Root, "Updater.exe"));
-        }
-
-        /// <summary>The firmware server on this machine: its files by path, a server error for any other.</summary>
-        private sealed class FirmwareServer : IDisposable
-        {
-            private readonly HttpListener _listener = new HttpListener();
-            public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
-
-            public FirmwareServer()
-            {
-                _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
-                _listener.Start();
-                new Thread(serve) { IsBackground = true }.Start();
-            }
-
-            private void serve()
-            {
-                try
-                {
-                    while (true)
-                    {
-                        HttpListenerContext context = _listener.GetContext();
-                        Files.TryGetValue(context.Request.Url.AbsolutePath, out byte[] body);
-                        context.Response.StatusCode = body == null ? 500 : 200;
-                        if (body != null) context.Response.OutputStream.Write(body, 0, body.Length);
-                        context.Response.Close();
-                    }
-                }
-                catch (Exception)
-                {
-                    // Closed by Dispose.
-                }
-            }
-
-            public void Dispose() => _listener.Close();
         }
     }
 }

@@ -1,14 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
-using System.Reflection.Emit;
 using System.Text;
-using System.Threading.Tasks;
 using SOLRATRA.FX.Core.Common;
 using SOLRATRA.FX.Core.Constant;
 using SOLRATRA.FX.Core.Lighting;
@@ -21,22 +15,7 @@ namespace NorlaLia.Tests
     public class DurotanTests
     {
         private static readonly DeviceFile File = new DeviceFile("durotan", DeviceFile.Example("durotan"));
-        private static readonly int ServerPort = freePort();
         private readonly IDeviceManager _device;
-
-        /// <summary>
-        /// The plug-in's firmware server is this machine: its downloads go to a local port, where
-        /// the firmware test listens.
-        /// </summary>
-        private class LocalServer : IWebRequestCreate
-        {
-            public WebRequest Create(Uri uri) => WebRequest.Create($"http://127.0.0.1:{ServerPort}{uri.AbsolutePath}");
-        }
-
-        static DurotanTests()
-        {
-            WebRequest.RegisterPrefix("https://release-download.example/", new LocalServer());
-        }
 
         public DurotanTests()
         {
@@ -47,15 +26,6 @@ namespace NorlaLia.Tests
             _device.LightingManager.SetGlobalBrightnessLevel(100);
             File.SettledReports();
             File.ClearLog();
-        }
-
-        private static int freePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         private static Sequence Sequence(PlayOnEvent playOnEvent, Effect effect, int[] leds, params uint[] colors) =>
@@ -264,60 +234,15 @@ namespace NorlaLia.Tests
             Assert.True(Has(messages, "response:ResetDevice"));
             Assert.Equal(new[] { "00 40 04" }, File.Reports);
 
-            // The firmware archive holds a tiny updater that reports 50 % and exits with 0.
-            string archive = Path.Combine(TestEnvironment.Root, "firmware");
-            Directory.CreateDirectory(archive);
-            var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("updater"), AssemblyBuilderAccess.Save, archive);
-            var type = assembly.DefineDynamicModule("updater", "updater.exe").DefineType("Updater", TypeAttributes.Public);
-            var main = type.DefineMethod("Main", MethodAttributes.Public | MethodAttributes.Static, typeof(void), Type.EmptyTypes);
-            var il = main.GetILGenerator();
-            il.Emit(OpCodes.Ldstr, "50");
-            il.Emit(OpCodes.Call, typeof(Console).GetMethod("WriteLine", new[] { typeof(string) }));
-            il.Emit(OpCodes.Ret);
-            type.CreateType();
-            assembly.SetEntryPoint(main);
-            assembly.Save("updater.exe");
-            byte[] updater = System.IO.File.ReadAllBytes(Path.Combine(archive, "updater.exe"));
-            var zip = new MemoryStream();
-            using (var writer = new ZipArchive(zip, ZipArchiveMode.Create, true))
-            using (var entry = writer.CreateEntry("updater.exe").Open())
-                entry.Write(updater, 0, updater.Length);
-
-            var server = new HttpListener();
-            server.Prefixes.Add($"http://127.0.0.1:{ServerPort}/");
-            server.Start();
-            try
-            {
-                // The keyboard's VID and PID in decimal name its firmware metadata.
-                var answers = new Dictionary<string, byte[]>
-                {
-                    ["/firmwares/1266_5734.json"] = Encoding.UTF8.GetBytes($"{{\"Version\":\"46\",\"BaseURL\":\"http://127.0.0.1:{ServerPort}/\",\"File\":\"durotan-{ServerPort}.zip\"}}"),
-                    [$"/durotan-{ServerPort}.zip"] = zip.ToArray(),
-                };
-                // Until the archive is fetched, at most four requests (the plug-in also checks on a timer).
-                var serving = Task.Run(() =>
-                {
-                    string path = "";
-                    for (int i = 0; i < 4 && !path.EndsWith(".zip"); i++)
-                    {
-                        var context = server.GetContext();
-                        path = context.Request.Url.AbsolutePath;
-                        context.Response.OutputStream.Write(answers[path], 0, answers[path].Length);
-                        context.Response.Close();
-                    }
-                });
-
-                _device.MessageRecived("cmd:CheckForUpdate");
-                Assert.True(Has(messages, "response:CheckForUpdateDone"));
-                Assert.Contains("response:NewFirmwareVersion:0046", messages);
-                _device.MessageRecived("cmd:UpdateFirmware");
-                Assert.True(Has(messages, "response:UpdateFirmware:UpdateDone"));
-                Assert.True(serving.Wait(5000));
-            }
-            finally
-            {
-                server.Stop();
-            }
+            // The keyboard's VID and PID in decimal name its firmware metadata; the archive holds the updater.
+            var server = FirmwareServer.Instance;
+            server.Serve("/1266_5734.json", Encoding.UTF8.GetBytes($"{{\"Version\":\"46\",\"BaseURL\":\"{server.Url}\",\"File\":\"durotan.zip\"}}"));
+            server.Serve("/durotan.zip", FirmwareServer.Zip("updater.exe", FirmwareServer.Updater.Value));
+            _device.MessageRecived("cmd:CheckForUpdate");
+            Assert.True(Has(messages, "response:CheckForUpdateDone"));
+            Assert.Contains("response:NewFirmwareVersion:0046", messages);
+            _device.MessageRecived("cmd:UpdateFirmware");
+            Assert.True(Has(messages, "response:UpdateFirmware:UpdateDone"));
             Assert.Equal(new[] { "response:UpdateFirmware:FileExtractProgress:10", "response:UpdateFirmware:FileExtractProgress:100", "response:UpdateFirmware:UpdateProgress:0", "response:UpdateFirmware:UpdateProgress:50", "response:UpdateFirmware:UpdateDone" },
                 messages.Where(m => m.StartsWith("response:UpdateFirmware:") && !m.Contains("FileDownload")));
 

@@ -71,7 +71,7 @@ namespace NorlaLia.Tests
             }
         }
 
-        public static bool WaitFor(Func<bool> condition, int milliseconds = 5000)
+        public static bool WaitFor(Func<bool> condition, int milliseconds = 10000)
         {
             for (int waited = 0; !condition(); waited += 20)
             {

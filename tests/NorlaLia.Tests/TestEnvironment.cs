@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Microsoft.Win32;
 
 namespace NorlaLia.Tests
 {
@@ -17,6 +18,12 @@ namespace NorlaLia.Tests
             Directory.CreateDirectory(Root);
             // Mono keeps HKLM under this folder; set before this process touches the registry.
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+            // Every plug-in's firmware downloads go to the server on this machine.
+            using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\Cyberel\Cyberel CC Components for SOLRATRA"))
+            {
+                key.SetValue("UseTestServer", 1);
+                key.SetValue("TestServerUrl", FirmwareServer.Instance.Url);
+            }
         }
 
         public static string Bin(string file) => Path.Combine(BinDir, file);
