@@ -172,7 +172,7 @@ namespace NorlaLia.Tests
 
             ClearMessages();
             Input("00 C0 0A 00 00 01 64 00 00 00 00 1E");
-            Assert.True(DeviceFile.WaitFor(() => Messages.Any(m => m.EndsWith("response:GetBatteryLevelStatus:30"))));
+            Assert.True(DeviceFile.WaitFor(() => Messages.Contains("response:GetBatteryLevelStatus:30")));
 
             // The 0xA516 dongle is wired: the registry's and the input reports' charging state are reported.
             string wired = Example.Replace("A515", "A516").Replace("#aw920h", "#a516");

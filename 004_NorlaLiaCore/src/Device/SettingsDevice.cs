@@ -174,7 +174,7 @@ namespace NorlaLia.Core.Device
                     {
                         _deviceManager.DeviceConnectionDetector.BatteryLevel = batteryLevel;
                         logger?.WriteLine("FW EVENT BatteryLevel : " + _deviceManager.DeviceConnectionDetector.BatteryLevel.ToString());
-                        string batteryMessage = "FW EVENT response:GetBatteryLevelStatus:" + _deviceManager.DeviceConnectionDetector.BatteryLevel;
+                        string batteryMessage = "response:GetBatteryLevelStatus:" + _deviceManager.DeviceConnectionDetector.BatteryLevel;
                         _deviceManager.FireSendMessage(batteryMessage);
                         logger?.WriteLine("FW EVENT COMM DLL : Fire response:GetBatteryLevelStatus:" + _deviceManager.DeviceConnectionDetector.BatteryLevel);
                         _deviceManager.DeviceConnectionDetector.UpdateBatteryState(true);
