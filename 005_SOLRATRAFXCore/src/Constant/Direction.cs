@@ -17,6 +17,11 @@ namespace SOLRATRA.FX.Core.Constant
         Clockwise = 1 << 4,
         CounterClockwise = 1 << 5,
         LeftToRightThenRightToLeft = 1 << 6,
-        RightToLeftThenLeftToRight = 1 << 7
+        RightToLeftThenLeftToRight = 1 << 7,
+        // The keyboards' own directions (011's and 012's LightingDevice).
+        ToTheFront = 1 << 8,
+        ToTheBack = 1 << 9,
+        CenterOutsideRight = 1 << 10,
+        CenterOutsideLeft = 1 << 11
     }
 }

@@ -303,9 +303,9 @@ namespace NorlaLia.Core.Device
                             // LED, one LED fewer (on Release) or one LED more (on None). The
                             // whole-keyboard target uses LED id 255.
                             if (seq.LEDs.Count == leds.Count 
-                                || seq.LEDs.Count == (leds.Count - 1) && seq.PlayOnEvent == PlayOnEvent.Release
-                                || seq.LEDs.Count == (leds.Count + 1) &&  seq.PlayOnEvent == PlayOnEvent.None 
-                                || seq.PlayOnEvent == PlayOnEvent.Release)
+                                || seq.LEDs.Count == (leds.Count - 1) && seq.PlayOnEvent == PlayOnEvent.OnKeyPress
+                                || seq.LEDs.Count == (leds.Count + 1) &&  seq.PlayOnEvent == PlayOnEvent.Static 
+                                || seq.PlayOnEvent == PlayOnEvent.OnKeyPress)
                             {
                                 lightData = new LightData(255);
                                 isFullKeyboard = true;
@@ -324,7 +324,7 @@ namespace NorlaLia.Core.Device
                                 lightData._color0 = seq.Actions[0].Color[0];
                                 lightData._color1 = seq.Actions[0].Color[1];
                             }
-                            if (seq.PlayOnEvent == PlayOnEvent.Release)
+                            if (seq.PlayOnEvent == PlayOnEvent.OnKeyPress)
                             {
                                 lightData._ledRepeatCycle = LedRepeatCycle.One;
 
@@ -334,7 +334,7 @@ namespace NorlaLia.Core.Device
                                 lightData._ledRepeatCycle = LedRepeatCycle.Infinite;
 
                             }
-                            lightData._ledAnimations = (seq.PlayOnEvent == PlayOnEvent.None) ? LedAnimations.Static : KeyboardDevice.LedAnimations.KeyPress;
+                            lightData._ledAnimations = (seq.PlayOnEvent == PlayOnEvent.Static) ? LedAnimations.Static : KeyboardDevice.LedAnimations.KeyPress;
                             LedBrightness newLedBrightness = LedBrightness.Level0;
                             // Brightness is scaled down by ten before the byte cast. For example,
                             // 75 becomes level 7 and 100 becomes 10. Values are not clamped, so
@@ -343,7 +343,7 @@ namespace NorlaLia.Core.Device
                             newLedBrightness = (KeyboardDevice.LedBrightness)(byte)(seq.Actions[0].Brightness / 10);
                             lightData._ledBrightness = newLedBrightness;
 
-                            if(seq.Actions[0].Effect == Effect.StaticLight || seq.Actions[0].Effect == Effect.Breathing)
+                            if(seq.Actions[0].Effect == Effect.Color || seq.Actions[0].Effect == Effect.Pulse)
                             {
                                 lightData._ledColorMode = LedColorMode.Single;
                                 
@@ -353,11 +353,11 @@ namespace NorlaLia.Core.Device
                                 lightData._ledColorMode = LedColorMode.Morphing;
                             }
 
-                            if (seq.Actions[0].Effect == Effect.StaticLight)
+                            if (seq.Actions[0].Effect == Effect.Color)
                             {
                                 lightData._ledMode = KeyboardDevice.LedMode.Color;
                             }
-                            else if (seq.Actions[0].Effect == Effect.Breathing)
+                            else if (seq.Actions[0].Effect == Effect.Pulse)
                             {
                                 lightData._ledMode = KeyboardDevice.LedMode.Pulsing;
                             }
@@ -565,9 +565,9 @@ namespace NorlaLia.Core.Device
                             newAnimationPattern.ID == 10 ||newAnimationPattern.ID == 11 ||
                             newAnimationPattern.ID == 18 ||
                             newAnimationPattern.LEDs.Count == totalCybeRelLEDs ||
-                            (newAnimationPattern.PlayOnEvent == PlayOnEvent.Release && newAnimationPattern.LEDs.Count == totalCybeRelLEDs - 1) || 
-                            (newAnimationPattern.PlayOnEvent == PlayOnEvent.None && newAnimationPattern.LEDs.Count == totalCybeRelLEDs + 1)|| 
-                            (newAnimationPattern.PlayOnEvent == PlayOnEvent.Release)
+                            (newAnimationPattern.PlayOnEvent == PlayOnEvent.OnKeyPress && newAnimationPattern.LEDs.Count == totalCybeRelLEDs - 1) || 
+                            (newAnimationPattern.PlayOnEvent == PlayOnEvent.Static && newAnimationPattern.LEDs.Count == totalCybeRelLEDs + 1)|| 
+                            (newAnimationPattern.PlayOnEvent == PlayOnEvent.OnKeyPress)
                             )
                         {
                             lightData = new LightData(255);
@@ -578,16 +578,16 @@ namespace NorlaLia.Core.Device
                                 case Direction.None:
                                     lightData.ledAnimationDirection = LedAnimationDirection.NotSupported;
                                     break;
-                                case Direction.Left:
+                                case Direction.LeftToRight:
                                     lightData.ledAnimationDirection = LedAnimationDirection.LeftToRight;
                                     break;
-                                case Direction.Right:
+                                case Direction.RightToLeft:
                                     lightData.ledAnimationDirection = LedAnimationDirection.RightToLeft;
                                     break;
-                                case Direction.Down:
+                                case Direction.UpToDown:
                                     lightData.ledAnimationDirection = LedAnimationDirection.TopToBottom;
                                     break;
-                                case Direction.Up:
+                                case Direction.DownToUp:
                                     lightData.ledAnimationDirection = LedAnimationDirection.BottomToTop;
                                     break;
                                 case Direction.ToTheFront:
@@ -619,7 +619,7 @@ namespace NorlaLia.Core.Device
                                 lightData._color1 = newAnimationPattern.Colors[1];
                             }
                         }
-                        if (newAnimationPattern.PlayOnEvent == PlayOnEvent.Release)
+                        if (newAnimationPattern.PlayOnEvent == PlayOnEvent.OnKeyPress)
                         {
                             lightData._ledRepeatCycle = LedRepeatCycle.One;
                         }
@@ -627,7 +627,7 @@ namespace NorlaLia.Core.Device
                         {
                             lightData._ledRepeatCycle = LedRepeatCycle.Infinite;
                         }
-                        lightData._ledAnimations = (newAnimationPattern.PlayOnEvent == PlayOnEvent.None) ? LedAnimations.Static : KeyboardDevice.LedAnimations.KeyPress;
+                        lightData._ledAnimations = (newAnimationPattern.PlayOnEvent == PlayOnEvent.Static) ? LedAnimations.Static : KeyboardDevice.LedAnimations.KeyPress;
                         LedBrightness newLedBrightness = LedBrightness.Level0;
                         newLedBrightness = (KeyboardDevice.LedBrightness)(byte)(newAnimationPattern.Brightness/10);
                         lightData._ledBrightness = newLedBrightness;

@@ -1,5 +1,5 @@
 using NorlaLia.Core.Common;
-using NorlaLia.Core.Common.ThreadedQueue;
+using static NorlaLia.Core.Common.ThreadedQueue;
 using NorlaLia.Core.Lighting;
 using SOLRATRA.FX.Core.Constant;
 using SOLRATRA.FX.Core.Lighting;
@@ -41,7 +41,7 @@ namespace NorlaLia.Core.Device
         {
 
             this._playAnimationQueuer(animationWithCustomInfo);
-            return Result.OperationSuccess;
+            return Result.Success;
         }
 
         /// <summary>
@@ -57,7 +57,7 @@ namespace NorlaLia.Core.Device
             bool returns = false;
 
 
-            if (AnimationWithCustomInfo.profileId == SOLRATRA.FX.Core.Constant.ProfileId.First)
+            if (AnimationWithCustomInfo.profileId == (int)KeyboardDevice.ProfileId.First)
             {
                 SOLRATRA.FX.Core.Lighting.Animation newAnimation = AnimationWithCustomInfo.animation;
 
@@ -331,7 +331,7 @@ namespace NorlaLia.Core.Device
                             // Pulsing replaces the tempo set above with raw values: 24, 14 and 4
                             // for tempo 0, 1 and other. Static and key-press animations get the
                             // same value.
-                            if (sequence.Actions[0].Effect == SOLRATRA.FX.Core.Constant.Effect.Pulsing)
+                            if (sequence.Actions[0].Effect == SOLRATRA.FX.Core.Constant.Effect.Pulse)
                             {
                                 lightData._ledMode = KeyboardDevice.LedMode.Pulsing;
                                 if (sequence.Actions[0].Tempo == 0)
@@ -385,7 +385,7 @@ namespace NorlaLia.Core.Device
                     List<Tuple<int, KeyboardDevice.LightData>> list = lightDataList.OrderBy((Tuple<int, KeyboardDevice.LightData> o) => o.Item1).ToList();
                     // Selecting the First profile on the device must come before the LEDs are
                     // written, so the colours land in that profile.
-                    if (list.Count > 0 && AnimationWithCustomInfo.profileId == SOLRATRA.FX.Core.Constant.ProfileId.First)
+                    if (list.Count > 0 && AnimationWithCustomInfo.profileId == (int)KeyboardDevice.ProfileId.First)
                     {
                         this._deviceManager.SettingsDevice.SetProfileId(KeyboardDevice.ProfileId.First);
                     }
@@ -445,7 +445,7 @@ namespace NorlaLia.Core.Device
         public SOLRATRA.FX.Core.Constant.Result PlayCustomizedPredifinedAnimation(PredefinedAnimationWithCustomInfo animationWithCustomInfo)
         {
             this._predifinedAnimationQueuer(animationWithCustomInfo);
-            return Result.OperationSuccess;
+            return Result.Success;
         }
 
         /// <summary>
@@ -461,7 +461,7 @@ namespace NorlaLia.Core.Device
             IEnumerable<object> allValues)
         {
             bool returns = false;
-            if (AnimationWithCustomInfo.profileId == SOLRATRA.FX.Core.Constant.ProfileId.First)
+            if (AnimationWithCustomInfo.profileId == (int)KeyboardDevice.ProfileId.First)
             {
                 PredefinedAnimation animation = AnimationWithCustomInfo.animation;
 
@@ -563,10 +563,10 @@ namespace NorlaLia.Core.Device
                                 break;
                             // Bottom maps to TopToBottom and Top to BottomToTop. The two
                             // CenterOutside values reuse these vertical directions.
-                            case SOLRATRA.FX.Core.Constant.Direction.Bottom:
+                            case SOLRATRA.FX.Core.Constant.Direction.UpToDown:
                                 lightData.ledAnimationDirection = KeyboardDevice.LedAnimationDirection.TopToBottom;
                                 break;
-                            case SOLRATRA.FX.Core.Constant.Direction.Top:
+                            case SOLRATRA.FX.Core.Constant.Direction.DownToUp:
                                 lightData.ledAnimationDirection = KeyboardDevice.LedAnimationDirection.BottomToTop;
                                 break;
                             case SOLRATRA.FX.Core.Constant.Direction.CenterOutsideRight:
@@ -833,7 +833,7 @@ namespace NorlaLia.Core.Device
             // As in the custom path, the sorted copy is only counted. Selecting the First profile
             // must come before SetLed.
             List<Tuple<int, KeyboardDevice.LightData>> list = lightDataList.OrderBy((Tuple<int, KeyboardDevice.LightData> o) => o.Item1).ToList();
-            if (list.Count > 0 && animationWithCustomInfo.profileId == SOLRATRA.FX.Core.Constant.ProfileId.First)
+            if (list.Count > 0 && animationWithCustomInfo.profileId == (int)KeyboardDevice.ProfileId.First)
             {
                 this._deviceManager.SettingsDevice.SetProfileId(KeyboardDevice.ProfileId.First);
             }
