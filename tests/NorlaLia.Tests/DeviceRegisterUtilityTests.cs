@@ -15,6 +15,8 @@ namespace NorlaLia.Tests
         [InlineData("NorlaLia.Guldan.dll", "2DDD0AA9-AE30-4D63-AEF4-9E3253BD4D49", "0x0461", "0x4EC0")]
         [InlineData("NorlaLia.AW320M.dll", "DF96D966-EA34-4567-81C4-357609112EFE", "0x413C", "0x302A")]
         [InlineData("NorlaLia.Durotan.dll", "26412901-D581-46D1-8F1A-72D9EE95A469", "0x04F2", "0x1666")]
+        [InlineData("NorlaLia.Martell.dll", "1BA3A74A-44CA-44E8-929C-9A815A2B379B", "0x04F2", "0x1830")]
+        [InlineData("NorlaLia.Tully.dll", "236A9DD7-8950-41BA-A59C-8E500D8923D5", "0x04F2", "0x1831")]
         public void RegistersEveryRevisionAndUnregistersRevision20(string dll, string id, string vid, string pid)
         {
             var (code, output) = TestEnvironment.Run("DeviceRegisterUtility.exe", "-i", TestEnvironment.Bin(dll));

@@ -1,0 +1,184 @@
+extern alias Martell;
+extern alias Tully;
+extern alias TullyRGB;
+
+using System.Collections.Generic;
+using System.Linq;
+using NorlaLia_Common;
+using SOLRATRA.FX.Core.Common;
+using SOLRATRA.FX.Core.Constant;
+using SOLRATRA.FX.Core.Lighting;
+using Xunit;
+
+namespace NorlaLia.Tests
+{
+    /// <summary>
+    /// The Martell, Tully and TullyRGB keyboard plug-ins as the host loads them, over their three sample
+    /// device files in one: each job is one theory over the three, which take the same paths (011's
+    /// LightingDevice for the Martell, 012's for the Tully and the TullyRGB).
+    /// </summary>
+    public class KeyboardsTests
+    {
+        private static readonly DeviceFile File = new DeviceFile("keyboards", DeviceFile.Example("martell") + DeviceFile.Example("tully") + DeviceFile.Example("tullyrgb"));
+        private string _name;
+
+        public KeyboardsTests()
+        {
+            File.Use();
+        }
+
+        /// <summary>The plug-in's connected keyboard, once the reports of its start have stopped.</summary>
+        private IDeviceManager Keyboard(string dll)
+        {
+            _name = dll.Split('.')[1].ToLower();
+            var repository = DeviceFile.Repository(dll);
+            Assert.True(DeviceFile.WaitFor(() => repository.Devices.Any(d => d.IsConnected)));
+            File.SettledReports();
+            File.ClearLog();
+            return repository.Devices.First(d => d.IsConnected);
+        }
+
+        /// <summary>The reports written to this keyboard's lighting interface since the last ClearLog, once they stop coming.</summary>
+        private string[] Reports()
+        {
+            File.SettledReports();
+            string prefix = "#" + _name + " > ";
+            return File.Log.Where(l => l.Contains(prefix)).Select(l => l.Substring(l.IndexOf(prefix) + prefix.Length)).ToArray();
+        }
+
+        private static Animation Custom(IEnumerable<int> leds, Effect effect, int brightness, int tempo, uint color) =>
+            new Animation(1, "custom")
+            {
+                Sequence = new List<Sequence> { new Sequence { LEDs = leds.ToList(), Actions = new List<LightingAction> { new LightingAction { Effect = effect, Brightness = brightness, Color = new[] { color }, Tempo = tempo } } } }
+            };
+
+        [Theory]
+        [InlineData("NorlaLia.Martell.dll", "0x1830")]
+        [InlineData("NorlaLia.Tully.dll", "0x1831")]
+        [InlineData("NorlaLia.TullyRGB.dll", "0x1968")]
+        public void EachPluginTakesOnlyTheLightingInterfaceOfItsKeyboard(string dll, string pid)
+        {
+            Keyboard(dll);
+            var connected = DeviceFile.Repository(dll).Devices.Where(d => d.IsConnected).ToList();
+            Assert.Single(connected);
+            Assert.Equal(pid, connected[0].PID);
+            connected[0].LightingManager.SetGlobalBrightnessLevel(100);
+            Assert.Equal(new[] { "00 40 13 02 00 01 09" }, Reports());
+        }
+
+        [Theory]
+        [InlineData("NorlaLia.Martell.dll", "FF 00 00", "00 00 FF")]
+        [InlineData("NorlaLia.Tully.dll", "FF FF FF", "FF FF FF")]
+        [InlineData("NorlaLia.TullyRGB.dll", "FF FF FF", "FF FF FF")]
+        public void CustomAnimationsSendPerKeyAndWholeKeyboardReports(string dll, string red, string blue)
+        {
+            var lighting = Keyboard(dll).LightingManager;
+            lighting.GetLeds(out var leds);
+            int[] wasd = { 47, 67, 68, 69 };
+            string perKey(int save) => $"00 40 14 37 00 01 0{save} 04 " + string.Join(" 00 ", wasd.Select(led => $"{led:X2} 00 01 01 {red} 00 00 00 08 0A"));
+
+            // WASD red, played then saved; every LED pulsing blue at half brightness, slowly.
+            lighting.PlayAnimation(Custom(wasd, Effect.Color, 100, 1, 0xFFFF0000));
+            lighting.SetDefaultCustomAnimation(Custom(wasd, Effect.Color, 100, 1, 0xFFFF0000));
+            lighting.SetDefaultCustomAnimation(Custom(leds.Select(l => l.ID), Effect.Pulse, 50, 0, 0xFF0000FF));
+            Assert.Equal(new[] { perKey(0), perKey(1), $"00 40 15 0E 00 01 00 05 01 {blue} 00 00 00 18 05" }, Reports());
+
+            // Behind 104 keys (26 reports), the pending WASD play is dropped for its repeat; the save stays.
+            File.ClearLog();
+            lighting.PlayAnimation(Custom(leds.Select(l => l.ID).Where(id => id != 7), Effect.Color, 100, 1, 0xFFFF0000));
+            lighting.PlayAnimation(Custom(wasd, Effect.Color, 100, 1, 0xFFFF0000));
+            lighting.PlayAnimation(Custom(wasd, Effect.Color, 100, 1, 0xFFFF0000));
+            lighting.SetDefaultCustomAnimation(Custom(wasd, Effect.Color, 100, 1, 0xFFFF0000));
+            var reports = Reports();
+            Assert.Equal(28, reports.Length);
+            Assert.Equal(new[] { perKey(0), perKey(1) }, reports.Skip(26));
+        }
+
+        /// <summary>
+        /// What each predefined animation (0, 7 to 19) sends, in the plug-in's order: K for a per-key report, W for a
+        /// whole-keyboard one, then its mode, colour mode, first colour and tempo.
+        /// </summary>
+        private const string MartellPredefined = "K 00 01 00 FF 00 0F|K 02 01 00 FF 00 1C|K 04 03 00 FF 00 19|K 13 01 00 FF 00 08|W 0D 01 00 FF 00 08|W 0E 03 00 FF 00 08|W 08 01 00 FF 00 08|" +
+                                                 "K 01 01 00 FF 00 0F|W 09 01 00 FF 00 08|W 11 01 00 FF 00 19|W 12 03 00 FF 00 19|W 0F 01 00 FF 00 04|W 10 01 00 FF 00 08|W 06 01 00 F0 F0 0F";
+        private const string TullyPredefined = "K 00 01 FF FF FF 08|K 02 01 FF FF FF 1C|K 01 01 FF FF FF 08|K 13 01 FF FF FF 08|W 0D 01 FF FF FF 08|K 01 01 FF FF FF 08|W 08 01 FF FF FF 08|" +
+                                               "K 01 01 FF FF FF 08|W 09 01 FF FF FF 08|W 11 01 FF FF FF 19|K 01 01 FF FF FF 08|W 0F 01 FF FF FF 04|W 10 01 FF FF FF 08|W 01 01 FF FF FF 08";
+
+        [Theory]
+        [InlineData("NorlaLia.Martell.dll", MartellPredefined)]
+        [InlineData("NorlaLia.Tully.dll", TullyPredefined)]
+        [InlineData("NorlaLia.TullyRGB.dll", TullyPredefined)]
+        public void PredefinedAnimationsSendTheirModeTempoDirectionAndColours(string dll, string expected)
+        {
+            var lighting = Keyboard(dll).LightingManager;
+            Assert.Equal(Result.Success, lighting.GetPredefinedAnimations(out var animations));
+            Assert.Equal(new[] { 0 }.Concat(Enumerable.Range(7, 13)), animations.Select(a => a.ID));
+
+            // Each on its own key (20 + ID), green, right to left; the odd ones saved.
+            foreach (var predefined in animations)
+            {
+                predefined.LEDs = new List<int> { 20 + predefined.ID };
+                predefined.Colors = new[] { 0xFF00FF00 };
+                predefined.Direction = Direction.RightToLeft;
+                if (predefined.ID % 2 == 0) lighting.PlayCustomizedPredifinedAnimation(predefined);
+                else lighting.SetDefaultPredefinedAnimation(predefined);
+            }
+            var reports = expected.Split('|').Zip(animations, (spec, predefined) => spec[0] == 'W'
+                ? $"00 40 15 0E 00 01 00 {spec.Substring(2, 14)} 00 00 00 {spec.Substring(17)} 0A 00 02"
+                : $"00 40 14 10 00 01 0{predefined.ID % 2} 01 {20 + predefined.ID:X2} 00 {spec.Substring(2, 14)} 00 00 00 {spec.Substring(17)} 0A");
+            Assert.Equal(reports, Reports());
+        }
+
+        [Theory]
+        [InlineData("NorlaLia.Martell.dll")]
+        [InlineData("NorlaLia.Tully.dll")]
+        [InlineData("NorlaLia.TullyRGB.dll")]
+        public void GlobalBrightnessSetsTheWholeKeyboardLevel(string dll)
+        {
+            var lighting = Keyboard(dll).LightingManager;
+            foreach (int level in new[] { 0, 40, 100 }) Assert.Equal(Result.Success, lighting.SetGlobalBrightnessLevel(level));
+            Assert.Equal(new[] { "00 40 13 02 00 01", "00 40 13 02 00 01 03", "00 40 13 02 00 01 09" }, Reports());
+        }
+
+        [Theory]
+        [InlineData("NorlaLia.Martell.dll", KeyboardType.Pulsar)]
+        [InlineData("NorlaLia.Tully.dll", KeyboardType.Unknown)]
+        [InlineData("NorlaLia.TullyRGB.dll", KeyboardType.Vitron)]
+        public void SettingsAndMessagesGoThroughTheKeyboardSettings(string dll, KeyboardType keyboardType)
+        {
+            var device = Keyboard(dll);
+            var type = device is Martell::NorlaLia.Core.Common.DeviceManager martell ? martell.SettingsDevice.KeyboardType
+                : device is Tully::NorlaLia.Core.Common.DeviceManager tully ? tully.SettingsDevice.KeyboardType
+                : ((TullyRGB::NorlaLia.Core.Common.DeviceManager)device).SettingsDevice.KeyboardType;
+            Assert.Equal(keyboardType, type);
+
+            // Game mode locks the Win key (on by default) and the Tab key, on each of the three profiles.
+            device.SettingsManager.ApplySettings(new Dictionary<string, string> { ["GameMode"] = "true", ["LockTabKey"] = "true" });
+            Assert.Equal(new[] { 1, 2, 3 }.Select(p => $"00 40 02 14 00 0{p} 06 02 01 E3 03 00 E1 04 01 2B 05 00 E2 06 00 E6 07 00 65"), Reports());
+            device.SettingsManager.ApplySettings(new Dictionary<string, string> { ["GameMode"] = "false", ["LockTabKey"] = "false" });
+
+            var messages = new List<string>();
+            device.SendMessage += (sender, message) => { lock (messages) messages.Add(message); };
+            File.SettledReports();
+            File.ClearLog();
+            device.MessageRecived("cmd:GetCurrentFirmwareVersion");
+            device.MessageRecived("cmd:ResetDevice");
+            Assert.Equal(new[] { "00 40 04" }, Reports());
+            // The firmware check on the plug-in's timer may answer too.
+            lock (messages) Assert.Equal(new[] { "response:GetCurrentFirmwareVersion:0102", "response:ResetDevice" }, messages.Where(m => m != "response:CheckForUpdateDone"));
+        }
+
+        [Theory]
+        [InlineData("NorlaLia.Martell.dll")]
+        [InlineData("NorlaLia.Tully.dll")]
+        [InlineData("NorlaLia.TullyRGB.dll")]
+        public void ProfilesAreNotKeptOnTheKeyboard(string dll)
+        {
+            var profiles = ((IDeviceManager2)Keyboard(dll)).ProfileManager;
+            Assert.Equal(Result.Failure, profiles.GetMaxNumberOfProfiles(out int count));
+            Assert.Equal(0, count);
+            Assert.Equal(Result.Failure, profiles.GetProfiles(out var list));
+            Assert.Null(list);
+            Assert.Equal(Result.Failure, profiles.SaveProfile(new SOLRATRA.FX.Core.Profile.Profile(1, "p", null, null, null, new uint[0])));
+        }
+    }
+}
