@@ -298,9 +298,9 @@ namespace NorlaLia.Core.Device
                         {
                             LightData lightData;
 
-                            // Any Release-event sequence is treated as a whole-keyboard effect,
+                            // Any OnKeyPress sequence is treated as a whole-keyboard effect,
                             // whatever its key count. So are sequences covering every reported
-                            // LED, one LED fewer (on Release) or one LED more (on None). The
+                            // LED, one LED fewer (on OnKeyPress) or one LED more (on Static). The
                             // whole-keyboard target uses LED id 255.
                             if (seq.LEDs.Count == leds.Count 
                                 || seq.LEDs.Count == (leds.Count - 1) && seq.PlayOnEvent == PlayOnEvent.OnKeyPress
@@ -368,7 +368,7 @@ namespace NorlaLia.Core.Device
 
                             // Tempo 0, 1 and anything else pick slow, medium and fast device
                             // tempos. The Static and KeyPress branches set the same value.
-                            // StaticLight (Color mode) gets no tempo here and keeps the LightData
+                            // Color gets no tempo here and keeps the LightData
                             // default.
                             if (seq.Actions[0].Tempo == 0)
                             {

@@ -328,7 +328,7 @@ namespace NorlaLia.Core.Device
                             lightData._ledMode = KeyboardDevice.LedMode.Color;
 
 
-                            // Pulsing replaces the tempo set above with raw values: 24, 14 and 4
+                            // Pulse replaces the tempo set above with raw values: 24, 14 and 4
                             // for tempo 0, 1 and other. Static and key-press animations get the
                             // same value.
                             if (sequence.Actions[0].Effect == SOLRATRA.FX.Core.Constant.Effect.Pulse)
@@ -561,7 +561,7 @@ namespace NorlaLia.Core.Device
                             case SOLRATRA.FX.Core.Constant.Direction.RightToLeft:
                                 lightData.ledAnimationDirection = KeyboardDevice.LedAnimationDirection.RightToLeft;
                                 break;
-                            // Bottom maps to TopToBottom and Top to BottomToTop. The two
+                            // UpToDown maps to TopToBottom and DownToUp to BottomToTop. The two
                             // CenterOutside values reuse these vertical directions.
                             case SOLRATRA.FX.Core.Constant.Direction.UpToDown:
                                 lightData.ledAnimationDirection = KeyboardDevice.LedAnimationDirection.TopToBottom;
