@@ -19,13 +19,7 @@ namespace NorlaLia.Tests
 
         public DurotanTests()
         {
-            File.Use();
-            var repository = DeviceFile.Repository("NorlaLia.Durotan.dll");
-            Assert.True(DeviceFile.WaitFor(() => repository.Devices.Any(d => d.IsConnected)));
-            _device = repository.Devices.First(d => d.IsConnected);
-            _device.LightingManager.SetGlobalBrightnessLevel(100);
-            File.SettledReports();
-            File.ClearLog();
+            _device = File.Connected("NorlaLia.Durotan.dll");
         }
 
         private static Sequence Sequence(PlayOnEvent playOnEvent, Effect effect, int[] leds, params uint[] colors) =>

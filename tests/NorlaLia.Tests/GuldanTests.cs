@@ -17,13 +17,7 @@ namespace NorlaLia.Tests
 
         public GuldanTests()
         {
-            File.Use();
-            var repository = DeviceFile.Repository("NorlaLia.Guldan.dll");
-            Assert.True(DeviceFile.WaitFor(() => repository.Devices.Any(d => d.IsConnected)));
-            _device = repository.Devices.First(d => d.IsConnected);
-            _device.LightingManager.SetGlobalBrightnessLevel(100);
-            File.SettledReports();
-            File.ClearLog();
+            _device = File.Connected("NorlaLia.Guldan.dll");
         }
 
         [Fact]

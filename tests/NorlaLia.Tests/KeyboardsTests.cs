@@ -22,20 +22,11 @@ namespace NorlaLia.Tests
         private static readonly DeviceFile File = new DeviceFile("keyboards", DeviceFile.Example("martell") + DeviceFile.Example("tully") + DeviceFile.Example("tullyrgb"));
         private string _name;
 
-        public KeyboardsTests()
-        {
-            File.Use();
-        }
-
         /// <summary>The plug-in's connected keyboard, once the reports of its start have stopped.</summary>
         private IDeviceManager Keyboard(string dll)
         {
             _name = dll.Split('.')[1].ToLower();
-            var repository = DeviceFile.Repository(dll);
-            Assert.True(DeviceFile.WaitFor(() => repository.Devices.Any(d => d.IsConnected)));
-            File.SettledReports();
-            File.ClearLog();
-            return repository.Devices.First(d => d.IsConnected);
+            return File.Connected(dll);
         }
 
         /// <summary>The reports written to this keyboard's lighting interface since the last ClearLog, once they stop coming.</summary>

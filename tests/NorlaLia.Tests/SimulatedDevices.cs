@@ -71,6 +71,22 @@ namespace NorlaLia.Tests
             }
         }
 
+        /// <summary>
+        /// Makes this the device file and returns the plug-in's connected device at full brightness,
+        /// once the reports of its start have stopped, with an empty log.
+        /// </summary>
+        public IDeviceManager Connected(string dll)
+        {
+            Use();
+            var repository = Repository(dll);
+            Xunit.Assert.True(WaitFor(() => repository.Devices.Any(d => d.IsConnected)));
+            var device = repository.Devices.First(d => d.IsConnected);
+            device.LightingManager.SetGlobalBrightnessLevel(100);
+            SettledReports();
+            ClearLog();
+            return device;
+        }
+
         public static bool WaitFor(Func<bool> condition, int milliseconds = 10000)
         {
             for (int waited = 0; !condition(); waited += 20)
