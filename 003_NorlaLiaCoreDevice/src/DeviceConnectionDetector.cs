@@ -267,10 +267,10 @@ namespace NorlaLia.Core.Device
                 int iBatteryLevel;
                 bool bIsCharging;
                 bool bIsCritical;
-                bool bIsBatteryQCCharging = false;
+                bool bIsBatteryQCCharging;
                 bool bIsBatteryInEnduranceMode = false;
 
-                if (MouseDevice.GetRFBatteryStatus(_deviceManager, out bIsConnected, out iBatteryLevel, out bIsCharging, out bIsCritical))
+                if (MouseDevice.GetRFBatteryStatus(_deviceManager, out bIsConnected, out iBatteryLevel, out bIsCharging, out bIsCritical, out bIsBatteryQCCharging, out bIsBatteryInEnduranceMode))
                 {
                     // Values in the registry, when present, take the place of the level, critical
                     // and charging values the device reported.

@@ -162,6 +162,25 @@ namespace NorlaLia.Tests
                 }, Ask(_wired, "cmd:GetBatteryLevelStatus"));
                 Assert.DoesNotContain("response:NotifyBatteryStateToast:1", Ask(_wired, "cmd:GetBatteryLevelStatus"));
             }
+
+            // Bytes 9 and 10 of the battery report say quick charging and endurance mode.
+            File.Write(DeviceFile.Example("aw320m").Replace("01 64 00 00 00 00 50", "01 64 00 00 01 01 50"));
+            var flagged = Ask(_wired, "cmd:GetBatteryLevelStatus");
+            Assert.Contains("response:GetQCBatteryChargingStatus:true", flagged);
+            Assert.Contains("response:EnduranceModeStarted:true", flagged);
+        }
+
+        [Fact]
+        public void BluetoothLeMouseTakesItsBatteryFromGatt()
+        {
+            File.Write("");
+            Assert.True(DeviceFile.WaitFor(() => !_repository.Devices.Any(d => d.IsConnected)));
+            string blePid = ((int)AlienUsbId.CyberelPurplePidBTLE).ToString("x4");
+            File.Write(Device("ble", blePid, "bluetooth", "reply 2A 19 = 2D", "reply 00 C0 0A = 00 C0 0A 00 00 01 64 00 00 00 00 50"));
+            Assert.True(DeviceFile.WaitFor(() => _repository.Devices.Any(d => d.IsConnected)));
+            var answers = Ask(_repository.Devices.First(d => d.IsConnected), "cmd:GetBatteryLevelStatus");
+            Assert.Contains("response:GetBatteryLevelStatus:45", answers);
+            Assert.DoesNotContain("response:GetBatteryLevelStatus:80", answers);
         }
 
         [Fact]

@@ -1823,21 +1823,25 @@ namespace NorlaLia.Core.Device
         }
 
         /// <summary>
-        /// Get RF mouse battery, charging and critical status 
+        /// Get RF mouse battery, charging, critical, quick-charging and endurance mode status 
         /// </summary>
         /// <param name="deviceManager"></param>
         /// <param name="isConnected"></param>
         /// <param name="iBatteryLevel"></param>
         /// <param name="isBatteryCharging"></param>
         /// <param name="isBatteryCritical"></param>
+        /// <param name="isBatteryQCCharging"></param>
+        /// <param name="isBatteryInEnduranceMode"></param>
         /// <returns></returns>
-        public static bool GetRFBatteryStatus(DeviceManager deviceManager, out bool isConnected, out int iBatteryLevel, out bool isBatteryCharging,out bool isBatteryCritical)
+        public static bool GetRFBatteryStatus(DeviceManager deviceManager, out bool isConnected, out int iBatteryLevel, out bool isBatteryCharging,out bool isBatteryCritical, out bool isBatteryQCCharging, out bool isBatteryInEnduranceMode)
         {
             bool isSuccess = false;
             iBatteryLevel = 0;
             isConnected = false;
             isBatteryCharging = false;
             isBatteryCritical = false;
+            isBatteryQCCharging = false;
+            isBatteryInEnduranceMode = false;
 
             IList<byte> buffer = createCommon((byte)0x00, (byte)0xc0, (byte)0x0a);
             buffer.Add(0x00);
@@ -1850,7 +1854,7 @@ namespace NorlaLia.Core.Device
                 {
                     if (inData != null && inData.Length == 65)
                     {
-                        //buffer[5]-Mouse type buffer[6]-MaximumLog mouse battery buffer[7]-Boolean of mouse charging buffer[8]-Boolean of mouse battery critical buffer[11]-Current log mouse battery level
+                        //buffer[5]-Mouse type buffer[6]-MaximumLog mouse battery buffer[7]-Boolean of mouse charging buffer[8]-Boolean of mouse battery critical buffer[9]-Boolean of quick charging buffer[10]-Boolean of endurance mode buffer[11]-Current log mouse battery level
 
                         if (inData[5] == (byte)0x01)
                         {
@@ -1879,6 +1883,9 @@ namespace NorlaLia.Core.Device
                             isBatteryCritical = true;
                             iBatteryLevel = (int)inData[11];
                         }
+
+                        isBatteryQCCharging = inData[9] == (byte)0x01;
+                        isBatteryInEnduranceMode = inData[10] == (byte)0x01;
                    
                         isSuccess = true;
                     }
