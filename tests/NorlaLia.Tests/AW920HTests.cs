@@ -135,8 +135,13 @@ namespace NorlaLia.Tests
 
             File.Write(dongle);
             Assert.True(Linked());
-            // The poll links the headset anew: a new detector, whose start read finds it linked.
+            // The poll links the headset anew: a new detector, whose start read finds it linked,
             Assert.True(WaitForMessage("response:IsWireless:true", 2));
+            // with its HID helper in place, so the device information is read.
+            ClearMessages();
+            _device.MessageRecived("cmd:GetDeviceColor");
+            _device.MessageRecived("cmd:GetCurrentFirmwareVersion");
+            Assert.Equal(new[] { "response:GetDeviceColor:1", "response:GetCurrentFirmwareVersion:1.2" }, Messages.Take(2));
 
             ClearMessages();
             File.Write(dongle + "input 00 C0 09 00 00 07\ninput 00 C0 09 00 00 CC\n");

@@ -423,12 +423,10 @@ namespace NorlaLia.Core.Device
                     {
                         if (isConnected)
                         {
-                            // InterfaceName is cleared around the IsConnected change and then
-                            // restored, so the notifications it triggers run with no interface
-                            // name set.
+                            // Clearing InterfaceName stops this detector; restoring it starts a
+                            // new one with a new HID helper, which reads the RF link and connects.
                             string interfaceName = _deviceManager.InterfaceName;
                             _deviceManager.InterfaceName = null;
-                            IsConnected = isConnected;
                             _deviceManager.InterfaceName = interfaceName;
                             logger?.WriteLine("Comm DLL: OnRFConnectionCheckTimer(). 920H device connected ");
                         }
