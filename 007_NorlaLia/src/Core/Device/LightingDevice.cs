@@ -179,7 +179,7 @@ namespace NorlaLia.Core.Device
                             {
                                 // Duration 0 maps to Low and 1 to Medium; any other value,
                                 // negative ones included, maps to High. Duration is used only for
-                                // KeyDown sequences.
+                                // OnKeyPress sequences.
                                 if (sequence.Actions[0].Duration == 0)
                                 {
                                     lightData._ledActionDuration = KeyboardDevice.LedActionDuration.Low;
@@ -221,7 +221,7 @@ namespace NorlaLia.Core.Device
                           
 
                             
-                            // Solid and Pulse use one colour. Every other effect is sent as
+                            // Color and Pulse use one colour. Every other effect is sent as
                             // Morphing with both colours.
                             if(sequence.Actions[0].Effect == Effect.Color || sequence.Actions[0].Effect == Effect.Pulse)
                             {

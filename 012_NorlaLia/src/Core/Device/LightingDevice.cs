@@ -256,6 +256,7 @@ namespace NorlaLia.Core.Device
 
             foreach (SOLRATRA.FX.Core.Lighting.Sequence sequence in animation.Sequence)
             {
+                isFullKeyboard = false;
                 if (sequence.Actions?.Count > 0)
                 {
                     foreach (int ledId in sequence.LEDs)
@@ -369,8 +370,8 @@ namespace NorlaLia.Core.Device
                                 }
                             }
 
-                            // The profile enum is narrowed to a byte and reinterpreted as the
-                            // keyboard's profile type, so both enums must keep the same numbering.
+                            // The profile number is narrowed to a byte and read as the keyboard's
+                            // profile type.
                             lightData._profileId = (KeyboardDevice.ProfileId)((byte)AnimationWithCustomInfo.profileId);
                             lightDataList.Add(new Tuple<int, KeyboardDevice.LightData>(ledId, lightData));
                             if (isFullKeyboard)
@@ -389,9 +390,6 @@ namespace NorlaLia.Core.Device
                     {
                         this._deviceManager.SettingsDevice.SetProfileId(KeyboardDevice.ProfileId.First);
                     }
-                    // isFullKeyboard is never reset between sequences. Once one sequence goes
-                    // whole-keyboard, every later sequence in the same animation is also sent by
-                    // the whole-keyboard path.
                     this.SetLed(lightDataList, isFullKeyboard, AnimationWithCustomInfo.isSave);
                     lightDataList.Clear();
                 }
