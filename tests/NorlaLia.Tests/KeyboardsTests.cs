@@ -2,12 +2,14 @@ extern alias Martell;
 extern alias Tully;
 extern alias TullyRGB;
 
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using NorlaLia_Common;
 using SOLRATRA.FX.Core.Common;
 using SOLRATRA.FX.Core.Constant;
 using SOLRATRA.FX.Core.Lighting;
+using SOLRATRA.FX.Core.Macro;
 using Xunit;
 
 namespace NorlaLia.Tests
@@ -15,11 +17,12 @@ namespace NorlaLia.Tests
     /// <summary>
     /// The Martell, Tully and TullyRGB keyboard plug-ins as the host loads them, over their three sample
     /// device files in one: each job is one theory over the three, which take the same paths (011's
-    /// LightingDevice for the Martell, 012's for the Tully and the TullyRGB).
+    /// LightingDevice for the Martell and the TullyRGB, 012's for the Tully).
     /// </summary>
     public class KeyboardsTests
     {
-        private static readonly DeviceFile File = new DeviceFile("keyboards", DeviceFile.Example("martell") + DeviceFile.Example("tully") + DeviceFile.Example("tullyrgb"));
+        private static readonly string Examples = DeviceFile.Example("martell") + DeviceFile.Example("tully") + DeviceFile.Example("tullyrgb");
+        private static readonly DeviceFile File = new DeviceFile("keyboards", Examples);
         private string _name;
 
         /// <summary>The plug-in's connected keyboard, once the reports of its start have stopped.</summary>
@@ -60,7 +63,7 @@ namespace NorlaLia.Tests
         [Theory]
         [InlineData("NorlaLia.Martell.dll", "FF 00 00", "00 00 FF")]
         [InlineData("NorlaLia.Tully.dll", "FF FF FF", "FF FF FF")]
-        [InlineData("NorlaLia.TullyRGB.dll", "FF FF FF", "FF FF FF")]
+        [InlineData("NorlaLia.TullyRGB.dll", "FF 00 00", "00 00 FF")]
         public void CustomAnimationsSendPerKeyAndWholeKeyboardReports(string dll, string red, string blue)
         {
             var lighting = Keyboard(dll).LightingManager;
@@ -74,6 +77,17 @@ namespace NorlaLia.Tests
             lighting.SetDefaultCustomAnimation(Custom(leds.Select(l => l.ID), Effect.Pulse, 50, 0, 0xFF0000FF));
             Assert.Equal(new[] { perKey(0), perKey(1), $"00 40 15 0E 00 01 00 05 01 {blue} 00 00 00 18 05" }, Reports());
 
+            // A per-key sequence after a whole-keyboard (key press) one in the same animation is sent per key.
+            File.ClearLog();
+            var twoSequences = Custom(wasd, Effect.Color, 100, 1, 0xFFFF0000);
+            twoSequences.Sequence.Insert(0, Custom(wasd, Effect.Color, 100, 1, 0xFF0000FF).Sequence[0]);
+            twoSequences.Sequence[0].PlayOnEvent = PlayOnEvent.OnKeyPress;
+            lighting.PlayAnimation(twoSequences);
+            var sent = Reports();
+            Assert.Equal(2, sent.Length);
+            Assert.StartsWith("00 40 15", sent[0]);
+            Assert.Equal(perKey(0), sent[1]);
+
             // Behind 104 keys (26 reports), the pending WASD play is dropped for its repeat; the save stays.
             File.ClearLog();
             lighting.PlayAnimation(Custom(leds.Select(l => l.ID).Where(id => id != 7), Effect.Color, 100, 1, 0xFFFF0000));
@@ -86,23 +100,23 @@ namespace NorlaLia.Tests
         }
 
         /// <summary>
-        /// What each predefined animation (0, 7 to 19) sends, in the plug-in's order: K for a per-key report, W for a
+        /// What each predefined animation that the plug-in plays sends, in the plug-in's order: K for a per-key report, W for a
         /// whole-keyboard one, then its mode, colour mode, first colour and tempo.
         /// </summary>
         private const string MartellPredefined = "K 00 01 00 FF 00 0F|K 02 01 00 FF 00 1C|K 04 03 00 FF 00 19|K 13 01 00 FF 00 08|W 0D 01 00 FF 00 08|W 0E 03 00 FF 00 08|W 08 01 00 FF 00 08|" +
-                                                 "K 01 01 00 FF 00 0F|W 09 01 00 FF 00 08|W 11 01 00 FF 00 19|W 12 03 00 FF 00 19|W 0F 01 00 FF 00 04|W 10 01 00 FF 00 08|W 06 01 00 F0 F0 0F";
-        private const string TullyPredefined = "K 00 01 FF FF FF 08|K 02 01 FF FF FF 1C|K 01 01 FF FF FF 08|K 13 01 FF FF FF 08|W 0D 01 FF FF FF 08|K 01 01 FF FF FF 08|W 08 01 FF FF FF 08|" +
-                                               "K 01 01 FF FF FF 08|W 09 01 FF FF FF 08|W 11 01 FF FF FF 19|K 01 01 FF FF FF 08|W 0F 01 FF FF FF 04|W 10 01 FF FF FF 08|W 01 01 FF FF FF 08";
+                                                 "W 09 01 00 FF 00 08|W 11 01 00 FF 00 19|W 12 03 00 FF 00 19|W 0F 01 00 FF 00 04|W 10 01 00 FF 00 08|W 06 01 00 F0 F0 0F";
+        private const string TullyPredefined = "K 00 01 FF FF FF 08|K 02 01 FF FF FF 1C|K 13 01 FF FF FF 08|W 0D 01 FF FF FF 08|W 08 01 FF FF FF 08|" +
+                                               "W 09 01 FF FF FF 08|W 11 01 FF FF FF 19|W 0F 01 FF FF FF 04|W 10 01 FF FF FF 08";
 
         [Theory]
-        [InlineData("NorlaLia.Martell.dll", MartellPredefined)]
-        [InlineData("NorlaLia.Tully.dll", TullyPredefined)]
-        [InlineData("NorlaLia.TullyRGB.dll", TullyPredefined)]
-        public void PredefinedAnimationsSendTheirModeTempoDirectionAndColours(string dll, string expected)
+        [InlineData("NorlaLia.Martell.dll", MartellPredefined, new[] { 0, 7, 8, 9, 10, 11, 12, 14, 15, 16, 17, 18, 19 })]
+        [InlineData("NorlaLia.Tully.dll", TullyPredefined, new[] { 0, 7, 9, 10, 12, 14, 15, 17, 18 })]
+        [InlineData("NorlaLia.TullyRGB.dll", MartellPredefined, new[] { 0, 7, 8, 9, 10, 11, 12, 14, 15, 16, 17, 18, 19 })]
+        public void PredefinedAnimationsSendTheirModeTempoDirectionAndColours(string dll, string expected, int[] ids)
         {
             var lighting = Keyboard(dll).LightingManager;
             Assert.Equal(Result.Success, lighting.GetPredefinedAnimations(out var animations));
-            Assert.Equal(new[] { 0 }.Concat(Enumerable.Range(7, 13)), animations.Select(a => a.ID));
+            Assert.Equal(ids, animations.Select(a => a.ID));
 
             // Each on its own key (20 + ID), green, right to left; the odd ones saved.
             foreach (var predefined in animations)
@@ -156,6 +170,30 @@ namespace NorlaLia.Tests
             Assert.Equal(new[] { "00 40 04" }, Reports());
             // The firmware check on the plug-in's timer may answer too.
             lock (messages) Assert.Equal(new[] { "response:GetCurrentFirmwareVersion:0102", "response:ResetDevice" }, messages.Where(m => m != "response:CheckForUpdateDone"));
+        }
+
+        [Theory]
+        [InlineData("NorlaLia.Martell.dll")]
+        [InlineData("NorlaLia.Tully.dll")]
+        [InlineData("NorlaLia.TullyRGB.dll")]
+        public void MKeysPlayTheMacroOfTheModeThatTheMacroModeKeySets(string dll)
+        {
+            var device = Keyboard(dll);
+            var macros = (IMacroManager2)device.MacroManager;
+            Assert.Equal(Result.Success, macros.GetKeys(out var keys));
+            Assert.Equal(new[] { 4, 5, 6, 7, 8 }, keys.Select(k => k.ID));
+            Assert.Equal(Result.Success, macros.GetMacroCapabilites(out _));
+            int next = (device.MacroModeProvider.CurrentMode + 1) % 3, changedTo = -1;
+            device.MacroModeProvider.ModeChanged += (sender, mode) => changedTo = mode;
+            var m1 = new ActionPerKey { KeyID = 4, ActionPerMode = Enumerable.Range(0, 3).Select(m => new ActionPerMode { ModeID = m, Macro = new Macro(Guid.NewGuid(), "m" + m, ActionType.Macro, RepeatOption.None, 0, new List<MacroEvent>()) }).ToList() };
+            Assert.Equal(Result.Success, macros.SetKeyActions(new List<ActionPerKey> { m1 }, false));
+
+            // The keyboard's macro mode key, then M1, each followed by its break.
+            string press(string key) => $"input 00 {key} 00 00 00\ninput 00 00 00 00 00\n";
+            var pressed = new DeviceFile(_name + "-keys", Examples.Replace($"#{_name}\ninfo", $"#{_name}\n{press("20")}{press("01")}info"));
+            Assert.True(DeviceFile.WaitFor(() => pressed.Log.Count(l => l.EndsWith(" keyaction Macro m" + next)) == 2));
+            Assert.Equal(next, changedTo);
+            File.Use();
         }
 
         [Theory]
