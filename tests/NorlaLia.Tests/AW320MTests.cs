@@ -177,10 +177,9 @@ namespace NorlaLia.Tests
             Assert.True(DeviceFile.WaitFor(() => !_repository.Devices.Any(d => d.IsConnected)));
             string blePid = ((int)AlienUsbId.CyberelPurplePidBTLE).ToString("x4");
             File.Write(Device("ble", blePid, "bluetooth", "reply 2A 19 = 2D", "reply 00 C0 0A = 00 C0 0A 00 00 01 64 00 00 00 00 50"));
-            Assert.True(DeviceFile.WaitFor(() => _repository.Devices.Any(d => d.IsConnected)));
-            var answers = Ask(_repository.Devices.First(d => d.IsConnected), "cmd:GetBatteryLevelStatus");
-            Assert.Contains("response:GetBatteryLevelStatus:45", answers);
-            Assert.DoesNotContain("response:GetBatteryLevelStatus:80", answers);
+            // Once its start has set up the GATT provider, the level is the GATT reply's, not the C0 0A reply's (80).
+            Assert.True(DeviceFile.WaitFor(() => _repository.Devices.Any(d => d.IsConnected && Ask(d, "cmd:GetBatteryLevelStatus").Contains("response:GetBatteryLevelStatus:45"))));
+            Assert.Equal(new[] { "response:GetBatteryLevelStatus:45" }, Ask(_repository.Devices.First(d => d.IsConnected), "cmd:GetBatteryLevelStatus"));
         }
 
         [Fact]
