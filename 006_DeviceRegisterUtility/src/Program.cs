@@ -171,14 +171,17 @@ namespace DeviceRegisterUtility
             RegistryKey pathKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
             if (pathKey != null)
             {
-                // Only revision 2.0 is cleaned up, so entries written under 2.1 and 2.2 by the
-                // register path stay in place.
-                RegistryKey rootKey = pathKey.OpenSubKey(@"SOFTWARE\Cyberel\System\AFXCapableDevices\2.0", true);
-                if (rootKey != null)
+                // Every revision the register path writes is cleaned up.
+                string[] revArray = { "2.0", "2.1", "2.2" };
+                foreach (string revision in revArray)
                 {
-                    // delete a specific device (does not complain if it does not exist)
-                    rootKey.DeleteSubKeyTree("{" + iDeviceRegisterInfo.Id.ToString().ToUpper() + "}", false);
-                    rootKey.Close();
+                    RegistryKey rootKey = pathKey.OpenSubKey(@"SOFTWARE\Cyberel\System\AFXCapableDevices\" + revision, true);
+                    if (rootKey != null)
+                    {
+                        // delete a specific device (does not complain if it does not exist)
+                        rootKey.DeleteSubKeyTree("{" + iDeviceRegisterInfo.Id.ToString().ToUpper() + "}", false);
+                        rootKey.Close();
+                    }
                 }
                 pathKey.Close();
             }

@@ -18,7 +18,7 @@ namespace NorlaLia.Tests
         [InlineData("NorlaLia.AW920H.dll", "4097D8DD-04FD-48D1-A52A-1CEA06DB0069", "0x413C", "0xA515")]
         [InlineData("NorlaLia.Martell.dll", "1BA3A74A-44CA-44E8-929C-9A815A2B379B", "0x04F2", "0x1830")]
         [InlineData("NorlaLia.Tully.dll", "236A9DD7-8950-41BA-A59C-8E500D8923D5", "0x04F2", "0x1831")]
-        public void RegistersEveryRevisionAndUnregistersRevision20(string dll, string id, string vid, string pid)
+        public void RegistersAndUnregistersEveryRevision(string dll, string id, string vid, string pid)
         {
             var (code, output) = TestEnvironment.Run("DeviceRegisterUtility.exe", "-i", TestEnvironment.Bin(dll));
             Assert.Equal(0, code);
@@ -38,8 +38,8 @@ namespace NorlaLia.Tests
 
             (code, output) = TestEnvironment.Run("DeviceRegisterUtility.exe", "-u", TestEnvironment.Bin(dll));
             Assert.Equal(0, code);
-            Assert.Null(DeviceKey("2.0", id));
-            Assert.NotNull(DeviceKey("2.1", id));
+            foreach (var revision in new[] { "2.0", "2.1", "2.2" })
+                Assert.Null(DeviceKey(revision, id));
         }
 
         [Theory]
