@@ -240,7 +240,7 @@ namespace NorlaLia.Tests
             var expected = new Dictionary<int, string>
             {
                 [1] = "00 04 64", [2] = "02 01 64 01 00 00 FF", [3] = "04 04 64 01",
-                [4] = "01 01 64 00 00 00 F0 F0", [5] = "07 01 64 00 00 00 F0 F0", [6] = "00 01 64",
+                [4] = "01 01 64 00 00 00 FF", [5] = "07 01 64 00 00 00 F0 F0", [6] = "00 01 64",
             };
             foreach (var animation in animations)
             {

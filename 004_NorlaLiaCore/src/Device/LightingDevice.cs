@@ -252,6 +252,7 @@ namespace NorlaLia.Core.Device
             BacklitColor AnimSingleColorCode;
             BacklitTempo Tempo = BacklitTempo.Medium;
             UInt32 DefaultBlueColor = 0xFF00F0F0;
+            UInt32 DefaultGreenColor = 0xFF00FF00;
 
             // The tempo is cast straight through a byte, so its value has to already match a
             // BacklitTempo member.
@@ -300,9 +301,7 @@ namespace NorlaLia.Core.Device
             {
                 AnimationMode = BacklitMode.Color;
                 AnimSingleColorCode = BacklitColor.Single;
-                // This branch sends the same colour constant as the blue preset, only with Color
-                // mode.
-                BacklitColors[0] = DefaultBlueColor;
+                BacklitColors[0] = DefaultGreenColor;
             }
             else if (animation.ID == (int)PredefinedAnimationID.SolidColorBlue)
             {
