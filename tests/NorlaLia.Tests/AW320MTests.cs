@@ -246,17 +246,18 @@ namespace NorlaLia.Tests
             Assert.Equal(Result.Success, macros.SetKeyActions(new List<ActionPerKey>
             {
                 button(9, new TextBlock(Guid.NewGuid(), "hi", ActionType.TextBlock, RepeatOption.None, 0, "hi")),
-                button(4, new Keystroke(Guid.NewGuid(), "copy", ActionType.Keystroke, RepeatOption.None, 0, new List<MacroEvent> { key(0x11), key(0x43) })),
+                button(4, new Keystroke(Guid.NewGuid(), "ctrl-semicolon", ActionType.Keystroke, RepeatOption.None, 0, new List<MacroEvent> { key(0x11), key(0xBA) })),
                 button(5, macro(RepeatOption.None)), button(6, macro(RepeatOption.WhilePressed)),
                 button(7, macro(RepeatOption.Toggle)), button(8, macro(RepeatOption.RepeatXNumberOfTimes)),
             }, false));
             var writes = WiredWrites();
             Assert.Equal("03 01 00 01", writes[0]);
-            // Ctrl, Ctrl+C, Ctrl, none with the 250 ms a keystroke waits by default (FA 00).
-            Assert.Equal(new[] { "23 3C 00 04 00 18 00 00 00 01 01 00 00 00 00 01 01 06 00 00 00 01 01 00 00 00 00 01 00 00 00 FA", "1A 07 00 04 04", "60 07 00 2A 30 00 00 01 04 04" }, writes.Skip(1).Take(3));
+            // Ctrl, Ctrl+;, Ctrl, none with the 250 ms a keystroke waits by default (FA 00); the page
+            // holds the header and these four (30 bytes).
+            Assert.Equal(new[] { "23 1E 00 04 00 18 00 00 00 01 01 00 00 00 00 01 01 33 00 00 00 01 01 00 00 00 00 01 00 00 00 FA", "1A 07 00 04 04", "60 07 00 2A 30 00 00 01 04 04" }, writes.Skip(1).Take(3));
             foreach (var (id, repeat) in new[] { (5, ""), (6, " 00 E0"), (7, " 00 E1"), (8, " 00 03") })
             {
-                Assert.Contains($"{0x1F + id:X2} 3C {aPressed120ms}", writes);
+                Assert.Contains($"{0x1F + id:X2} 12 {aPressed120ms}", writes);
                 Assert.Contains($"1A 07 00 {id:X2} {id:X2}{repeat}", writes);
             }
             Assert.Contains("1A 07 00 09", writes);
@@ -271,6 +272,15 @@ namespace NorlaLia.Tests
             Assert.Equal(new[] { "1A 07 00 01", "1A 07 00 02 44", "1A 07 00 03 40 00 00 00 01", "1A 07 00 04 40 00 00 00 02", "1A 07 00 05 40 00 00 00 03",
                                  "1A 07 00 06 40 00 00 00 04", "1A 07 00 07 40 00 00 00 05", "1A 07 00 08 FF", "1A 07 00 09 FF", "1A 07 00 0A FF" },
                          WiredWrites().Where(w => w.StartsWith("1A")));
+
+            // A key list with no end entry is converted once.
+            var press = new MouseDevice.MacroKeyData();
+            press.SetNormalKeyMake(0x41);
+            var release = new MouseDevice.MacroKeyData();
+            release.SetNormalKeyBreak(0x41);
+            var noEnd = new MouseDevice.MacroData(5, 5, 0) { _macroKeyDataList = { press, release } };
+            Assert.True(MouseDevice.ConvertMacroDataToMouseMacroKeyData(noEnd, out var rows));
+            Assert.Equal(2, rows.Count);
         }
 
         [Fact]

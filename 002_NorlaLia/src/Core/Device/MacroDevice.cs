@@ -78,7 +78,7 @@ namespace NorlaLia.Core.Device
         }
 
         /// <summary>
-        /// A new key-action list is dropped whenever any other key-action list is still pending.
+        /// A key-action list is dropped whenever a newer one is still pending, so the newest is sent.
         /// </summary>
         private bool setKeyActionsDuplicateEntryFinderCallBack(IList<ActionPerKey> actionsPerKey, IList<ActionPerKey>[] actionsPerKeyToCompareArray, IEnumerable<object> allValues)
         {
