@@ -150,7 +150,7 @@ namespace NorlaLia.Core.Device
                         List<ushort> commonKeys = new List<ushort>();
                         foreach (MacroEvent singleEvent in keystroke.Events)
                         {
-                            if (singleEvent.Type == Constant.KeyboardMacroEvent)
+                            if (singleEvent.Type == Constant.KeyboardMacroEvent && (((KeyboardEvent)singleEvent).Flags & 1) == 0)
                             {
                                 if (isModifierKey(((KeyboardEvent)singleEvent).VirtualKey))
                                 {
