@@ -28,6 +28,10 @@ namespace NorlaLia.Core.Lighting
         /// </summary>
         private PredefinedAnimation _lastPredefinedAnimation;
         /// <summary>
+        /// The custom or predefined animation last sent to the device as its default.
+        /// </summary>
+        private object _lastDefaultAnimation;
+        /// <summary>
         /// Kept even while disconnected so the last macro-mode colours are remembered.
         /// </summary>
         private uint[] _lastNewColors;
@@ -429,13 +433,13 @@ namespace NorlaLia.Core.Lighting
         }
 
         /// <summary>
-        /// Returns early when the same instance is already the last animation, skipping a repeated
-        /// save to the device. Reference equality is used, so an equal but separate object is sent
-        /// again.
+        /// Returns early when the same instance is already the last default sent to the device,
+        /// skipping a repeated save. Reference equality is used, so an equal but separate object
+        /// is sent again.
         /// </summary>
         public Result SetDefaultCustomAnimation(Animation animation)
         {
-            if (_lastAnimation == animation)
+            if (_lastDefaultAnimation == animation)
             {
                 return Result.Success;
             }
@@ -444,6 +448,7 @@ namespace NorlaLia.Core.Lighting
             _lastPredefinedAnimation = null;
             if (_deviceManager.IsConnected)
             {
+                _lastDefaultAnimation = animation;
                 // isSave true asks the device to keep this animation as its default.
                 AnimationWithCustomInfo animationWithCustomInfo = new AnimationWithCustomInfo()
                 {
@@ -459,7 +464,7 @@ namespace NorlaLia.Core.Lighting
 
         public Result SetDefaultPredefinedAnimation(PredefinedAnimation animation)
         {
-            if (_lastPredefinedAnimation == animation)
+            if (_lastDefaultAnimation == animation)
             {
                 return Result.Success;
             }
@@ -468,6 +473,7 @@ namespace NorlaLia.Core.Lighting
 
             if (_deviceManager.IsConnected)
             {
+                _lastDefaultAnimation = animation;
                 PredefinedAnimationWithCustomInfo predefinedAnimationWithProfile = new PredefinedAnimationWithCustomInfo()
                 {
                     animation = animation,
