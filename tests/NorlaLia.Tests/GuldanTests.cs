@@ -64,8 +64,12 @@ namespace NorlaLia.Tests
             Assert.Equal(new[] { "00 0A 5A 03 02 FF 00 00 00 00 FF A5", "00 0A 5A 03 04 03 00 02 01 00 01 A5",
                                  "00 07 5A 03 01 00 FF 00 A5", "00 0A 5A 03 04 01 00 01 01 00 01 A5" }, File.SettledReports());
 
+            // Played first, the same animation is still saved as the default.
+            var blue = Animations.Custom(Effect.Color, 0xFF0000FF);
+            lighting.PlayAnimation(blue);
+            File.SettledReports();
             File.ClearLog();
-            lighting.SetDefaultCustomAnimation(Animations.Custom(Effect.Color, 0xFF0000FF));
+            lighting.SetDefaultCustomAnimation(blue);
             Assert.Equal(new[] { "00 07 5A 03 01 00 00 FF A5", "00 0A 5A 03 04 09 00 01 01 00 01 A5" }, File.SettledReports());
 
             File.ClearLog();
@@ -94,6 +98,13 @@ namespace NorlaLia.Tests
                 Assert.StartsWith(expected[animation.ID].Colours, reports[0]);
                 Assert.StartsWith("00 0A 5A 03 04 " + expected[animation.ID].Mode, reports[1]);
             }
+
+            var played = animations.First(a => a.ID == 26);
+            lighting.PlayCustomizedPredifinedAnimation(played);
+            File.SettledReports();
+            File.ClearLog();
+            lighting.SetDefaultPredefinedAnimation(played);
+            Assert.Equal(2, File.SettledReports().Length);
 
             File.ClearLog();
             lighting.PlayCustomizedPredifinedAnimation(new PredefinedAnimation(99, "unknown", animations[0].Capabilities, Direction.None, 0, new List<Sequence>()));
@@ -125,16 +136,17 @@ namespace NorlaLia.Tests
 
             KeyboardEvent key(ushort vk, ushort flags = 0) => new KeyboardEvent(Guid.Empty, vk, 0, 0, flags, 0, "");
             ActionPerKey button(int id, KeyAction action) => new ActionPerKey { KeyID = id, ActionPerMode = new List<ActionPerMode> { new ActionPerMode { Macro = action } } };
-            var copy = new Keystroke(Guid.NewGuid(), "copy", ActionType.Keystroke, RepeatOption.None, 0, new List<MacroEvent> { key(0x11), key(0x43) });
+            // Ctrl+; as recorded, each key pressed and released.
+            var keystroke = new Keystroke(Guid.NewGuid(), "ctrl-semicolon", ActionType.Keystroke, RepeatOption.None, 0, new List<MacroEvent> { key(0x11), key(0xBA), key(0xBA, 1), key(0x11, 1) });
             var recorded = new Macro(Guid.NewGuid(), "ab", ActionType.Macro, RepeatOption.None, 0,
                 new List<MacroEvent> { key(0x41), new TimeSpanEvent(Guid.Empty, 120), key(0x41, 1) });
             var media = new Keystroke(Guid.NewGuid(), "media", (ActionType)(1 << 5), RepeatOption.None, 0, new List<MacroEvent>());
 
-            Assert.Equal(Result.Success, macros.SetKeyActions(new List<ActionPerKey> { button(5, media), button(4, recorded), button(3, copy) }, false));
+            Assert.Equal(Result.Success, macros.SetKeyActions(new List<ActionPerKey> { button(5, media), button(4, recorded), button(3, keystroke) }, false));
             Assert.Equal(new[]
             {
                 "00 12 5A 15 00 00 00 00 00 00 00 01 00 00 00 00 00 00 00 A5",  // switch codes: button 5 is a vendor key
-                "00 08 5A 21 00 00 03 0F 00 A5", "00 13 5A 21 00 00 01 E0 00 01 06 00 81 06 00 81 E0",  // Ctrl+C: Ctrl, C, C up, Ctrl up, end
+                "00 08 5A 21 00 00 03 0F 00 A5", "00 13 5A 21 00 00 01 E0 00 01 33 00 81 33 00 81 E0",  // Ctrl+;: Ctrl, ;, ; up, Ctrl up, end
                 "00 08 5A 21 00 00 04 0C 00 A5", "00 10 5A 21 00 00 01 04 00 0F 02 00 81 04",             // A, 120 ms, A up, end
                 "00 0D 5A 21 02 00 01 01 01 00 00 00 00 00 A5",                  // enable mask for buttons 3 to 10
             }, File.SettledReports());
