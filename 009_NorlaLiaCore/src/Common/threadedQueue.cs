@@ -156,16 +156,31 @@ namespace NorlaLia.Core.Common
                     // if it is waiting.
                     _threadExitEvent.Set();
 
-                    // wait for thread to exit
-                    _thread.Join();
-                    _threadExitEvent.Dispose();
-                    _threadExitEvent = null;
+                    // wait for thread to exit; the lock is let go meanwhile, since the worker
+                    // takes it at the top of each pass
+                    Thread thread = _thread;
+                    Monitor.Exit(this);
+                    try
+                    {
+                        thread.Join();
+                    }
+                    finally
+                    {
+                        Monitor.Enter(this);
+                    }
 
-                    _queueReadyEvent.Dispose();
-                    _queueReadyEvent = null;
+                    // A Start in the meantime has made new events and a new thread, which stay.
+                    if (!_isStarted)
+                    {
+                        _threadExitEvent.Dispose();
+                        _threadExitEvent = null;
 
-                    // remove any pending items
-                    _itemQueue.Clear();
+                        _queueReadyEvent.Dispose();
+                        _queueReadyEvent = null;
+
+                        // remove any pending items
+                        _itemQueue.Clear();
+                    }
                 }
             }
         }
