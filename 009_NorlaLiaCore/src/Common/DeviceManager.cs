@@ -118,6 +118,9 @@ namespace NorlaLia.Core.Common
 
         public Result Release()
         {
+            // The detector and the queue stop before the HID helper they use is let go.
+            _deviceConnectionDetector?.Stop();
+            _synchronizedQueue.Stop();
             if (_hidHelper != null)
             {
                 _hidHelper.Dispose();
@@ -277,6 +280,9 @@ namespace NorlaLia.Core.Common
                     _interfaceName = value;
                     if (_interfaceName != null)
                     {
+                        // Another interface's detector and HID helper are let go first.
+                        _deviceConnectionDetector?.Stop();
+                        _hidHelper?.Dispose();
                         _hidHelper = new HidHelper(_interfaceName);
                         _deviceConnectionDetector = new DeviceConnectionDetector(this);
                         IsConnected = this._deviceConnectionDetector.IsConnected;
