@@ -100,6 +100,11 @@ namespace NorlaLia.Tests
             var lighting = _device.LightingManager;
             lighting.PlayAnimation(Custom(Sequence(PlayOnEvent.Static, Effect.Color, new[] { 14, 15, 16, 17, 18, 19, 20, 21, 28 }, 0xFFFF0000)));
             Assert.Equal(new[] { "00 40 10 0F 00 01 00 FF 1F 01 01 FF 00 00 00 00 00 0F 09", "00 40 10 0F 00 01 01 FF 1F FF 01 FF 00 00 00 00 00 0F 09" }, File.SettledReports());
+            // Two keys after all of them are each written too (each on its own in both passes).
+            File.ClearLog();
+            lighting.PlayAnimation(Custom(Sequence(PlayOnEvent.Static, Effect.Color, new[] { 14, 15, 16, 17, 18, 19, 20, 21, 28 }, 0xFFFF0000),
+                Sequence(PlayOnEvent.Static, Effect.Color, new[] { 16, 20 }, 0xFF0000FF)));
+            Assert.Equal(6, File.SettledReports().Length);
 
             _device.MessageRecived("cmd:Is13ZonesChanged:true");
             Assert.True(DeviceFile.WaitFor(() => _device.LightingManager.GetLeds(out var leds) == Result.Success && leds.Count == 14));

@@ -265,7 +265,7 @@ namespace NorlaLia.Core.Device
 
                             // Stops after the single LED 255 entry, because it already covers the
                             // whole keyboard.
-                            if (hasGlobalActions)
+                            if (sequence.LEDs.Count == count)
                             {
                                 break;
                             }

@@ -553,7 +553,7 @@ namespace NorlaLia.Core.Device
                     else
                     {
                         initDefaultsSettings();
-                        _settingsQueuer(_settings);
+                        _settingsQueuer(new Dictionary<string, object>(_settings));
                     }
                 }
                 catch (Exception)
