@@ -62,7 +62,7 @@ namespace NorlaLia.Tests
 
         [Theory]
         [InlineData("NorlaLia.Martell.dll", "FF 00 00", "00 00 FF")]
-        [InlineData("NorlaLia.Tully.dll", "FF FF FF", "FF FF FF")]
+        [InlineData("NorlaLia.Tully.dll", "FF 00 00", "00 00 FF")]
         [InlineData("NorlaLia.TullyRGB.dll", "FF 00 00", "00 00 FF")]
         public void CustomAnimationsSendPerKeyAndWholeKeyboardReports(string dll, string red, string blue)
         {
@@ -105,8 +105,8 @@ namespace NorlaLia.Tests
         /// </summary>
         private const string MartellPredefined = "K 00 01 00 FF 00 0F|K 02 01 00 FF 00 1C|K 04 03 00 FF 00 19|K 13 01 00 FF 00 08|W 0D 01 00 FF 00 08|W 0E 03 00 FF 00 08|W 08 01 00 FF 00 08|" +
                                                  "W 09 01 00 FF 00 08|W 11 01 00 FF 00 19|W 12 03 00 FF 00 19|W 0F 01 00 FF 00 04|W 10 01 00 FF 00 08|W 06 01 00 F0 F0 0F";
-        private const string TullyPredefined = "K 00 01 FF FF FF 08|K 02 01 FF FF FF 1C|K 13 01 FF FF FF 08|W 0D 01 FF FF FF 08|W 08 01 FF FF FF 08|" +
-                                               "W 09 01 FF FF FF 08|W 11 01 FF FF FF 19|W 0F 01 FF FF FF 04|W 10 01 FF FF FF 08";
+        private const string TullyPredefined = "K 00 01 00 FF 00 08|K 02 01 00 FF 00 1C|K 13 01 00 FF 00 08|W 0D 01 00 FF 00 08|W 08 01 00 FF 00 08|" +
+                                               "W 09 01 00 FF 00 08|W 11 01 00 FF 00 19|W 0F 01 00 FF 00 04|W 10 01 00 FF 00 08";
 
         [Theory]
         [InlineData("NorlaLia.Martell.dll", MartellPredefined, new[] { 0, 7, 8, 9, 10, 11, 12, 14, 15, 16, 17, 18, 19 })]

@@ -123,7 +123,7 @@ namespace NorlaLia.Core.Device
             bool returnValue = false;
 
             // Only profile 1 requests are ever checked. Requests for other profiles are always
-            // queued, even when identical. A true return means the new request is discarded.
+            // queued, even when identical. A true return discards this request for a later one.
             if ((byte)AnimationWithCustomInfo.profileId == 1)
             {
                 Animation newAnimationPattern = AnimationWithCustomInfo.animation;

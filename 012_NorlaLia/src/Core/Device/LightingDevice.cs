@@ -45,8 +45,8 @@ namespace NorlaLia.Core.Device
         }
 
         /// <summary>
-        /// Returns true to have the queue discard the new entry. Only entries for ProfileId.First
-        /// are checked; entries for any other profile are never discarded here. An animation with
+        /// Returns true to have the queue discard this entry for a later one. Only ProfileId.First
+        /// entries are checked; entries for any other profile are never discarded here. An animation with
         /// no sequences, or whose sequences hold no LEDs, is also discarded.
         /// </summary>
         private bool playAnimationDuplicateEntryFinderCallBack(
@@ -86,7 +86,7 @@ namespace NorlaLia.Core.Device
 
                         if (animationsToCompareArray.Length > 0)
                         {
-                            // A match needs an earlier entry with the same profile and save flag,
+                            // A match needs a later entry with the same profile and save flag,
                             // the same LED set, and every new sequence matching some sequence of
                             // that entry. Any one such entry is enough to discard.
                             foreach (AnimationWithCustomInfo animation in animationsToCompareArray)
@@ -126,9 +126,9 @@ namespace NorlaLia.Core.Device
                                         }
 
                                         // subsetCount counts matching pairs, not distinct
-                                        // sequences. If the new animation has two sequences and
-                                        // both match one earlier sequence, the count is 2 and it
-                                        // is taken as a duplicate. Two identical earlier sequences
+                                        // sequences. If this animation has two sequences and
+                                        // both match one later sequence, the count is 2 and it
+                                        // is taken as a duplicate. Two identical later sequences
                                         // can also raise the count past the number of new
                                         // sequences.
                                         if (subsetCount == AnimationWithCustomInfo.animation.Sequence.Count())
@@ -277,17 +277,15 @@ namespace NorlaLia.Core.Device
                                 lightData = new KeyboardDevice.LightData(ledId);
                             }
 
-                            // Only the number of requested colours is used here: one colour sets
-                            // _color0, two or more also set _color1. The values written are fixed
-                            // and do not come from the request.
+                            // One colour sets _color0, two or more also set _color1.
                             if (sequence.Actions[0].Color.Length == 1)
                             {
-                                lightData._color0 = 4294967295u;
+                                lightData._color0 = sequence.Actions[0].Color[0];
                             }
                             else if (sequence.Actions[0].Color.Length >= 2)
                             {
-                                lightData._color0 = 4294967295u;
-                                lightData._color1 = 0u;
+                                lightData._color0 = sequence.Actions[0].Color[0];
+                                lightData._color1 = sequence.Actions[0].Color[1];
                             }
 
                             if (sequence.PlayOnEvent == SOLRATRA.FX.Core.Constant.PlayOnEvent.OnKeyPress)
@@ -450,8 +448,8 @@ namespace NorlaLia.Core.Device
         /// Returns true to discard the entry. As with custom animations, only ProfileId.First is
         /// checked, and an animation with no LEDs is discarded. A duplicate needs the same profile,
         /// save flag, PlayOnEvent and LED set, compared as sets. The ID, colours, tempo and
-        /// brightness are not compared, so a change to any of these alone is dropped while an equal
-        /// entry is still queued.
+        /// brightness are not compared: the later entry, which is the one played, sets the same
+        /// LEDs.
         /// </summary>
         private bool predifinedAnimationDuplicateEntryFinderCallBack(
             PredefinedAnimationWithCustomInfo AnimationWithCustomInfo,
@@ -587,12 +585,12 @@ namespace NorlaLia.Core.Device
                     {
                         if (animation.Colors.Length == 1)
                         {
-                            lightData._color0 = 4294967295u;
+                            lightData._color0 = animation.Colors[0];
                         }
                         else if (animation.Colors.Length >= 2)
                         {
-                            lightData._color0 = 4294967295u;
-                            lightData._color1 = 0u;
+                            lightData._color0 = animation.Colors[0];
+                            lightData._color1 = animation.Colors[1];
                         }
                     }
 
