@@ -46,8 +46,8 @@ namespace NorlaLia.Core.Device
 
         /// <summary>
         /// Returns true to have the queue discard this entry for a later one. Only ProfileId.First
-        /// entries are checked; entries for any other profile are never discarded here. An animation with
-        /// no sequences, or whose sequences hold no LEDs, is also discarded.
+        /// entries are checked; entries for any other profile are never discarded here. An animation
+        /// with no sequences, or whose sequences hold no LEDs, is also discarded.
         /// </summary>
         private bool playAnimationDuplicateEntryFinderCallBack(
             AnimationWithCustomInfo AnimationWithCustomInfo,
