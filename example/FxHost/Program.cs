@@ -34,7 +34,7 @@
 //
 // Arguments are separated by spaces. Ints, bools, strings and enums (by name or number, flags as
 // "Morph,Pulse") are written plainly, a string with spaces as a JSON string, anything else as JSON on
-// the same line, read into the 005 types through their largest constructor. Polymorphic values
+// the same line, read into the SOLRATRA.FX.Core types through their largest constructor. Polymorphic values
 // (KeyAction, MacroEvent) name their class in "$type", by its short name:
 //   {"$type":"Keystroke","Name":"k","ActionType":"Keystroke","RepeatOption":"None","Delay":0,"Events":[{"$type":"KeyboardEvent","VirtualKey":65,"Msg":256,"KeyName":"A"},{"$type":"TimeSpanEvent","Milliseconds":50}]}
 //   {"$type":"Macro", ...same as Keystroke...}
@@ -395,7 +395,7 @@ namespace FxHost
             }
         }
 
-        // "$type" names a 005 class by its short name (or full name); no other type is accepted.
+        // "$type" names a SOLRATRA.FX.Core class by its short name (or full name); no other type is accepted.
         class ShortNameBinder : ISerializationBinder
         {
             public Type BindToType(string assemblyName, string typeName)
@@ -411,7 +411,7 @@ namespace FxHost
             }
         }
 
-        // Builds 005 objects through their largest constructor, so that get-only members are set too.
+        // Builds SOLRATRA.FX.Core objects through their largest constructor, so that get-only members are set too.
         class CoreContractResolver : DefaultContractResolver
         {
             protected override JsonObjectContract CreateObjectContract(Type objectType)
