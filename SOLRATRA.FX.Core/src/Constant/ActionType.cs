@@ -13,7 +13,7 @@ namespace SOLRATRA.FX.Core.Constant
         Shorcut = 1 << 2,
         TextBlock = 1 << 3,
         Custom = 1 << 4,
-        // Bits 5 to 7 are the mouse plug-ins' own action types (009's Constant).
+        // Bits 5 to 7 are the mouse plug-ins' own action types (NorlaLia.Core.Device.Constant).
         POLL_MACRO = 1 << 8,
     }
 }

@@ -3,7 +3,7 @@ using System;
 namespace SOLRATRA.FX.Core.Constant
 {
     /// <summary>
-    /// Flags, so a device can report both connection modes.
+    /// Flags, so a device can report several connection modes.
     /// </summary>
     [Flags]
     public enum DeviceConnectionMode

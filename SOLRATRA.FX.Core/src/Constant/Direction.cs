@@ -18,7 +18,7 @@ namespace SOLRATRA.FX.Core.Constant
         CounterClockwise = 1 << 5,
         LeftToRightThenRightToLeft = 1 << 6,
         RightToLeftThenLeftToRight = 1 << 7,
-        // The keyboards' own directions (011's and 012's LightingDevice).
+        // The keyboards' own directions (the Martell's and the Tully's LightingDevice).
         ToTheFront = 1 << 8,
         ToTheBack = 1 << 9,
         CenterOutsideRight = 1 << 10,

@@ -59,14 +59,11 @@ namespace SOLRATRA.FX.Core.Lighting
 
                     foreach (var action in sequence.Actions)
                     {
-                        int brightness = action.Brightness;
-                        int tempo = action.Tempo;
-                        int duration = action.Duration;
                         animationString += "\tAction:" + Environment.NewLine;
                         animationString += $"\t\tEffect:{action.Effect}" + Environment.NewLine;
-                        animationString += $"\t\tBrightness:{brightness}" + Environment.NewLine;
-                        animationString += $"\t\tDuration:{duration}" + Environment.NewLine;
-                        animationString += $"\t\tTempo:{tempo}" + Environment.NewLine;
+                        animationString += $"\t\tBrightness:{action.Brightness}" + Environment.NewLine;
+                        animationString += $"\t\tDuration:{action.Duration}" + Environment.NewLine;
+                        animationString += $"\t\tTempo:{action.Tempo}" + Environment.NewLine;
                         string colors = string.Empty;
                         foreach (var color in action.Color)
                         {

@@ -47,8 +47,6 @@ namespace SOLRATRA.FX.Core.Lighting
             string animationString = string.Empty;
             try
             {
-                int tempo = Tempo;
-                int duration = Duration;
                 // Null lists are printed as empty, and every item gets a trailing space.
                 string ledStr = LEDs?.Aggregate(string.Empty, (current, next) => current + next + " ") ?? string.Empty;
                 // Colors are printed in decimal here, unlike the hex output in Animation.ToString.
@@ -62,8 +60,8 @@ namespace SOLRATRA.FX.Core.Lighting
                 animationString += "LEDs: " + ledStr + Environment.NewLine;
                 animationString += "Colors: " + colorStr + Environment.NewLine;
                 animationString += $"Brightness: {Brightness}" + Environment.NewLine;
-                animationString += $"Tempo: {tempo}" + Environment.NewLine;
-                animationString += $"Duration: {duration}" + Environment.NewLine;
+                animationString += $"Tempo: {Tempo}" + Environment.NewLine;
+                animationString += $"Duration: {Duration}" + Environment.NewLine;
                 animationString += $"Direction: {Direction}" + Environment.NewLine;
                 animationString += $"Angle: {Angle}" + Environment.NewLine;
             }
