@@ -23,7 +23,7 @@ namespace NorlaLia_Metadata.Helper
             {
                 var assembly = Assembly.GetExecutingAssembly();
                 // Matches by suffix, so the first resource whose name ends in the model followed
-                // by the file name wins; a null model throws and yields null.
+                // by the file name wins; a null model matches the first metadata resource.
                 var resourceName = assembly.GetManifestResourceNames().FirstOrDefault(x => x.EndsWith(model + "." + METADATA_FILENAME));
 
                 if (string.IsNullOrEmpty(resourceName))
