@@ -385,8 +385,8 @@ namespace NorlaLia.Core.Device
             foreach (var data in macroData._macroKeyDataList)
             {
                 dataList.Add((byte)data._type);
-                dataList.Add((byte)data._data0);
-                dataList.Add((byte)data._data1);
+                dataList.Add(data._data0);
+                dataList.Add(data._data1);
                 no++;
                 if (no >= 200) { break; }
             }
@@ -396,7 +396,7 @@ namespace NorlaLia.Core.Device
             byte cnt = 0;
             byte[] macroKeyCommand = null;
 
-            foreach (var num in dataList)
+            foreach (var dataByte in dataList)
             {
                 byteLength++;
                 // Packets hold data at indices 6 through 64, so each takes 59 data bytes; at 65
@@ -420,7 +420,7 @@ namespace NorlaLia.Core.Device
                     cnt++;
                     byteLength = 6;
                 }
-                macroKeyCommand[byteLength] = num;
+                macroKeyCommand[byteLength] = dataByte;
                 // Rewritten after each byte so that the last write leaves [1] counting bytes from
                 // [2] through the last data byte; data ending at index 20 gives 19. These packets
                 // carry no 0xa5 end code.
@@ -604,7 +604,7 @@ namespace NorlaLia.Core.Device
                 {
                     foreach (var macroData in macroDataList)
                     {
-                        if ((byte)macroData._switchCode == 0)
+                        if (macroData._switchCode == SwitchCodeType.Default)
                         {
                             var macroDataBuffer = createSetMacroKeyCommand(macroData);
                             sendHidList(deviceManager, macroDataBuffer, 10);
@@ -685,19 +685,19 @@ namespace NorlaLia.Core.Device
                 if ((inData.Length == 65) && (inData[1] == (byte)0x11) &&
                     (inData[2] == (byte)0xa5) && (inData[3] == (byte)0x15) && (inData[4] == (byte)0x02))
                 {
-                    isButton0 = (inData[5] == (byte)0x01) ? true : false;
-                    isButton1 = (inData[6] == (byte)0x01) ? true : false;
-                    isButton2 = (inData[7] == (byte)0x01) ? true : false;
-                    isButton3 = (inData[8] == (byte)0x01) ? true : false;
-                    isButton4 = (inData[9] == (byte)0x01) ? true : false;
-                    isButton5 = (inData[10] == (byte)0x01) ? true : false;
-                    isButton6 = (inData[11] == (byte)0x01) ? true : false;
-                    isButton7 = (inData[12] == (byte)0x01) ? true : false;
-                    isButton8 = (inData[13] == (byte)0x01) ? true : false;
-                    isButton9 = (inData[14] == (byte)0x01) ? true : false;
-                    isButton10 = (inData[15] == (byte)0x01) ? true : false;
-                    isButton11 = (inData[16] == (byte)0x01) ? true : false;
-                    isButton12 = (inData[17] == (byte)0x01) ? true : false;
+                    isButton0 = (inData[5] == (byte)0x01);
+                    isButton1 = (inData[6] == (byte)0x01);
+                    isButton2 = (inData[7] == (byte)0x01);
+                    isButton3 = (inData[8] == (byte)0x01);
+                    isButton4 = (inData[9] == (byte)0x01);
+                    isButton5 = (inData[10] == (byte)0x01);
+                    isButton6 = (inData[11] == (byte)0x01);
+                    isButton7 = (inData[12] == (byte)0x01);
+                    isButton8 = (inData[13] == (byte)0x01);
+                    isButton9 = (inData[14] == (byte)0x01);
+                    isButton10 = (inData[15] == (byte)0x01);
+                    isButton11 = (inData[16] == (byte)0x01);
+                    isButton12 = (inData[17] == (byte)0x01);
                     return true;
                 }
             }
