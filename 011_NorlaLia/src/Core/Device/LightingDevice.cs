@@ -42,17 +42,17 @@ namespace NorlaLia.Core.Device
 
             // Each request type gets its own queue callback pair. The finder decides whether a new
             // entry is dropped, and the processor later applies it to the device.
-            _playAnimationQueuer = (_deviceManager.SynchronizedQueue.RegisterCallBack<AnimationWithCustomInfo>(
+            _playAnimationQueuer = _deviceManager.SynchronizedQueue.RegisterCallBack<AnimationWithCustomInfo>(
                 playAnimationDuplicateEntryFinderCallBack,
-                playAnimationEntryProcessorCallBack));
+                playAnimationEntryProcessorCallBack);
 
-            _predifinedAnimationQueuer = (_deviceManager.SynchronizedQueue.RegisterCallBack<PredefinedAnimationWithCustomInfo>(
+            _predifinedAnimationQueuer = _deviceManager.SynchronizedQueue.RegisterCallBack<PredefinedAnimationWithCustomInfo>(
                 predifinedAnimationDuplicateEntryFinderCallBack,
-                predifinedAnimationEntryProcessorCallBack));
+                predifinedAnimationEntryProcessorCallBack);
 
-            _setGlobalBrightnessQueuer = (_deviceManager.SynchronizedQueue.RegisterCallBack<int>(
+            _setGlobalBrightnessQueuer = _deviceManager.SynchronizedQueue.RegisterCallBack<int>(
                 setGlobalBrightnessEntryDuplicateEntryFinderCallBack,
-                setGlobalBrightnessEntryProcessorCallBack));
+                setGlobalBrightnessEntryProcessorCallBack);
         }
         #endregion
         #region Start & Stop
@@ -217,10 +217,10 @@ namespace NorlaLia.Core.Device
         private bool SequenceCompare(SOLRATRA.FX.Core.Lighting.Sequence seq1, SOLRATRA.FX.Core.Lighting.Sequence seq2)
         {
             bool returnValue = false;
-            List<int> list1 = new List<int>();
-            List<int> list2 = new List<int>();
-            List<LightingAction> list3 = new List<LightingAction>();
-            List<LightingAction> list4 = new List<LightingAction>();
+            List<int> leds1 = new List<int>();
+            List<int> leds2 = new List<int>();
+            List<LightingAction> actions1 = new List<LightingAction>();
+            List<LightingAction> actions2 = new List<LightingAction>();
             // Sequences differ when their trigger event or looping flag differs. Otherwise their
             // LED sets are compared as sets.
             if (seq1.PlayOnEvent != seq2.PlayOnEvent)
@@ -235,27 +235,27 @@ namespace NorlaLia.Core.Device
             {
                 foreach (var led in seq1.LEDs)
                 {
-                    list1.Add(led);
+                    leds1.Add(led);
                 }
                 foreach (var led in seq2.LEDs)
                 {
-                    list2.Add(led);
+                    leds2.Add(led);
                 }
-                List<int> compare1 = list1.Except(list2).ToList();
-                List<int> compare2 = list2.Except(list1).ToList();
+                List<int> compare1 = leds1.Except(leds2).ToList();
+                List<int> compare2 = leds2.Except(leds1).ToList();
                 if (!compare1.Any() && !compare2.Any())
                 {
                     int counter = 0;
 
-                    // The per-action check loops over list3 and list4, which are never filled
-                    // here. With equal action counts the counter stays 0 and equals list3.Count,
+                    // The per-action check loops over actions1 and actions2, which are never filled
+                    // here. With equal action counts the counter stays 0 and equals actions1.Count,
                     // so the result is true.
                     if (seq1.Actions.Count == seq2.Actions.Count)
                     {
                         //Checking one by one;
-                        foreach (LightingAction A in list3)
+                        foreach (LightingAction A in actions1)
                         {
-                            foreach (LightingAction B in list4)
+                            foreach (LightingAction B in actions2)
                             {
                                 if ((A.Effect == B.Effect) && (A.Brightness == B.Brightness) && (A.Tempo == B.Tempo) && (A.Duration == B.Duration) && (A.Color == B.Color))
                                 {
@@ -263,7 +263,7 @@ namespace NorlaLia.Core.Device
                                 }
                             }
                         }
-                        if (counter == list3.Count)
+                        if (counter == actions1.Count)
                         {
                             returnValue = true;
                         }
@@ -335,13 +335,11 @@ namespace NorlaLia.Core.Device
 
                             }
                             lightData._ledAnimations = (seq.PlayOnEvent == PlayOnEvent.Static) ? LedAnimations.Static : KeyboardDevice.LedAnimations.KeyPress;
-                            LedBrightness newLedBrightness = LedBrightness.Level0;
                             // Brightness is scaled down by ten before the byte cast. For example,
                             // 75 becomes level 7 and 100 becomes 10. Values are not clamped, so
                             // anything above 109 falls past the levels this cast is meant to
                             // reach.
-                            newLedBrightness = (KeyboardDevice.LedBrightness)(byte)(seq.Actions[0].Brightness / 10);
-                            lightData._ledBrightness = newLedBrightness;
+                            lightData._ledBrightness = (KeyboardDevice.LedBrightness)(byte)(seq.Actions[0].Brightness / 10);
 
                             if(seq.Actions[0].Effect == Effect.Color || seq.Actions[0].Effect == Effect.Pulse)
                             {
@@ -367,9 +365,8 @@ namespace NorlaLia.Core.Device
                             }
 
                             // Tempo 0, 1 and anything else pick slow, medium and fast device
-                            // tempos. The Static and KeyPress branches set the same value.
-                            // Color gets no tempo here and keeps the LightData
-                            // default.
+                            // tempos. The Static and KeyPress branches set the same value. Color gets no
+                            // tempo here and keeps the LightData default.
                             if (seq.Actions[0].Tempo == 0)
                             {
                                 if (lightData._ledMode == KeyboardDevice.LedMode.Pulsing)
@@ -628,9 +625,7 @@ namespace NorlaLia.Core.Device
                             lightData._ledRepeatCycle = LedRepeatCycle.Infinite;
                         }
                         lightData._ledAnimations = (newAnimationPattern.PlayOnEvent == PlayOnEvent.Static) ? LedAnimations.Static : KeyboardDevice.LedAnimations.KeyPress;
-                        LedBrightness newLedBrightness = LedBrightness.Level0;
-                        newLedBrightness = (KeyboardDevice.LedBrightness)(byte)(newAnimationPattern.Brightness/10);
-                        lightData._ledBrightness = newLedBrightness;
+                        lightData._ledBrightness = (KeyboardDevice.LedBrightness)(byte)(newAnimationPattern.Brightness/10);
                         // This is the generic tempo. The effect ids below replace it with their
                         // own values, sometimes only for KeyPress or for Static.
                         if(newAnimationPattern.Tempo == 0)
@@ -947,8 +942,7 @@ namespace NorlaLia.Core.Device
         {
             // Brightness requests are never discarded, so every queued value reaches the device in
             // turn.
-            var returnValue = false;
-            return (returnValue);
+            return false;
         }
 
         private void setGlobalBrightnessEntryProcessorCallBack(int brightness)
