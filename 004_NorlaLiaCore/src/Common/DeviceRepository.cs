@@ -333,7 +333,6 @@ namespace NorlaLia.Core.Common
                         continue;
                     }
 
-                    _ = commandQueue.Count;
                     APICommand command = commandQueue.Dequeue();
                     Monitor.Exit(commandQueue);
                     processCommand(command);

@@ -6,7 +6,7 @@ namespace NorlaLia.Core.Device
     internal static class DetectDevice
     {
         /// <summary>
-        /// CheckCondition if this is our device on not. 
+        /// Check if this is our device or not. 
         /// </summary>
         /// <param name="vid"> Vendor id.</param>
         /// <param name="pid">PRoduct id.</param>

@@ -268,7 +268,7 @@ namespace NorlaLia.Core.Device
             System.Threading.Thread.Sleep(5000);
             // The 0xA515 dongle path asks the headset for its RF link state; if that call leaves
             // false, Start launches the macro engine to wait for a reconnect.
-            if (_deviceManager.PPid == (ushort)0xA515)
+            if (_deviceManager.PPid == 0xA515)
             {
                 logger?.WriteLine("HeadsetConnected through RF Mode - PID = " + _deviceManager.PPid);
                 _isWireless = true;
@@ -526,10 +526,10 @@ namespace NorlaLia.Core.Device
         public void UpdateBatteryState(bool bReportAlways)
         {
             // Example: level 10 gives 2, 11 gives 1, 20 gives 1 and 21 gives 0.
-            int currBatteStt = GetBatteryState();
-            if (currBatteStt != _batteryState || bReportAlways)
+            int currentBatteryState = GetBatteryState();
+            if (currentBatteryState != _batteryState || bReportAlways)
             {
-                _batteryState = currBatteStt;
+                _batteryState = currentBatteryState;
                 String message = "response:NotifyBatteryStateToast:" + _batteryState;
                 _deviceManager.FireSendMessage(message);
             }

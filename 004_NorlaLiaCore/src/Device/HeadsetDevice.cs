@@ -10,7 +10,7 @@ namespace NorlaLia.Core.Device
 {
     /// <summary>
     /// The headset's report protocol, through the dongle or the Bluetooth link. It speaks the same
-    /// 65-byte reports as 002's MouseDevice: 0xc0 0x09 is the link status, 0xc0 0x0a the battery.
+    /// 65-byte reports as the AW320M's MouseDevice: 0xc0 0x09 is the link status, 0xc0 0x0a the battery.
     /// </summary>
     internal static class HeadsetDevice
     {

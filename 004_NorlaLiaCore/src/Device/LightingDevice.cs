@@ -126,8 +126,6 @@ namespace NorlaLia.Core.Device
 
             // Only the first action of the first sequence is used; later sequences and actions are
             // never sent to the headset.
-            Sequence seq = animationWithCustomInfo.animation.Sequence[0];
-
             LightingAction action = animationWithCustomInfo.animation.Sequence[0].Actions[0];
 
             logger?.WriteLine("Processing PlayAnimation (AW PERIPHERAL DEVICE : " + _deviceManager.Model + "):" + Environment.NewLine + $"{animation}");

@@ -458,7 +458,7 @@ namespace NorlaLia.Core.Device
 
         private void sendSkuColorMessage()
         {
-            string colorMessage = "response:GetDeviceColor:" + (int)_HeadsetDeviceInfo._skucolor;
+            string colorMessage = "response:GetDeviceColor:" + _HeadsetDeviceInfo._skucolor;
             logger?.WriteLine(colorMessage);
             _deviceManager.FireSendMessage(colorMessage);
         }
