@@ -47,13 +47,13 @@ namespace NorlaLia.Core.Device
         public Result PlayAnimation(AnimationWithCustomInfo animationWithCustomInfo)
         {
             _playAnimationQueuer.Invoke(animationWithCustomInfo);
-            return 0;
+            return Result.Success;
         }
         
         public Result PlayCustomizedPredifinedAnimation(PredefinedAnimationWithCustomInfo animationWithCustomInfo)
         {
             _predifinedAnimationQueuer.Invoke(animationWithCustomInfo);
-            return 0;
+            return Result.Success;
         }
 
         public void SetColorsForMacroModes(uint[] newColors, int profileId)
@@ -143,7 +143,6 @@ namespace NorlaLia.Core.Device
                     {
                         if (leds.Any(l => l.ID == ledId))
                         {
-                            var ledIdForApplying = ledId;
                             KeyboardDevice.LightData lightData;
                             // Number of LEDs that counts as "all keys". On TKL it is leds.Count;
                             // otherwise it is one less, leaving out the trailing dummy LED. For
@@ -261,7 +260,7 @@ namespace NorlaLia.Core.Device
 
                             lightData._profileId = (KeyboardDevice.ProfileId)(byte)AnimationWithCustomInfo.profileId;                            
 
-                            mergedLightData.Add(new Tuple<int, KeyboardDevice.LightData>(ledIdForApplying, lightData));
+                            mergedLightData.Add(new Tuple<int, KeyboardDevice.LightData>(ledId, lightData));
 
                             // Stops after the single LED 255 entry, because it already covers the
                             // whole keyboard.
@@ -295,7 +294,7 @@ namespace NorlaLia.Core.Device
                         lightData._ledColorMode = KeyboardDevice.LedColorMode.Single;
                         lightData._ledMode = KeyboardDevice.LedMode.NoChange;
                         lightData._ledTempo = KeyboardDevice.LedTempo.Low;
-                        lightData._profileId = (KeyboardDevice.ProfileId)(byte)AnimationWithCustomInfo.profileId; ;
+                        lightData._profileId = (KeyboardDevice.ProfileId)(byte)AnimationWithCustomInfo.profileId;
                         mergedLightData.Add(new Tuple<int, KeyboardDevice.LightData>(led.ID, lightData));
                     }
                 }
@@ -309,7 +308,7 @@ namespace NorlaLia.Core.Device
             {
                 // Before writing to profile 1, the device is switched to the First profile; other
                 // profiles are written without switching.
-                if ((byte)AnimationWithCustomInfo.profileId == (byte)1)
+                if ((byte)AnimationWithCustomInfo.profileId == 1)
                 {
                     _deviceManager.SettingsDevice.SetProfileId(KeyboardDevice.ProfileId.First);
                 }
@@ -440,7 +439,6 @@ namespace NorlaLia.Core.Device
             {
                 if (leds.Any(l => l.ID == ledId))
                 {
-                    var ledIdForApplying = ledId;
                     KeyboardDevice.LightData lightData;
                     int count = _deviceManager.SettingsDevice.KeyboardType == NorlaLia_Common.KeyboardType.TKL ? leds.Count : leds.Count - 1; // -1 cause always have a dummy led as last one that we must ignore 
                     // These preset ids, and any request covering all keys, are sent once as LED
@@ -614,7 +612,7 @@ namespace NorlaLia.Core.Device
 
                     lightData._profileId = (KeyboardDevice.ProfileId)(byte)AnimationWithCustomInfo.profileId;
 
-                    mergedLightData.Add(new Tuple<int, KeyboardDevice.LightData>(ledIdForApplying, lightData));
+                    mergedLightData.Add(new Tuple<int, KeyboardDevice.LightData>(ledId, lightData));
 
                     if (hasGlobalActions)
                     {
@@ -643,7 +641,7 @@ namespace NorlaLia.Core.Device
                         lightData._ledColorMode = KeyboardDevice.LedColorMode.Single;
                         lightData._ledMode = KeyboardDevice.LedMode.NoChange;
                         lightData._ledTempo = KeyboardDevice.LedTempo.Low;
-                        lightData._profileId = (KeyboardDevice.ProfileId)(byte)AnimationWithCustomInfo.profileId; ;
+                        lightData._profileId = (KeyboardDevice.ProfileId)(byte)AnimationWithCustomInfo.profileId;
                         mergedLightData.Add(new Tuple<int, KeyboardDevice.LightData>(led.ID, lightData));
                     }
                 }
@@ -653,7 +651,7 @@ namespace NorlaLia.Core.Device
 
             if (orderedLists.Count > 0)
             {
-                if ((byte)AnimationWithCustomInfo.profileId == (byte)1)
+                if ((byte)AnimationWithCustomInfo.profileId == 1)
                 {
                     _deviceManager.SettingsDevice.SetProfileId(KeyboardDevice.ProfileId.First);
                 }

@@ -324,7 +324,7 @@ namespace NorlaLia.Core.Device
                                 object selectedRepetitionRateValue;
                                 if (_settings.TryGetValue("PollingRateDelaySelectedIndex", out selectedRepetitionRateValue))
                                 {
-                                    reportRate = (KeyboardDevice.ReportRate)(byte)((byte)(int)selectedRepetitionRateValue + 1);
+                                    reportRate = (KeyboardDevice.ReportRate)(byte)((int)selectedRepetitionRateValue + 1);
                                 }
                             }
                         }
@@ -381,18 +381,18 @@ namespace NorlaLia.Core.Device
                         toggleLightingDone = true;
 
                         object toggleKeyboardLightingValue = false;
-                        object ToggleGameModeValue = false;
+                        object toggleGameModeValue = false;
 
                         _settings.TryGetValue("ToggleKeyboardLighting", out toggleKeyboardLightingValue);
-                        _settings.TryGetValue("ToggleGameMode", out ToggleGameModeValue);
+                        _settings.TryGetValue("ToggleGameMode", out toggleGameModeValue);
 
                         // Making sure these toggles never collide
                         if ((bool)toggleKeyboardLightingValue == true)
                         {
-                            ToggleGameModeValue = false;
+                            toggleGameModeValue = false;
                         }
 
-                        if ((bool)ToggleGameModeValue == true)
+                        if ((bool)toggleGameModeValue == true)
                         {
                             toggleKeyboardLightingValue = false;
                         }
