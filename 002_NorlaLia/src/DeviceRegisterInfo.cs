@@ -83,7 +83,7 @@ namespace NorlaLia
         {
             get
             {
-                return (object)_deviceMetadata;
+                return _deviceMetadata;
             }
         }
 

@@ -60,7 +60,6 @@ namespace NorlaLia.Core.Device
             if(
                 animationWithCustomInfo != null &&
                 animationWithCustomInfo.animation?.Sequence?.Count > 0 &&
-                animationWithCustomInfo != null && 
                 animationWithCustomInfo.animation?.Sequence[0]?.Actions?.Count > 0)
             {
                 _playAnimationQueuer(animationWithCustomInfo);
@@ -247,7 +246,7 @@ namespace NorlaLia.Core.Device
             MouseDevice.BacklitColor type;
 
             MouseDevice.BacklitTempo speed = MouseDevice.BacklitTempo.Medium;
-            uint offCOlorValue = 0xff00f0f0;
+            uint staticColorValue = 0xff00f0f0;
 
             // Tempo is cast directly, so it must already hold a BacklitTempo byte value. Unlike
             // the custom path, there is no range fallback here.
@@ -296,15 +295,15 @@ namespace NorlaLia.Core.Device
             {
                 mode = MouseDevice.BacklitMode.Color;
                 type = MouseDevice.BacklitColor.Single;
-                // Static and StaticDefault always send offCOlorValue and ignore the animation's
+                // Static and StaticDefault always send staticColorValue and ignore the animation's
                 // own Colors.
-                colors[0] = offCOlorValue;
+                colors[0] = staticColorValue;
             }
             else if (predefinedAnimation.ID == (int)PredefinedEffectID.StaticDefault)
             {
                 mode = MouseDevice.BacklitMode.StaticDefaultBlue;
                 type = MouseDevice.BacklitColor.Single;
-                colors[0] = offCOlorValue;
+                colors[0] = staticColorValue;
             }
             else if (predefinedAnimation.ID == (int)PredefinedEffectID.Off)
             {

@@ -102,20 +102,20 @@ namespace NorlaLia.Core.Device
                 {
                     ActionPerMode actionPerMode = actionPerKey.ActionPerMode[INDEX_OF_DEFAULT_MODE];
 
-                    byte unknown1 = 0xFF; // Value 0xFF means that this button got a new macro set
+                    byte buttonFunction = 0xFF; // Value 0xFF means that this button got a new macro set
                     byte repeatCount = 0x00;
                     byte macroType = 0x00;
                     byte ctrlModeFunctionType = 0x00;
-                    byte unknown4 = 0x00;
+                    byte redefinedKeyCode2 = 0x00;
                     KeyAction loadedAction = actionPerMode.Macro;
 
                     IList<MacroEvent> macroEvents = null;
 
                     // && binds tighter than ||, so the Guid test applies only to Custom. TextBlock
                     // always takes this branch.
-                    if (loadedAction.ActionType == ActionType.TextBlock || loadedAction.ActionType == ActionType.Custom && loadedAction.ID == new Guid("{2822A1FD-C63D-45AC-B7BD-BC4C0477C159}") /*3D Shooter*/)
+                    if (loadedAction.ActionType == ActionType.TextBlock || loadedAction.ActionType == ActionType.Custom && loadedAction.ID == new Guid(MouseDevice.CustomActionDisableKeyGUID))
 					{
-                        unknown1 = 0x00; //Control macro
+                        buttonFunction = 0x00; //Control macro
                         if (loadedAction.ActionType == ActionType.TextBlock)// Text
                         {
                             TextBlock advancedText = (TextBlock)loadedAction;
@@ -134,35 +134,35 @@ namespace NorlaLia.Core.Device
                     }
                     else if (loadedAction.ActionType == ActionType.Custom)
 					{
-                        // Custom actions whose ID matches none of these Guids keep unknown1 =
+                        // Custom actions whose ID matches none of these Guids keep buttonFunction =
                         // 0xFF and send no events.
-                        if (loadedAction.ID == new Guid("{C2572AE1-A383-4CB5-9EFB-C673309D7495}")) // Windows Lock Key
+                        if (loadedAction.ID == new Guid(MouseDevice.customActionSniperGUID))
                         {
-                            unknown1 = 0x44; //Windows Lock Key
+                            buttonFunction = 0x44; // sniper
                         }
-                        else if (loadedAction.ID == new Guid("{8BA8E175-234B-4724-A91B-07CD5DC374EB}")) // previous song key
+                        else if (loadedAction.ID == new Guid(MouseDevice.customActionLeftClickGUID))
                         {
-                            unknown1 = 0x40; //Control key is always 0x40
+                            buttonFunction = 0x40; //Control key is always 0x40
                             ctrlModeFunctionType = 0x01; //this byte is for Backlit control keys
                         }
-                        else if (loadedAction.ID == new Guid("{E9173E4C-5BD3-4086-8EF2-C00487C981C9}")) // play/pause key
+                        else if (loadedAction.ID == new Guid(MouseDevice.customActionRightClickGUID))
                         {
-                            unknown1 = 0x40; //Control key is always 0x40
+                            buttonFunction = 0x40; //Control key is always 0x40
                             ctrlModeFunctionType = 0x02; //this byte is for Backlit control keys
                         }
-                        else if (loadedAction.ID == new Guid("{75F21A7E-55D4-4A8C-A0D9-C799D7F15B17}")) // next song key
+                        else if (loadedAction.ID == new Guid(MouseDevice.customActionButton3GUID))
                         {
-                            unknown1 = 0x40; //Control key is always 0x40
+                            buttonFunction = 0x40; //Control key is always 0x40
                             ctrlModeFunctionType = 0x03; //this byte is for Backlit control keys
                         }
-                        else if (loadedAction.ID == new Guid("{13F734D4-3E37-4216-9102-3027B321DF5C}")) // volume down key
+                        else if (loadedAction.ID == new Guid(MouseDevice.customActionButton4GUID))
                         {
-                            unknown1 = 0x40; //Control key is always 0x40
+                            buttonFunction = 0x40; //Control key is always 0x40
                             ctrlModeFunctionType = 0x04; //this byte is for Backlit control keys
                         }
-                        else if (loadedAction.ID == new Guid("{5A6A1345-E3C0-414E-BFEA-056053BA6952}")) // volume up key
+                        else if (loadedAction.ID == new Guid(MouseDevice.customActionButton5GUID))
                         {
-                            unknown1 = 0x40; //Control key is always 0x40
+                            buttonFunction = 0x40; //Control key is always 0x40
                             ctrlModeFunctionType = 0x05; //this byte is for Backlit control keys
                         }
                     }
@@ -180,11 +180,11 @@ namespace NorlaLia.Core.Device
 
                         macroEvents = macro.Events;
 
-                        unknown1 = 0x29;
+                        buttonFunction = 0x29;
                     }
                     else if (loadedAction.ActionType == ActionType.Keystroke)
                     {
-                        unknown1 = 0x29;
+                        buttonFunction = 0x29;
 
                         Keystroke keystroke = (Keystroke)loadedAction;
 
@@ -255,7 +255,7 @@ namespace NorlaLia.Core.Device
 
                     // The key ID is truncated to a byte. Event data is added to this object after
                     // it is already in the list.
-                    MouseDevice.MacroData macroData = new MouseDevice.MacroData((byte)actionPerKey.KeyID, unknown1, repeatCount, macroType, ctrlModeFunctionType,unknown4);
+                    MouseDevice.MacroData macroData = new MouseDevice.MacroData((byte)actionPerKey.KeyID, buttonFunction, repeatCount, macroType, ctrlModeFunctionType,redefinedKeyCode2);
 
                     packetDataBuilderList.Add(macroData);
 

@@ -499,7 +499,7 @@ namespace NorlaLia.Core.Device
                 _macroSlotRows = new MacroKeySlotDataRow[MaxMacroKeyDataRowCount];
                 for (int i = 0; i < MaxMacroKeyDataRowCount; i++)
                 {
-                    _macroSlotRows[i]._keyData = new KeyActionData[10];
+                    _macroSlotRows[i]._keyData = new KeyActionData[totalNumberOfKeyActionsPerRow];
                 }
             }
         }
@@ -537,7 +537,7 @@ namespace NorlaLia.Core.Device
 
             inData = null;
 
-            IList<byte> buffer = createCommon((byte)0x04, (byte)0xc0, (byte)(slotIndex + 0x20));
+            IList<byte> buffer = createCommon((byte)0x04, (byte)0xc0, (byte)(slotIndex + slotNumberOffset));
             buffer.Add(0x00);
             var bytes = finlizeCommon(buffer);
 
@@ -1071,8 +1071,7 @@ namespace NorlaLia.Core.Device
         {
             // Switches the active profile before applying the lighting. If this fails, nothing
             // else is sent.
-            bool isSuccess = false;
-            isSuccess = (SetCurrentProfileNumber(deviceManager, profileNo));
+            bool isSuccess = SetCurrentProfileNumber(deviceManager, profileNo);
 
             if (isSuccess)
             {
@@ -1345,11 +1344,11 @@ namespace NorlaLia.Core.Device
 
                 IList<byte> buffer = createCommon((byte)0x00, (byte)0xc0, (byte)0x02);
                 buffer.Add(0x00);
-                var common1 = finlizeCommon(buffer);
-                byte[] getCommonResponse = new byte[65].Select(x => (byte)0).ToArray();
+                var common = finlizeCommon(buffer);
+                byte[] getCommonResponse = new byte[65];
 
                 byte[] inData;
-                isSuccess = (sendHid(deviceManager, common1, out inData, 5));
+                isSuccess = (sendHid(deviceManager, common, out inData, 5));
                 if (isSuccess)
                 {
                     if (inData != null && inData.Length == 65)
@@ -1729,7 +1728,7 @@ namespace NorlaLia.Core.Device
 
             lock (_deviceLock)
             {
-                byte[] getCommonResponse = new byte[65].Select(x => (byte)0).ToArray();
+                byte[] getCommonResponse = new byte[65];
 
                 if (sendHid(deviceManager, common, out byte[] inData))
                 {
@@ -1947,7 +1946,7 @@ namespace NorlaLia.Core.Device
             // timeout goes on to a fresh write. Any exception ends all attempts and returns false.
             try
             {
-                for (int i = 0; i < 6; ++i)
+                for (int i = 0; i < maxRetries; ++i)
                 {
                     Thread.Sleep(sleepTime);
                     bool isStatusFailed = false;
@@ -2010,7 +2009,7 @@ namespace NorlaLia.Core.Device
 
             try
             {
-                for (int i = 0; i < 6; ++i)
+                for (int i = 0; i < maxRetries; ++i)
                 {
                     Thread.Sleep(sleepTime);
                     bool isStatusFailed = false;
