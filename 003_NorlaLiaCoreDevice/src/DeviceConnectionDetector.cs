@@ -27,7 +27,7 @@ namespace NorlaLia.Core.Device
         private int CRITICAL_BATTERY_LEVEL = 3;
         private int LOW_BATTERY_LEVEL = 10;
         private Common.DeviceManager _deviceManager;
-        private nuint _deviceHandle;
+        private UIntPtr _deviceHandle;
         private MacroProcessor _macroProcessor;
         private bool _isWireless = false;
         public bool _batteryLevelCheckInProgress = false;
@@ -213,7 +213,7 @@ namespace NorlaLia.Core.Device
                     gattServiceProvider.BatteyLevelBTModeEvent += GattServiceProvider_BatteyLevelBTModeEvent;
                     // Wait blocks Start until the GATT provider has finished initializing. Any
                     // failure comes out of Wait as an exception and is only logged below.
-                    Task.Run((Func<Task>)(async () => await (gattServiceProvider?.Initialize(_deviceManager.PVid, _deviceManager.PPid)))).Wait();
+                    Task.Run(async () => await (gattServiceProvider?.Initialize(_deviceManager.PVid, _deviceManager.PPid))).Wait();
                 }
             }
             catch (Exception)
@@ -498,9 +498,7 @@ namespace NorlaLia.Core.Device
                     int retryCount = 0;
                     while (retryCount < 500)
                     {
-                        // The vendor and product IDs are cast to ushort, so only their low 16 bits
-                        // are used in the match.
-                        _deviceHandle = MacroEngine.FindHidDeviceHandle((ushort)_deviceManager.PVid, (ushort)_deviceManager.PPid, 0x0041, 0x0041, 0x0001, 0xff00);
+                        _deviceHandle = MacroEngine.FindHidDeviceHandle(_deviceManager.PVid, _deviceManager.PPid, 0x0041, 0x0041, 0x0001, 0xff00);
 
                         if (_deviceHandle != UIntPtr.Zero)
                         {
