@@ -18,7 +18,6 @@ namespace NorlaLia.Core.Common
         protected override WebRequest GetWebRequest(Uri uri)
         {
             WebRequest w = base.GetWebRequest(uri);
-            // 30 000 ms; Timeout is in milliseconds.
             w.Timeout = 30 * 1000; // 30 seconds
             _responseTimer = new Timer(state => w.Abort(), null, w.Timeout, Timeout.Infinite);
             return w;

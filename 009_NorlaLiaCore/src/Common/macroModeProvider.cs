@@ -21,7 +21,7 @@ namespace NorlaLia.Core.Common
             _deviceManager.Connected += _deviceManager_Connected;
             var macroInfo = _deviceManager.MetaData?.MacroInfo;
             // Without macro info, MacroModesCount stays 0 and Colors null, so every SetMode
-            // returns FAILURE.
+            // returns Failure.
             if (macroInfo == null)
             {
                 return;
@@ -39,7 +39,7 @@ namespace NorlaLia.Core.Common
         }
         public Result SetMode(int modeID)
         {
-            // Asking for the mode already current returns FAILURE and raises no event.
+            // Asking for the mode already current returns Failure and raises no event.
             if (modeID < MacroModesCount && CurrentMode != modeID)
             {
                 CurrentMode = modeID;

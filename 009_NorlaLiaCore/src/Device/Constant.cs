@@ -16,7 +16,7 @@ namespace NorlaLia.Core.Device
         public const ActionType SniperButtonActivator = (ActionType)(1 << 7);
 
         public const MacroEventType KeyboardMacroEvent = MacroEventType.Keyboard;
-        public const int TimerMacroEvent = (int)MacroEventType.TimeSpan;
+        public const MacroEventType TimerMacroEvent = MacroEventType.TimeSpan;
 
         /// <summary>
         /// The link a detector compares the host's connection mode with: wireless is the RF link.

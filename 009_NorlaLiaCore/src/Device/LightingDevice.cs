@@ -93,9 +93,9 @@ namespace NorlaLia.Core.Device
             if (animationsToCompareArray.Length > 0)
             {
                 duplicated = true;
-                foreach (AnimationWithCustomInfo obj in animationsToCompareArray)
+                foreach (AnimationWithCustomInfo animationToCompare in animationsToCompareArray)
                 {
-                    if (obj.isSave != animation.isSave)
+                    if (animationToCompare.isSave != animation.isSave)
                     {
                         duplicated = false;
                         break;
@@ -222,9 +222,9 @@ namespace NorlaLia.Core.Device
             if (animationsToCompareArray.Length > 0)
             {
                 duplicated = true;
-                foreach (PredefinedAnimationWithCustomInfo obj in animationsToCompareArray)
+                foreach (PredefinedAnimationWithCustomInfo animationToCompare in animationsToCompareArray)
                 {
-                    if (obj.isSave != animationWithCustomInfo.isSave)
+                    if (animationToCompare.isSave != animationWithCustomInfo.isSave)
                     {
                         duplicated = false;
                         break;

@@ -100,7 +100,7 @@ namespace NorlaLia.Core.Device
 
         private void setKeyActionsEntryProcessorCallBack(IList<ActionPerKey> actionsPerKey)
         {
-            List<MouseDevice.MacroData> macroInfo = new List<MouseDevice.MacroData>();
+            List<MouseDevice.MacroData> macroDataList = new List<MouseDevice.MacroData>();
             foreach (ActionPerKey actionPerKey in actionsPerKey)
             {
                 // Keys without any mode action produce no macro data and are left out of the
@@ -111,10 +111,10 @@ namespace NorlaLia.Core.Device
                     MouseDevice.MacroData data;
 
                     IList<MacroEvent> events = null;
-                    // Media keys, app launches and buttons 0x02, 0x0B and 0x0C are sent as vendor
+                    // Media keys, app launches and the middle and tilt buttons are sent as vendor
                     // switch codes, unless the action is the sniper activator, which wins on
                     // either path.
-                    if (action.ActionType == Constant.MediaKey || action.ActionType == Constant.AppLuanch || actionPerKey.KeyID == 0x02 || actionPerKey.KeyID == 0x0B || actionPerKey.KeyID == 0x0C)
+                    if (action.ActionType == Constant.MediaKey || action.ActionType == Constant.AppLuanch || actionPerKey.KeyID == (int)MouseDevice.MouseButtonId.Middle || actionPerKey.KeyID == (int)MouseDevice.MouseButtonId.LeftTilt || actionPerKey.KeyID == (int)MouseDevice.MouseButtonId.RightTilt)
                     {
                         if (action.ActionType == Constant.SniperButtonActivator || action.ID == new Guid("{C2572AE1-A383-4CB5-9EFB-C673309D7495}"))
                         {
@@ -136,7 +136,7 @@ namespace NorlaLia.Core.Device
                             data = new MouseDevice.MacroData((byte)actionPerKey.KeyID, MouseDevice.SwitchCodeType.Default);
                         }
                     }
-                    macroInfo.Add(data);
+                    macroDataList.Add(data);
 
                     // Keystroke events are re-ordered: all modifiers pressed first in the order
                     // given, each other key pressed then released, then modifiers released in
@@ -196,7 +196,7 @@ namespace NorlaLia.Core.Device
                         {
                             // Events other than timer events are cast to KeyboardEvent; any other
                             // event type in a macro throws here.
-                            if (singleEvent.Type == (MacroEventType)Constant.TimerMacroEvent)
+                            if (singleEvent.Type == Constant.TimerMacroEvent)
                             {
                                 var timeSpanEvent = (TimeSpanEvent)singleEvent;
                                 var macroKeyData = new MouseDevice.MacroKeyData();
@@ -236,7 +236,7 @@ namespace NorlaLia.Core.Device
                 _currentActionsPerKey = actionsPerKey;
             }
             // Macro data are sent ordered by button id, whatever order the keys arrived in.
-            var sorted = macroInfo.OrderBy(m => m._buttonId).ToList();
+            var sorted = macroDataList.OrderBy(m => m._buttonId).ToList();
             MouseDevice.SetMacroKey(_deviceManager, sorted);
         }
 

@@ -9,7 +9,7 @@ using SOLRATRA.FX.Core.Lighting;
 namespace NorlaLia.Core.Lighting
 {
     /// <summary>
-    /// Exposes the keyboard's lighting zones, LEDs, capabilities and built-in animations from
+    /// Exposes the device's lighting zones, LEDs, capabilities and built-in animations from
     /// device metadata, and forwards play, save and brightness requests to the lighting device.
     /// </summary>
     class LightingManager : ILightingManager
@@ -80,9 +80,8 @@ namespace NorlaLia.Core.Lighting
             try
             {
                 IList<Led> leds;
-                // Called through the interface so the LED list comes from the same configuration
-                // selection.
-                Result result = ((ILightingManager)this).GetLeds(out leds);
+                // GetLeds makes the same configuration selection, so the LEDs match these groups.
+                Result result = GetLeds(out leds);
                 if (result != Result.Success || leds == null)
                 {
                     return result;
@@ -529,11 +528,11 @@ namespace NorlaLia.Core.Lighting
                 // last-animation fields to the same value.
                 if (_lastAnimation != null)
                 {
-                    ((ILightingManager) this).PlayAnimation(_lastAnimation);
+                    PlayAnimation(_lastAnimation);
                 }
                 else if (_lastPredefinedAnimation != null)
                 {
-                    ((ILightingManager) this).PlayCustomizedPredifinedAnimation(_lastPredefinedAnimation);
+                    PlayCustomizedPredifinedAnimation(_lastPredefinedAnimation);
                 }
 
                 // SetDeviceLights is called with false for any non-zero level, including the
