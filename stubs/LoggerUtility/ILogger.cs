@@ -6,7 +6,7 @@ namespace LoggerUtility
     {
         void WriteLine(string message);
 
-        // 002's LightingDevice passes two more arguments (always null); they are accepted and not written.
+        // The AW320M's LightingDevice passes two more arguments (always null); they are accepted and not written.
         void WriteWarning(string message, object detail = null, object moreDetail = null);
 
         void WriteError(string message);

@@ -210,7 +210,7 @@ namespace NorlaLia.Tests
             }
 
             Assert.Equal(Result.Success, lighting.GetPredefinedAnimations(out var animations));
-            // ID -> the animation report that 002's LightingDevice sends (mode, brightness, tempo, colours).
+            // ID -> the animation report that the AW320M's LightingDevice sends (mode, brightness, tempo, colours).
             var expected = new Dictionary<int, string>
             {
                 [7] = "10 0C 00 02 64 01 00 FF", [8] = "10 0C 00 04 64 01", [19] = "10 0C 00 01 64 00 00 F0 F0",
@@ -265,7 +265,7 @@ namespace NorlaLia.Tests
             Assert.Equal(new[] { 1, 2, 3, 10 }.Select(id => $"1A 07 00 {id:X2} FF"), writes.Where(w => w.EndsWith(" FF") && w.StartsWith("1A")));
 
             File.ClearLog();
-            // The custom actions 002's MacroDevice knows: disable, sniper, then the five control keys.
+            // The custom actions the AW320M's MacroDevice knows: disable, sniper, then the five control keys.
             string[] custom = { MouseDevice.CustomActionDisableKeyGUID, MouseDevice.customActionSniperGUID, MouseDevice.customActionLeftClickGUID,
                                 MouseDevice.customActionRightClickGUID, MouseDevice.customActionButton3GUID, MouseDevice.customActionButton4GUID, MouseDevice.customActionButton5GUID };
             Assert.Equal(Result.Success, macros.SetKeyActions(custom.Select((guid, i) => button(i + 1, new CustomAction(new Guid(guid), "c", new List<int>(), ""))).ToList(), false));
