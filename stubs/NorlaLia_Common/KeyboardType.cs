@@ -1,5 +1,5 @@
 // Stand-in for the maker's common library (NorlaLia_Common), which is not part of this code base:
-// the keyboard families 007's SettingsDevice tells apart by PID. A keyboard it does not name (Tully)
+// the keyboard families that the Durotan's SettingsDevice tells apart by PID. A keyboard it does not name (Tully)
 // keeps the default, Unknown.
 namespace NorlaLia_Common
 {
