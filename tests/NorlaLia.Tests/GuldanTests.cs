@@ -82,7 +82,7 @@ namespace NorlaLia.Tests
         {
             var lighting = _device.LightingManager;
             lighting.GetPredefinedAnimations(out var animations);
-            // ID -> the colour command and the mode byte that 009's LightingDevice picks.
+            // ID -> the colour command and the mode byte that the Guldan's LightingDevice picks.
             var expected = new Dictionary<int, (string Colours, string Mode)>
             {
                 [7] = ("00 07 5A 03 01", "02"), [8] = ("00 19 5A 03 03", "04"), [14] = ("00 07 5A 03 01", "06"), [19] = ("00 07 5A 03 01 00 F0 F0", "09"),
