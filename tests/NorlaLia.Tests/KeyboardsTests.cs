@@ -16,8 +16,8 @@ namespace NorlaLia.Tests
 {
     /// <summary>
     /// The Martell, Tully and TullyRGB keyboard plug-ins as the host loads them, over their three sample
-    /// device files in one: each job is one theory over the three, which take the same paths (011's
-    /// LightingDevice for the Martell and the TullyRGB, 012's for the Tully).
+    /// device files in one: each job is one theory over the three, which take the same paths (the Martell's
+    /// LightingDevice for the Martell and the TullyRGB, the Tully's own for the Tully).
     /// </summary>
     public class KeyboardsTests
     {
