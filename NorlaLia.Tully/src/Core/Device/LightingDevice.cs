@@ -299,7 +299,7 @@ namespace NorlaLia.Core.Device
 
                             // Only the default PlayOnEvent gives Static; every other event gives
                             // KeyPress.
-                            lightData._ledAnimations = ((sequence.PlayOnEvent == default(SOLRATRA.FX.Core.Constant.PlayOnEvent)) ? KeyboardDevice.LedAnimations.Static : KeyboardDevice.LedAnimations.KeyPress);
+                            lightData._ledAnimations = ((sequence.PlayOnEvent == SOLRATRA.FX.Core.Constant.PlayOnEvent.Static) ? KeyboardDevice.LedAnimations.Static : KeyboardDevice.LedAnimations.KeyPress);
 
                             KeyboardDevice.LedBrightness ledBrightness = KeyboardDevice.LedBrightness.Level0;
                             // Brightness is divided by 10 and narrowed to a byte before the enum
@@ -337,33 +337,33 @@ namespace NorlaLia.Core.Device
                                 {
                                     if (lightData._ledAnimations == KeyboardDevice.LedAnimations.Static)
                                     {
-                                        lightData._ledTempo = (KeyboardDevice.LedTempo)24;
+                                        lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue25;
                                     }
                                     else
                                     {
-                                        lightData._ledTempo = (KeyboardDevice.LedTempo)24;
+                                        lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue25;
                                     }
                                 }
                                 else if (sequence.Actions[0].Tempo == 1)
                                 {
                                     if (lightData._ledAnimations == KeyboardDevice.LedAnimations.Static)
                                     {
-                                        lightData._ledTempo = (KeyboardDevice.LedTempo)14;
+                                        lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue15;
                                     }
                                     else
                                     {
-                                        lightData._ledTempo = (KeyboardDevice.LedTempo)14;
+                                        lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue15;
                                     }
                                 }
                                 else
                                 {
                                     if (lightData._ledAnimations == KeyboardDevice.LedAnimations.Static)
                                     {
-                                        lightData._ledTempo = (KeyboardDevice.LedTempo)4;
+                                        lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue5;
                                     }
                                     else
                                     {
-                                        lightData._ledTempo = (KeyboardDevice.LedTempo)4;
+                                        lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue5;
                                     }
                                 }
                             }
@@ -603,7 +603,7 @@ namespace NorlaLia.Core.Device
                         lightData._ledRepeatCycle = KeyboardDevice.LedRepeatCycle.Infinite;
                     }
 
-                    lightData._ledAnimations = ((animation.PlayOnEvent == default(SOLRATRA.FX.Core.Constant.PlayOnEvent)) ? KeyboardDevice.LedAnimations.Static : KeyboardDevice.LedAnimations.KeyPress);
+                    lightData._ledAnimations = ((animation.PlayOnEvent == SOLRATRA.FX.Core.Constant.PlayOnEvent.Static) ? KeyboardDevice.LedAnimations.Static : KeyboardDevice.LedAnimations.KeyPress);
                     KeyboardDevice.LedBrightness ledBrightness = KeyboardDevice.LedBrightness.Level0;
                     // This uses the same divide-by-10 and byte-narrowing rule as custom
                     // animations: 40 gives Level 4.
@@ -625,13 +625,13 @@ namespace NorlaLia.Core.Device
                             switch (animation.Tempo)
                             {
                                 case 0:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)53;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue54;
                                     break;
                                 case 1:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)28;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue29;
                                     break;
                                 default:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)10;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue11;
                                     break;
                             }
                         }
@@ -640,13 +640,13 @@ namespace NorlaLia.Core.Device
                             switch (animation.Tempo)
                             {
                                 case 0:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)53;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue54;
                                     break;
                                 case 1:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)28;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue29;
                                     break;
                                 default:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)10;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue11;
                                     break;
                             }
                         }
@@ -660,13 +660,13 @@ namespace NorlaLia.Core.Device
                             switch (animation.Tempo)
                             {
                                 case 0:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)12;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue13;
                                     break;
                                 case 1:
                                     lightData._ledTempo = KeyboardDevice.LedTempo.Medium;
                                     break;
                                 default:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)5;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue6;
                                     break;
                             }
                         }
@@ -680,13 +680,13 @@ namespace NorlaLia.Core.Device
                             switch (animation.Tempo)
                             {
                                 case 0:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)12;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue13;
                                     break;
                                 case 1:
                                     lightData._ledTempo = KeyboardDevice.LedTempo.Medium;
                                     break;
                                 default:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)5;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue6;
                                     break;
                             }
                         }
@@ -700,13 +700,13 @@ namespace NorlaLia.Core.Device
                             switch (animation.Tempo)
                             {
                                 case 0:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)12;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue13;
                                     break;
                                 case 1:
                                     lightData._ledTempo = KeyboardDevice.LedTempo.Medium;
                                     break;
                                 default:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)5;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue6;
                                     break;
                             }
                         }
@@ -720,13 +720,13 @@ namespace NorlaLia.Core.Device
                             switch (animation.Tempo)
                             {
                                 case 0:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)9;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue10;
                                     break;
                                 case 1:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)4;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue5;
                                     break;
                                 default:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)2;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue3;
                                     break;
                             }
                         }
@@ -735,13 +735,13 @@ namespace NorlaLia.Core.Device
                             switch (animation.Tempo)
                             {
                                 case 0:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)12;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue13;
                                     break;
                                 case 1:
                                     lightData._ledTempo = KeyboardDevice.LedTempo.Medium;
                                     break;
                                 default:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)5;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue6;
                                     break;
                             }
                         }
@@ -761,13 +761,13 @@ namespace NorlaLia.Core.Device
                             switch (animation.Tempo)
                             {
                                 case 0:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)45;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue46;
                                     break;
                                 case 1:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)25;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue26;
                                     break;
                                 default:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)10;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue11;
                                     break;
                             }
                         }
@@ -776,10 +776,10 @@ namespace NorlaLia.Core.Device
                             switch (animation.Tempo)
                             {
                                 case 0:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)25;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue26;
                                     break;
                                 case 1:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)12;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue13;
                                     break;
                                 default:
                                     lightData._ledTempo = KeyboardDevice.LedTempo.Medium;
@@ -796,13 +796,13 @@ namespace NorlaLia.Core.Device
                             switch (animation.Tempo)
                             {
                                 case 0:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)9;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue10;
                                     break;
                                 case 1:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)6;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue7;
                                     break;
                                 default:
-                                    lightData._ledTempo = (KeyboardDevice.LedTempo)3;
+                                    lightData._ledTempo = KeyboardDevice.LedTempo.TempoValue4;
                                     break;
                             }
                         }
@@ -841,8 +841,7 @@ namespace NorlaLia.Core.Device
         /// </summary>
         private bool setDeviceLightsDuplicateEntryFinderCallBack(bool goDark, bool[] goDarkCompareArray, IEnumerable<object> allValues)
         {
-            bool returns = false;
-            return returns;
+            return false;
         }
 
         public void SetDeviceLights(bool goDark)
@@ -860,8 +859,7 @@ namespace NorlaLia.Core.Device
         /// </summary>
         private bool setGlobalBrightnessEntryDuplicateEntryFinderCallBack(int brightness, int[] brightnessCompareArray, IEnumerable<object> allValues)
         {
-            bool returns = false;
-            return returns;
+            return false;
         }
 
         /// <summary>
