@@ -308,8 +308,9 @@ namespace NorlaLia.Tests
         /// <summary>The UpdateFirmware messages after the download's progress, which ends at 100.</summary>
         private string[] UpdateMessages()
         {
+            // The WebClient raises its progress on the thread pool, so the last one may come after the download's end.
+            Assert.True(WaitForMessage("response:UpdateFirmware:FileDownloadProgress:100"));
             var update = Messages.Where(m => m.StartsWith("response:UpdateFirmware:")).Select(m => m.Substring("response:UpdateFirmware:".Length)).ToArray();
-            Assert.Equal("FileDownloadProgress:100", update.Last(m => m.StartsWith("FileDownloadProgress:")));
             return update.Where(m => !m.StartsWith("FileDownloadProgress:")).ToArray();
         }
 

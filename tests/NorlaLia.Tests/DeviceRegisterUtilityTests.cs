@@ -21,7 +21,7 @@ namespace NorlaLia.Tests
         public void RegistersAndUnregistersEveryRevision(string dll, string id, string vid, string pid)
         {
             var (code, output) = TestEnvironment.Run("DeviceRegisterUtility.exe", "-i", TestEnvironment.Bin(dll));
-            Assert.Equal(0, code);
+            Assert.True(code == 0, output);
             foreach (var revision in new[] { "2.0", "2.1", "2.2" })
             {
                 Assert.Contains("INFO : Registering done for rev " + revision, output);
@@ -37,7 +37,7 @@ namespace NorlaLia.Tests
             }
 
             (code, output) = TestEnvironment.Run("DeviceRegisterUtility.exe", "-u", TestEnvironment.Bin(dll));
-            Assert.Equal(0, code);
+            Assert.True(code == 0, output);
             foreach (var revision in new[] { "2.0", "2.1", "2.2" })
                 Assert.Null(DeviceKey(revision, id));
         }

@@ -30,6 +30,14 @@ namespace NorlaLia.Tests
 
         public static (int ExitCode, string Output) Run(string exe, params string[] args)
         {
+            var result = RunOnce(exe, args);
+            // Mono 6.8 now and then crashes (SIGSEGV, exit code 139) while shutting down after the
+            // program has done its work; such a run is started once more.
+            return result.ExitCode == 139 ? RunOnce(exe, args) : result;
+        }
+
+        private static (int ExitCode, string Output) RunOnce(string exe, string[] args)
+        {
             var info = new ProcessStartInfo("mono", "\"" + Bin(exe) + "\" " + string.Join(" ", args))
             {
                 UseShellExecute = false,
